@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text;
 using PelvaVan.Models;
-using PelvaVan.Repositories;
 
 namespace PelvaVan.Reports;
 

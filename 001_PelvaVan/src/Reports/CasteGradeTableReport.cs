@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using PelvaVan.Models;
-using PelvaVan.Repositories;
 
 namespace PelvaVan.Reports;
 

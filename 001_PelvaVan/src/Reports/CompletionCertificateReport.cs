@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Texts = ajf.atd;
-using Results = global::A.a;
+using Results = PelvaVan.Reports.AnnualCombined;
 
 namespace PelvaVan.Reports;
 
@@ -71,7 +71,7 @@ public class CompletionCertificateReport : Report
             : Texts.BG();
 
         // With no grade, the fixed aG text replaces the grade sentence.
-        int? grade = Results.A(d, s).Item4;
+        int? grade = Results.OverallResult(d, s).Item4;
         // Language decides the sentence wording, and the girl flag picks the gendered wording in
         // each language.
         bool english = L.En;

@@ -34,8 +34,8 @@ public class MeritListReport : Report
         // Ordered by total, then percentage, then roll number.
         int coScholastic = d.StudentsFor(2).Count > 0 ? 2 : 1;
         // Students whose Agg.Item2 is 0 get no row and take no rank or running number.
-        var rows = global::A.a.A(d)
-            .Select(s => (Student: s, Agg: global::A.a.A(d, s)))
+        var rows = AnnualCombined.CombinedStudents(d)
+            .Select(s => (Student: s, Agg: AnnualCombined.OverallResult(d, s)))
             .Where(x => x.Agg.Item2 > 0)
             .OrderByDescending(x => x.Agg.Item1).ThenByDescending(x => x.Agg.Item3)
             .ThenBy(x => x.Student.RollNo2 ?? x.Student.RollNo1 ?? int.MaxValue)
@@ -55,7 +55,7 @@ public class MeritListReport : Report
         int allMarks = 0;
         foreach (var sb in subjects)
         {
-            int marks = global::A.a.A(d, sb.SubjectID);
+            int marks = AnnualCombined.SubjectMax(d, sb.SubjectID);
             allMarks += marks;
             h.Append(ajf.atd.aBJ() + (marks == 0 ? ajf.atd.eP() : marks.ToString()) + ajf.atd.nc());
         }
@@ -77,7 +77,7 @@ public class MeritListReport : Report
                 + H(d.CasteCodes.TryGetValue(s.CastCat ?? 0, out var cs) ? cs : ajf.atd.aG()) + ajf.atd.ne());
             foreach (var sb in subjects)
             {
-                var (marks, scored, _) = global::A.a.A(d, s, sb.SubjectID);
+                var (marks, scored, _) = AnnualCombined.SubjectResult(d, s, sb.SubjectID);
                 // When scored is 0 the cell gets ajf.atd.aG() instead of marks.
                 h.Append(ajf.atd.nF() + (scored == 0 ? ajf.atd.aG() : marks.ToString()) + ajf.atd.ne());
             }

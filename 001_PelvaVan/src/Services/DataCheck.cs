@@ -1,5 +1,4 @@
 using PelvaVan.Models;
-using PelvaVan.Repositories;
 
 namespace PelvaVan.Services;
 

@@ -2,6 +2,7 @@ using System.Data;
 using PelvaVan.Data;
 using PelvaVan.Models;
 using PelvaVan.Reports;
+using PelvaVan.ViewModels;
 using Dapper;
 
 namespace PelvaVan.Services;
@@ -34,7 +35,7 @@ public static class Promotion
                 alreadyIn: nextRegs.TryGetValue(s.RegNo?.Trim() ?? "DST", out var existing)
                     ? $"gh {LookupRepo.ClassName(existing.Std)}"
                     : null,
-                action: s.RollNo2 == null ? PromoteAction.Ignore : PromoteAction.Promote));
+                action: s.RollNo2 == null ? PromoteAction.Left : PromoteAction.Next));
         }
         return rows;
     }
@@ -72,8 +73,8 @@ public static class Promotion
         // Rows are rechecked against a fresh lookup, so students added to the next year after Load
         // are still left out. Only Same rows, and Promote rows below the top class, go forward.
         var picked  = rows.Where(r => r.AlreadyIn == null && !already.ContainsKey(r.Student.RegNo?.Trim() ?? "DST"))   // already-in-next-year students are never picked
-                          .Where(r => r.Action == PromoteAction.Same || (r.Action == PromoteAction.Promote && r.Std < topClass))
-                          .Select(r => (Row: r, Std: r.Action == PromoteAction.Promote ? r.Std + 1 : r.Std))
+                          .Where(r => r.Action == PromoteAction.Same || (r.Action == PromoteAction.Next && r.Std < topClass))
+                          .Select(r => (Row: r, Std: r.Action == PromoteAction.Next ? r.Std + 1 : r.Std))
                           .ToList();
         var targets = LookupRepo.StdDivs(nextYear);
         int admitted = 0;

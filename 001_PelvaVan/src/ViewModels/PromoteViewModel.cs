@@ -1,5 +1,6 @@
 using PelvaVan.Data;
 using PelvaVan.Models;
+using PelvaVan.Services;
 
 namespace PelvaVan.ViewModels;
 
