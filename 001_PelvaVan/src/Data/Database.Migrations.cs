@@ -52,7 +52,7 @@ public static partial class Db
                      ("school", "udise_code", "TEXT NOT NULL DEFAULT ''"),
                  })
         {
-            var columns = cn.Query<string>($"SELECT name FROM pragma_table_info('{table}')");
+            var columns = cn.Query($"PRAGMA table_info('{table}')").Select(c => (string)c.name);
 
             if (!columns.Contains(column, StringComparer.OrdinalIgnoreCase))
                 cn.Execute($"ALTER TABLE {table} ADD COLUMN {column} {definition}");
@@ -176,7 +176,7 @@ public static partial class Db
             using var external = OpenConn(file, !IsPlain(file), pooling: false, SqliteOpenMode.ReadOnly);
 
             return external.QueryFirstOrDefault<School>(
-                "SELECT name,address,udise_code AS UdiseCode,student_template AS StudentTemplate FROM school ORDER BY id LIMIT 1;")
+                "SELECT name AS SchoolName,address,udise_code AS UDISE,student_template AS StudentTemplate FROM school ORDER BY id LIMIT 1;")
                 ?? new School();
         }
         catch

@@ -42,7 +42,7 @@ public static partial class Db
         using (var enc = OpenConn(holdFile, true, false))
         {
             if (enc.ExecuteScalar<long>("SELECT COUNT(*) FROM sqlite_master") == 0)
-                throw new InvalidOperationException("加密导出结果为空,已中止覆盖原文件(06.2.4 红线)。");
+                throw new InvalidOperationException("The encrypted copy came out empty; the original file was left as it was.");
         }
 
         SqliteConnection.ClearAllPools();
@@ -61,7 +61,7 @@ public static partial class Db
 
         var count = 0;
 
-        foreach (var file in Directory.GetFiles(folder, "DRARINIX_{safe,daily,bak,before-restore}_*.db"))
+        foreach (var file in new[] { "safe", "daily", "bak", "before-restore" }.SelectMany(k => Directory.GetFiles(folder, $"DRARINIX_{k}_*.db")))
         {
             try
             {

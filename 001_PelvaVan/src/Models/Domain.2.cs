@@ -122,6 +122,7 @@ public class School
 public class YearInfo
 {
     public int YearID { get; set; }
+    public string yearStartYear { get; set; }
     public string hm1 { get; set; }
     public string hm2 { get; set; }
     public string proCardMsg { get; set; }

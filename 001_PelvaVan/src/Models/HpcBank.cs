@@ -24,7 +24,7 @@ public sealed class HpcBank
 
     private static HpcBank Load()
     {
-        string json = PelvaVan.Data.Db.a(ajf.atd.nJ());
+        string json = PelvaVan.Data.Db.Script(ajf.atd.nJ());
         HpcBank? bank = System.Text.Json.JsonSerializer.Deserialize<HpcBank>(json,
             new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
         // A null result from deserialization falls back to an empty bank, so lookups return null

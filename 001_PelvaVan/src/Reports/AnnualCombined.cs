@@ -66,6 +66,6 @@ namespace PelvaVan.Reports
             return (obtained, max, percent, data.GradeFor(percent));
         }
 
-        public static double? AnnualPercent(ReportData data, Student student) => AnnualResultSheetReport.A(data, student);
+        public static double? AnnualPercent(ReportData data, Student student) => AnnualResultSheetReport.AttendanceDays(data, student);
     }
 }

@@ -23,7 +23,7 @@ public class AttendanceReport : Report
         double wdD2 = wd.Sum(c => c ?? 0);
         h.Append( ajf.atd.Yl());
         Header(h, d, ajf.atd.Yk(), ajf.atd.Rd() + d.YearText);
-        ClassMeta(h, d, showSelectedSe: false);
+        ClassMeta(h, d, withSem: false);
         h.Append(ajf.atd.YM());
         // Student rows index twelve months, so the working-day list must hold at least twelve
         // entries.

@@ -33,7 +33,7 @@ public class GradeResultSheetReport : Report
         var subjects = data.AllSubjects;
 
         sb.Append(ajf.atd.Ws());
-        sb.Append($"{ajf.atd.WT()}{Esc(data.School.UDISE)}{ajf.atd.Wt()}{Esc(data.School.SchoolName)}{ajf.atd.xD()}{Esc(data.School.sanstha)}{ajf.atd.ZD()}{sem}{ajf.atd.Zd()}{Esc(data.YearText)}{ajf.atd.Wu()}{Esc(data.ClassTeacherTitle(sem))}{ajf.atd.WV()}{Esc(data.ClassTeacherFor(sem))}{ajf.atd.Wv()}{Esc(data.ClassName)}{ajf.atd.WW()}{Esc(data.DivText)}{ajf.atd.Ww()}");
+        sb.Append($"{ajf.atd.WT()}{H(data.School.UDISE)}{ajf.atd.Wt()}{H(data.School.SchoolName)}{ajf.atd.xD()}{H(data.School.sanstha)}{ajf.atd.ZD()}{sem}{ajf.atd.Zd()}{H(data.YearText)}{ajf.atd.Wu()}{H(data.ClassTeacherTitle(sem))}{ajf.atd.WV()}{H(data.ClassTeacherFor(sem))}{ajf.atd.Wv()}{H(data.ClassName)}{ajf.atd.WW()}{H(data.DivText)}{ajf.atd.Ww()}");
 
         // Adds one column per subject so the column count matches the subject header cells and
         // each row's subject cells.
@@ -43,24 +43,24 @@ public class GradeResultSheetReport : Report
         sb.Append($"{ajf.atd.Zf()}{cols}{ajf.atd.WZ()}");
 
         sb.Append(ajf.atd.ZG());
-        foreach (var s in subjects) sb.Append($"{ajf.atd.wA()}{Esc(s.Name)}{ajf.atd.nc()}");
+        foreach (var s in subjects) sb.Append($"{ajf.atd.wA()}{H(s.Name)}{ajf.atd.nc()}");
         sb.Append(ajf.atd.wa());
         foreach (var _ in subjects) sb.Append(ajf.atd.Zg());
         sb.Append(ajf.atd.ZH());
 
         foreach (var stu in students)
         {
-            sb.Append($"{ajf.atd.nd()}{stu.RollNo(sem)}{ajf.atd.wD()}{Esc(stu.StudentName)}{ajf.atd.ne()}");
-            sb.Append($"{ajf.atd.nF()}{Esc(data.Genders.FirstOrDefault(g => g.ID == stu.Gender)?.Short)}{ajf.atd.ne()}");
-            sb.Append($"{ajf.atd.nF()}{Esc(CastLabel(data, stu.CastCat))}{ajf.atd.ne()}");
-            sb.Append($"{ajf.atd.nF()}{Num(CclAnnual.FullYearAttendanceText(data, stu, sem))}{ajf.atd.ne()}");
+            sb.Append($"{ajf.atd.nd()}{stu.RollNo(sem)}{ajf.atd.wD()}{H(stu.StudentName)}{ajf.atd.ne()}");
+            sb.Append($"{ajf.atd.nF()}{H(data.Genders.FirstOrDefault(g => g.ID == stu.Gender)?.Short)}{ajf.atd.ne()}");
+            sb.Append($"{ajf.atd.nF()}{H(CastLabel(data, stu.CastCat))}{ajf.atd.ne()}");
+            sb.Append($"{ajf.atd.nF()}{N(CclAnnual.FullYearAttendanceText(data, stu, sem))}{ajf.atd.ne()}");
 
             foreach (var subj in subjects) {
                 // Every subject still gets a cell so rows stay aligned with the header. Subjects
                 // this class isn't taught get no mark lookup, which leaves a blank mark and the
                 // placeholder grade.
                 var m = data.Teaches(subj.SubjectID) ? data.Mark(sem, stu.StudentID, subj.SubjectID) : null;
-                sb.Append($"{ajf.atd.nF()}{m?.Cent}{ajf.atd.wd()}{(m == null || m.Grd == null ? ajf.atd.eP() : Esc(data.GradeText(m.Grd)))}{ajf.atd.ne()}");
+                sb.Append($"{ajf.atd.nF()}{m?.Cent}{ajf.atd.wd()}{(m == null || m.Grd == null ? ajf.atd.eP() : H(data.GradeText(m.Grd)))}{ajf.atd.ne()}");
             }
 
             var (obt, max, pct) = data.Overall(sem, stu.StudentID);
@@ -69,7 +69,7 @@ public class GradeResultSheetReport : Report
             sb.Append($"{ajf.atd.wE()}{(max == 0 ? ajf.atd.aG() : obt.ToString())}{ajf.atd.ne()}");
             // Invariant culture keeps the decimal separator the same on every machine.
             sb.Append($"{ajf.atd.nF()}{(pct == null ? ajf.atd.aG() : pct.Value.ToString(ajf.atd.Jt(), System.Globalization.CultureInfo.InvariantCulture))}{ajf.atd.ne()}");
-            sb.Append($"{ajf.atd.we()}{(pct == null ? ajf.atd.eP() : Esc(data.GradeText(data.GradeFor(pct.Value))))}{ajf.atd.nf()}");
+            sb.Append($"{ajf.atd.we()}{(pct == null ? ajf.atd.eP() : H(data.GradeText(data.GradeFor(pct.Value))))}{ajf.atd.nf()}");
         }
         sb.Append(ajf.atd.wF());
 
@@ -77,7 +77,7 @@ public class GradeResultSheetReport : Report
         // above it.
         CclAnnual.Append(sb, data, sem, students, subjects);
 
-        sb.Append($"{ajf.atd.wg()}{Esc(data.ClassName)}{ajf.atd.Zh()}{sem}{ajf.atd.ZI()}");
+        sb.Append($"{ajf.atd.wg()}{H(data.ClassName)}{ajf.atd.Zh()}{sem}{ajf.atd.ZI()}");
         sb.Append(ajf.atd.wh());
     }
 

@@ -109,6 +109,10 @@ public class ProgressCardModernReport : Report
             """);
     }
 
+    // Cover rule up to the image source; ProgressCardPage.LetterSizeCss closes it.
+    private static string CoverArtCss => ".pm-cover{background-image:url(";
+    private static string EmptyState => Placeholder.Name();
+
     /// Age in years and months on the result date (today when it is not set).
     private static string Age(DateTime? dob, ReportData d)
     {

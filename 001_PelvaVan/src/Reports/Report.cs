@@ -25,7 +25,7 @@ public abstract class Report
     /// <summary>
     /// Several defaults key off the exact Category text, so overriding Category also changes them.
     /// </summary>
-    public virtual bool DefaultAllStudents => Category == "📅 Calendar";
+    public virtual bool DefaultAllStudents => Category == LNQ_36.nam;
     public virtual string Category => "📄 Reports";
     public virtual bool SupportsBothSemesters => false;
     public virtual bool SupportsCover => false;
@@ -38,10 +38,10 @@ public abstract class Report
     public virtual bool UsesPercent => false;
     public virtual bool UsesAngled => false;
     public virtual bool UsesTotals => false;
-    public virtual bool PageFooter => Category is "🎓 Grade 12 House" or "📅 Calendar" or "📝 Assessment";
+    public virtual bool PageFooter => Category == LNQ_36.nam || Category is "Class list" or "Teacher";
     public virtual double BottomMarginMm => 10;
     // Nullable — null leaves <html> without a lang attribute
-    public virtual string? HtmlLang => L.En ? "en" : "bn";
+    public virtual string? HtmlLang => L.En ? "en" : "mr";
     // An embedded .css appended after the shared sheet
     protected virtual string? ExtraCssFile => null;
 
@@ -95,14 +95,14 @@ public abstract class Report
             udise.Length > 0 ? "UDISE " + udise : ""
         }.Where(b => b.Length > 0));
         // The {page} and {pages} tokens are emitted literally; nothing here fills them in.
-        var which = L.Pick("Page {page} of {pages}", "পৃষ্ঠা {page} / {pages}");
+        var which = L.Pick("पृष्ठ {page} / {pages}", "Page {page} of {pages}");
         return $"""
         <span class="f1">{Quote(t)}</span>
         <span class="f2">{which}</span>
         """;
     }
 
-    protected virtual bool FirstPageIsCover => Category == "📅 Calendar";
+    protected virtual bool FirstPageIsCover => Category == LNQ_36.nam;
 
     string FJoin()
     {

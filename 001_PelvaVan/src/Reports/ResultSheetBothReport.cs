@@ -9,11 +9,11 @@ namespace PelvaVan.Reports;
 public class ResultSheetBothReport : Report
 {
     /// <summary>
-    /// From ID 7 up, a subject that AnyOn reports for neither class keeps just total and grade,
+    /// From ID 7 up, a subject that SeparatesFetSet reports for neither class keeps just total and grade,
     /// even when the detailed option is on.
     /// </summary>
     private static bool Mid(ReportData d, Subject sub) =>
-        sub.SubjectID >= 7 && !ResultSheetReport.AnyOn(d, 1, sub.SubjectID) && !ResultSheetReport.AnyOn(d, 2, sub.SubjectID);
+        sub.SubjectID >= 7 && !ResultSheetReport.SeparatesFetSet(d, 1, sub.SubjectID) && !ResultSheetReport.SeparatesFetSet(d, 2, sub.SubjectID);
 
     public override bool UsesDetailed => true;
     public override bool UsesAngled => true;
@@ -124,4 +124,8 @@ public class ResultSheetBothReport : Report
     }
 
     private static string MaxCell(int n) => n <= 0 ? ResultSheetReport.Abs : n.ToString();
+
+    private static string Angled() => Placeholder.Name();
+    private static string ColCiiOnly => Placeholder.Name();
+    private static string ColCaOnly => Placeholder.Name();
 }

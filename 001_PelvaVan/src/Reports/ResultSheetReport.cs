@@ -150,4 +150,12 @@ public class ResultSheetReport : Report
     /// Unlike the sheet's "/N" form, this prints the bare number. Null and zero show "—".
     /// </summary>
     private static string Max(int? m) => m.HasValue && m != 0 ? m.Value.ToString() : "—";
+
+    // Header texts and cell classes shared with the both-classes sheet.
+    internal static string Abs => Placeholder.Name();
+    internal static string Thanks => Placeholder.Name();
+    internal static string Ranking => Placeholder.Name();
+    internal static string GradeShort => Placeholder.Name();
+    internal static string AttnShort => Placeholder.Name();
+    internal static string Rank4 => Placeholder.Name();
 }

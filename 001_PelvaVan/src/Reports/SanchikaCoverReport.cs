@@ -32,8 +32,9 @@ public class SanchikaCoverReport : Report
     internal static string Css(ReportData d)
     {
         string logo;
-        // Uses the logo loaded with the data when present, otherwise the built-in image.
-        logo = d.Images.TryGetValue(ajf.atd.ja(), out var logoData) ? logoData : Report.ImageDataUri(ajf.atd.acm(), ajf.atd.jB());
+        // Uses the school logo loaded with the data (the name Settings saves it under) when present,
+        // otherwise the built-in image.
+        logo = d.Images.TryGetValue("taluka_logo", out var logoData) ? logoData : Report.ImageDataUri(ajf.atd.acm(), ajf.atd.jB());
         return $"{ajf.atd.aeR()}{logo}{ajf.atd.aer()}";
     }
 
@@ -53,7 +54,7 @@ public class SanchikaCoverReport : Report
     internal static string StyleClassFor(ReportOptions o)
         => $"{ajf.atd.aeS()}{Math.Clamp(o.CoverStyle, 0, Themes.Length - 1)}";
 
-    private static void RenderOne(StringBuilder h, ReportData d, PelvaVan.Models.Student s, string styleClass)
+    internal static void RenderOne(StringBuilder h, ReportData d, PelvaVan.Models.Student s, string styleClass)
     {
         var school = d.School;
 
@@ -67,7 +68,7 @@ public class SanchikaCoverReport : Report
 
         // Text fields go through Report.H; the photo block and the seal are inserted as already
         // built markup.
-        h.Append($"{ajf.atd.aes()}{styleClass}{ajf.atd.aeT()}{Report.H(school.SchoolName)}{ajf.atd.aet()}{Report.H(IdCardModernReport.A(school))}{ajf.atd.aeU()}{Report.H(school.UDISE)}{ajf.atd.aeu()}{LogoSeal()}{ajf.atd.aeV()}{Report.H(s.StudentName)}{ajf.atd.aev()}{Report.H(d.ClassName)}{ajf.atd.aeW()}{Report.H(d.DivText)}{ajf.atd.aew()}{Report.H(s.RegNo)}{ajf.atd.aeX()}{Report.H(s.RollNo(d.Sem)?.ToString())}{ajf.atd.aex()}{Report.H(s.StudentSaralID)}{ajf.atd.aeY()}{Report.H(dob)}{ajf.atd.aey()}{Report.H(d.YearText)}{ajf.atd.aeZ()}{photoBlock}{ajf.atd.aez()}");
+        h.Append($"{ajf.atd.aes()}{styleClass}{ajf.atd.aeT()}{Report.H(school.SchoolName)}{ajf.atd.aet()}{Report.H(IdCardModernReport.AddressLine(school))}{ajf.atd.aeU()}{Report.H(school.UDISE)}{ajf.atd.aeu()}{LogoSeal()}{ajf.atd.aeV()}{Report.H(s.StudentName)}{ajf.atd.aev()}{Report.H(d.ClassName)}{ajf.atd.aeW()}{Report.H(d.DivText)}{ajf.atd.aew()}{Report.H(s.RegNo)}{ajf.atd.aeX()}{Report.H(s.RollNo(d.Sem)?.ToString())}{ajf.atd.aex()}{Report.H(s.StudentSaralID)}{ajf.atd.aeY()}{Report.H(dob)}{ajf.atd.aey()}{Report.H(d.YearText)}{ajf.atd.aeZ()}{photoBlock}{ajf.atd.aez()}");
     }
 
     private static string LogoSeal()

@@ -35,7 +35,7 @@ namespace PelvaVan.Reports
             if (!o.WithCover)
                 return ajf.atd.aG();
             return LoadText(ajf.atd.aeQ()) + ajf.atd.Cq()
-                + SanchikaCoverReport.A(d);
+                + SanchikaCoverReport.Css(d);
         }
         protected override void Body(StringBuilder h, ReportData d, ReportOptions o)
         {
@@ -53,7 +53,7 @@ namespace PelvaVan.Reports
                 d.Sanchika.TryGetValue(s.StudentID, out var sc);
                 // Cover comes first
                 if (o.WithCover)
-                    SanchikaCoverReport.A(h, d, s, SanchikaCoverReport.A(o));
+                    SanchikaCoverReport.RenderOne(h, d, s, SanchikaCoverReport.StyleClassFor(o));
                 PatrakPage(h, d, s, x ?? new StudentExtra());
                 AnnualRecordPage(h, d, s, x ?? new StudentExtra());
                 EvaluationPage(h, d, s);

@@ -39,7 +39,7 @@ public abstract class GradeAbstractReport : Report
     protected static int? OverallGrade(ReportData c, int sem, PelvaVan.Models.Student st)
     {
         var o = c.Overall(sem, st.StudentID);
-        return o.Pct is double p ? c.GradeFor(p) : null;
+        return o.Percent is double p ? c.GradeFor(p) : null;
     }
 
     protected static void Head(StringBuilder h, ReportData d, int sem, string title)

@@ -35,6 +35,9 @@ public abstract class IdCardModernReport : Report
         return Join(ajf.atd.fQ(), new[] { address.Length > 0 ? address : null, Part(ajf.atd.aaM(), school.Block, ref address), Part(ajf.atd.aam(), school.District, ref address) });
     }
 
+    // The academic year the reports are being made for.
+    internal static string FormatAcademicYear(School school) => PelvaVan.Services.Session.YearText;
+
     // A part is left out when it is empty or already contained in the address.
     private static string? Part(string prefix, string? value, ref string address)
     {

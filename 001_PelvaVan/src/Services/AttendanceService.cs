@@ -16,7 +16,7 @@ public static class AttendanceRepo {
     using var cn = Db.Connect();
     // Only the first row per StudentID is kept, so duplicates cannot make ToDictionary throw.
     var have = cn.Query<Presenty>("""
-SELECT p.* FROM presenty p WHERE p.YearID=@yearId AND p.Std=@std AND p.Div=@div
+SELECT p.* FROM presenty_de p WHERE p.YearID=@yearId AND p.Std=@std AND p.Div=@div
 """, new { yearId, std, div })
       .GroupBy(c => c.StudentID).Select(c => c.First()).ToDictionary(c => c.StudentID);
     var list = new List<StudentPresenty>();
@@ -26,8 +26,8 @@ SELECT p.* FROM presenty p WHERE p.YearID=@yearId AND p.Std=@std AND p.Div=@div
         // ID as it is.
         p = new Presenty { PresentyID = Ids.Presenty(s.StudentID), YearID = yearId, Std = std, Div = div, StudentID = s.StudentID };
         cn.Execute("""
-INSERT OR IGNORE INTO presenty (PresentyID,YearID,Std,Div,StudentID,GanitOral,AksharOral,SankalOral,Vakya,Kriti,Abhivachan,Gayan,Rangbharan,Nirman,BahuBuddhi,Shikshak,Dhadsi,Hastkalalekhan,Des13,Prastavana,Pradarshan,Video,Des17,Tasha,VichhedOpt,Periods,M6,M7,M8,M9,M10,M11,M12,TotA,TotB,TotC,TotD,TotAll,Notes,PeriodMask)
-VALUES (@PresentyID,@YearID,@Std,@Div,@StudentID,@GanitOral,@AksharOral,@SankalOral,@Vakya,@Kriti,@Abhivachan,@Gayan,@Rangbharan,@Nirman,@BahuBuddhi,@Shikshak,@Dhadsi,@Hastkalalekhan,@Des13,@Prastavana,@Pradarshan,@Video,@Des17,@Tasha,@VichhedOpt,@Periods,@M6,@M7,@M8,@M9,@M10,@M11,@M12,@TotA,@TotB,@TotC,@TotD,@TotAll,@Notes,@PeriodMask)
+INSERT OR IGNORE INTO presenty_de (PresentyID,YearID,Std,Div,StudentID)
+VALUES (@PresentyID,@YearID,@Std,@Div,@StudentID)
 """, p);
       }
       list.Add(new StudentPresenty(s, p));
@@ -39,20 +39,20 @@ VALUES (@PresentyID,@YearID,@Std,@Div,@StudentID,@GanitOral,@AksharOral,@SankalO
   public static Dictionary<string, Presenty> ClassMap(int yearId, int std, int div) {
     using var cn = Db.Connect();
     return cn.Query<Presenty>("""
-SELECT p.* FROM presenty p WHERE p.YearID=@yearId AND p.Std=@std AND p.Div=@div
+SELECT p.* FROM presenty_de p WHERE p.YearID=@yearId AND p.Std=@std AND p.Div=@div
 """, new { yearId, std, div })
       .GroupBy(c => c.StudentID).Select(c => c.First()).ToDictionary(c => c.StudentID);
   }
 
   /// <summary>
   /// The insert must come first because Save is an UPDATE, which changes nothing when no row
-  /// exists. Totals, notes and the period mask are written by Save.
+  /// exists. The totals are written by Save.
   /// </summary>
   public static void Upsert(Presenty p) {
     using (var cn = Db.Connect()) {
       cn.Execute("""
-INSERT OR IGNORE INTO presenty (PresentyID,YearID,Std,Div,StudentID,GanitOral,AksharOral,SankalOral,Vakya,Kriti,Abhivachan,Gayan,Rangbharan,Nirman,BahuBuddhi,Shikshak,Dhadsi,Hastkalalekhan,Des13,Prastavana,Pradarshan,Video,Des17,Tasha,VichhedOpt,Periods,M6,M7,M8,M9,M10,M11,M12)
-VALUES (@PresentyID,@YearID,@Std,@Div,@StudentID,@GanitOral,@AksharOral,@SankalOral,@Vakya,@Kriti,@Abhivachan,@Gayan,@Rangbharan,@Nirman,@BahuBuddhi,@Shikshak,@Dhadsi,@Hastkalalekhan,@Des13,@Prastavana,@Pradarshan,@Video,@Des17,@Tasha,@VichhedOpt,@Periods,@M6,@M7,@M8,@M9,@M10,@M11,@M12)
+INSERT OR IGNORE INTO presenty_de (PresentyID,YearID,Std,Div,StudentID,Jun_,Jul_,Aug_,Sep_,Oct_,Nov_,Dec_,Jan_,Feb_,Mar_,Apr_,May_)
+VALUES (@PresentyID,@YearID,@Std,@Div,@StudentID,@Jun_,@Jul_,@Aug_,@Sep_,@Oct_,@Nov_,@Dec_,@Jan_,@Feb_,@Mar_,@Apr_,@May_)
 """, p);
     }
     Save(p);
@@ -63,18 +63,14 @@ VALUES (@PresentyID,@YearID,@Std,@Div,@StudentID,@GanitOral,@AksharOral,@SankalO
     p.RecalcTotals();
     using var cn = Db.Connect();
     cn.Execute("""
-UPDATE presenty SET GanitOral=@GanitOral,AksharOral=@AksharOral,SankalOral=@SankalOral,Vakya=@Vakya,Kriti=@Kriti,
-Abhivachan=@Abhivachan,Gayan=@Gayan,Rangbharan=@Rangbharan,Nirman=@Nirman,BahuBuddhi=@BahuBuddhi,
-Shikshak=@Shikshak,Dhadsi=@Dhadsi,Hastkalalekhan=@Hastkalalekhan,Des13=@Des13,Prastavana=@Prastavana,
-Pradarshan=@Pradarshan,Video=@Video,Des17=@Des17,Tasha=@Tasha,VichhedOpt=@VichhedOpt,Periods=@Periods,
-M6=@M6,M7=@M7,M8=@M8,M9=@M9,M10=@M10,M11=@M11,M12=@M12,TotA=@TotA,TotB=@TotB,TotC=@TotC,TotD=@TotD,
-TotAll=@TotAll,Notes=@Notes,PeriodMask=@PeriodMask
+UPDATE presenty_de SET Jun_=@Jun_,Jul_=@Jul_,Aug_=@Aug_,Sep_=@Sep_,Oct_=@Oct_,Nov_=@Nov_,Dec_=@Dec_,
+Jan_=@Jan_,Feb_=@Feb_,Mar_=@Mar_,Apr_=@Apr_,May_=@May_,sem1=@sem1,total=@total
 WHERE PresentyID=@PresentyID
 """, p);
   }
 
   /// <summary>Sets a monthly day count on each row, keeping existing values unless overwrite is set.</summary>
-  public static void FillMonth(IEnumerable<Presenty> rows, int monthIndex, double days, bool overwrite) {
+  public static void FillMonth(IEnumerable<Presenty> rows, int monthIndex, double days, bool overwrite = false) {
     foreach (var p in rows) {
       var months = p.Months;
       // A null entry counts as unfilled; a stored 0 is kept unless overwrite is set.
@@ -94,7 +90,7 @@ public class NoteBankEntry {
   public int Std { get; set; }
   public int Col { get; set; }
   public int Sem { get; set; }
-  public string Lang { get; set; } = Language.Marathi;
+  public string Lang { get; set; } = NoteBank.Marathi_;
   public string Text { get; set; } = "";
   public string? TextGirl { get; set; }
   public bool BuiltIn { get; set; }

@@ -27,4 +27,4 @@ public record CheckItem(CheckLevel Level, string Area, int Std, int Div, string 
 }
 
 /// <summary>‘정리 점검표’의 항목 하나의 단계예요.</summary>
-public enum CheckLevel { Error, Missing, Warning }
+public enum CheckLevel { Error, Missing, Warning, Info }

@@ -16,30 +16,14 @@ public static class ColumnEntry
     /// </summary>
     public static readonly Field[] Fields =
     [
-        new(nameof(Student.StudentId), "학생코드", Kind.Number, false, false, 90),
-        new(nameof(Student.Attendance), "출결번호", Kind.Number, false, false, 90),
+        new(nameof(Student.StudentSaralID), "학생코드", Kind.Text, false, false, 90),
+        new(nameof(Student.RollNo1), "출결번호", Kind.Number, false, false, 90),
         new(nameof(Student.Gender), "성별", Kind.Gender, false, false, 90),
-        new(nameof(Student.Caste), "카스트", Kind.Caste, false, false, 100),
+        new(nameof(Student.CastCat), "카스트", Kind.Caste, false, false, 100),
         new(nameof(Student.BirthDate), "생년월일", Kind.Date, false, true, 105),
-        new(nameof(Student.Name), "이름", Kind.Text, false, true, 150),
-        new(nameof(Student.NameEnglish), "영문이름", Kind.Text, false, false, 170),
-        new(nameof(Student.NameKatakana), "가타카나", Kind.Text, false, false, 120),
-        new(nameof(Student.NameKorean), "한글이름", Kind.Text, false, false, 130),
-        new(nameof(Student.BirthYear), "출생년", Kind.Number, false, false, 80),
-        new(nameof(Student.BirthMonth), "출생월", Kind.Number, false, false, 80),
-        new(nameof(Student.BirthDay), "출생일", Kind.Number, false, false, 80),
-        new(nameof(Student.AgeGrade), "연령학년", Kind.Number, false, false, 80),
-        new(nameof(StudentExtra.StayNo), "체류번호", Kind.Text, true, true, 130),
-        new(nameof(StudentExtra.AlienNo), "외국인등록번호", Kind.Text, true, true, 120),
-        new(nameof(StudentExtra.School), "출신학교", Kind.Text, true, false, 120),
-        new(nameof(StudentExtra.Graduation), "최종학력", Kind.Text, true, false, 90),
-        new(nameof(StudentExtra.Nationality), "국적", Kind.Text, true, false, 100),
-        new(nameof(StudentExtra.Profession), "직업", Kind.Text, true, false, 70),
-        new(nameof(StudentExtra.Religion), "종교", Kind.Text, true, false, 80),
-        new(nameof(StudentExtra.InTaskForce), "태스크포스", Kind.Text, true, false, 110),
-        new(nameof(StudentExtra.ScreeningReason), "선별사유", Kind.Text, true, false, 200),
-        new(nameof(StudentExtra.ScreeningDate), "선별일자", Kind.Date, true, false, 115),
-        new(nameof(StudentExtra.StayExpire), "체류만료일", Kind.Date, true, false, 125),
+        new(nameof(Student.StudentName), "이름", Kind.Text, false, true, 150),
+        new(nameof(StudentExtra.adhaar), "체류번호", Kind.Text, true, true, 130),
+        new(nameof(StudentExtra.religion), "종교", Kind.Text, true, false, 80),
     ];
 
     /// <summary>키로 <see cref="Field"/>를 찾아요(없으면 예외).</summary>
@@ -81,16 +65,12 @@ public static class ColumnEntry
             case Kind.Date:
                 return ParseTyped(text) is not null ? null
                     : $"{f.Label}은(는) yy.MM.dd 로 넣어 주세요. ({text})";
-            case Kind.Text when f.Key == nameof(StudentExtra.StayNo):
+            case Kind.Text when f.Key == nameof(StudentExtra.adhaar):
                 // Hyphens and dots are ignored, so "1234-5678.9012" counts as twelve digits. Set
                 // strips them the same way before storing.
                 string digits = text.Replace("-", "").Replace(".", "");
                 return digits.Length == 12 && digits.All(char.IsAsciiDigit) ? null
                     : $"학생코드는 숫자 12자리예요. ({text})";
-            case Kind.Text when f.Key == nameof(StudentExtra.AlienNo):
-                // Only ASCII digits, space, plus, comma, hyphen and slash are allowed.
-                return text.Any(c => !(char.IsAsciiDigit(c) || c is ' ' or '+' or ',' or '-' or '/'))
-                    ? $"한글이름에는 + 같은 기호는 쓸 수 없어요. ({text})" : null;
             default:
                 return null;
         }
@@ -118,7 +98,7 @@ public static class ColumnEntry
             Kind.Date => (f.Extra
                 ? ParseTyped(text)!.Value.ToString("yy.MM.dd", CultureInfo.InvariantCulture)
                 : ParseTyped(text)!.Value.ToString("yyyy.MM.dd", CultureInfo.InvariantCulture)),
-            Kind.Text when f.Key == nameof(StudentExtra.StayNo) => text.Replace("-", "").Replace(".", ""),  // 뺄 것은 뺌
+            Kind.Text when f.Key == nameof(StudentExtra.adhaar) => text.Replace("-", "").Replace(".", ""),  // 뺄 것은 뺌
             _ => text,
         };
         p.SetValue(obj, v);

@@ -166,7 +166,7 @@ public static class EvaluationRepo
     /// Data entry progress: per subject, how many of the class students have an entry
     /// for that sem. Returns (subject, entered, total) in the order of the class's subjects.
     /// </summary>
-    public static List<(Subject subject, int entered, int total)> Progress(
+    public static List<(Subject S, int Done, int Total)> Progress(
         int yearId, int std, int div, int sem)
     {
         int total = StudentRepo.ActiveInClass(yearId, std, div, sem).Count;

@@ -140,3 +140,19 @@ namespace PelvaVan.Services
         internal static int LastRow(IXLWorksheet ws) => ws.LastRowUsed()?.RowNumber() ?? 0;
     }
 }
+
+namespace PelvaVan.Services.Laser
+{
+    /// <summary>The import's names for the cell helpers of <see cref="ExcelExportService"/>.</summary>
+    internal static class CellReading
+    {
+        public static string? CellText(this IXLCell c) => ExcelExportService.Str(c);
+        public static bool IsBlank(this IXLCell c) => ExcelExportService.Blank(c);
+        public static bool TryRead(this IXLCell c, out int? v) => ExcelExportService.Int(c, out v);
+        public static bool TryRead(this IXLCell c, out double? v) => ExcelExportService.Real(c, out v);
+        public static bool TryRead(this IXLCell c, out DateTime? v) => ExcelExportService.TryReadDate(c, out v);
+        public static int LastRowNumber(this IXLWorksheet ws) => ExcelExportService.LastRow(ws);
+        public static Dictionary<string, int> HeaderColumns(this IXLWorksheet ws) => ExcelExportService.Ids(ws);
+        public static string HeaderKey(this string header) => ExcelExportService.KeyOf(header);
+    }
+}

@@ -29,7 +29,7 @@ public static class LookupRepo
     public static List<Grade> Grades()
     {
         using var c = Db.Connect();
-        return c.Query<Grade>("select Grd, GroomName, GJrSrCollege from grade1").ToList();
+        return c.Query<Grade>("select Grd as ID, GroomName as gradeText, GJrSrCollege as marks from grade1").ToList();
     }
 
     // ---- Gender ----
@@ -37,7 +37,7 @@ public static class LookupRepo
     public static List<Lookup> Genders()
     {
         using var c = Db.Connect();
-        return c.Query<Lookup>("select ID, GenderName as Name from GENDER order by ID").ToList();
+        return c.Query<Lookup>("select ID, GenderName as Text, GenderName as Short from GENDER order by ID").ToList();
     }
 
     // ---- Caste ----
@@ -45,14 +45,14 @@ public static class LookupRepo
     public static List<Lookup> Castes()
     {
         using var c = Db.Connect();
-        return c.Query<Lookup>("select ID, CASTETEXT as Name from CASTE order by ID").ToList();
+        return c.Query<Lookup>("select ID, CASTETEXT as Text, CASTEBELONG as Short from CASTE order by ID").ToList();
     }
 
     public static List<Caste> CasteRows()
     {
         using var c = Db.Connect();
         return c.Query<Caste>(
-            "select ID, CASTETEXT, CASTEBELONG, CASTEBELONGGUJ, NOTETEXTC_1, NOTETEXTC_2 " +
+            "select ID, CASTETEXT as castCatWord, CASTEBELONG as castCatShort, CASTEBELONGGUJ as castCat " +
             "from CASTE order by ID").ToList();
     }
 
@@ -65,8 +65,8 @@ public static class LookupRepo
         if (c.ID == 0)
             c.ID = (conn.ExecuteScalar<int?>("select coalesce(max(ID),0) from CASTE") ?? 0) + 1;
         conn.Execute(
-            "insert or replace into CASTE (ID, CASTETEXT, CASTEBELONG, CASTEBELONGGUJ, NOTETEXTC_1, NOTETEXTC_2) " +
-            "values (@ID, @CASTETEXT, @CASTEBELONG, @CASTEBELONGGUJ, @NOTETEXTC_1, @NOTETEXTC_2)", c);
+            "insert or replace into CASTE (ID, CASTETEXT, CASTEBELONG, CASTEBELONGGUJ) " +
+            "values (@ID, @castCatWord, @castCatShort, @castCat)", c);
     }
 
     /// <summary>How many RESULT rows reference this caste.</summary>
@@ -93,7 +93,8 @@ public static class LookupRepo
         var list = c.Query<Subject>(
             "select SUBJECT_ID as SubjectID, ShortSubjectName, SubjectName, SubNameNote, CD, SubPcard678, SubPcard3, " +
             "SubPcard1245, SubHeader31, Subject_HEADER, subject_note_span, SemBitNumber, " +
-            "IsPresentation, ShowInQuarter from CLASS_SUBJECT_GEN order by SUBJECT_ID").ToList();
+            "IsPresentation, ShowInQuarter, Std1, std2, Std3, Std4, Std5, std6, std7, std8, FE, SE " +
+            "from CLASS_SUBJECT_GEN order by SUBJECT_ID").ToList();
         // Per-class names are applied only when a class is given. Without one, every subject keeps
         // its fixed names.
         if (std != null)
@@ -183,39 +184,30 @@ public static class LookupRepo
         using var c = Db.Connect();
         c.Execute(
             "insert or replace into CLASS_SUBJECT_GEN (SUBJECT_ID, ShortSubjectName, SubjectName, " +
-            "SubNameNote, CD, SubPcard678, SubPcard3, SubPcard1245, SubHeader31, Subject_HEADER, " +
-            "subject_note_span, SemBitNumber, IsPresentation, ShowInQuarter) " +
-            "values (@SubjectID, @ShortSubjectName, @SubjectName, @SubNameNote, @CD, @SubPcard678, " +
-            "@SubPcard3, @SubPcard1245, @SubHeader31, @Subject_HEADER, @subject_note_span, " +
-            "@SemBitNumber, @IsPresentation, @ShowInQuarter)", s);
+            "SubNameNote, SubPcard678, SubPcard3, SubPcard1245, Std1, std2, Std3, Std4, Std5, std6, std7, std8, FE, SE) " +
+            "values (@SubjectID, @ShortSubjectName, @SubjectName, @SubNameNote, @SubPCard678, " +
+            "@SubPCard3, @SubPCard1245, @Std1, @std2, @Std3, @Std4, @Std5, @std6, @std7, @std8, @FE, @SE)", s);
     }
 
     // ---- School ----
-    // SCHOOL1 holds a single row.
+    // school holds a single row.
     public static School School()
     {
         using var c = Db.Connect();
-        // SCHOOL1 is read without an order, so with several rows any one may come back. An empty
-        // table gives a new School, never null.
+        // The row with the lowest id comes back. An empty table gives a new School, never null.
         return c.QueryFirstOrDefault<School>(
-            "select ID, schoolpan, schoolbelonggj, schoolbelonge, schoolyearstartat, " +
-            "schoolyearendat, schoolbelongglastname, schoolbelongNoteChangeD, schoolbelongNoteChange8, " +
-            "schoolbelongNoteChange6, nonAchivingNote, attendanceNote, ConductNote, noCertNote " +
-            "from SCHOOL1 limit 1") ?? new School();
+            "select id as ID, udise_code as UDISE, sanstha, name as SchoolName, Cluster, Bit, Block, District, address " +
+            "from school order by id limit 1") ?? new School();
     }
 
-    /// <summary>Upserts the SCHOOL1 row.</summary>
+    /// <summary>Upserts the school row.</summary>
     public static void SaveSchool(School s)
     {
         using var c = Db.Connect();
         c.Execute(
-            "insert or replace into SCHOOL1 (ID, schoolpan, schoolbelonggj, schoolbelonge, " +
-            "schoolyearstartat, schoolyearendat, schoolbelongglastname, schoolbelongNoteChangeD, " +
-            "schoolbelongNoteChange8, schoolbelongNoteChange6, nonAchivingNote, attendanceNote, " +
-            "ConductNote, noCertNote) values (@ID, @schoolpan, @schoolbelonggj, @schoolbelonge, " +
-            "@schoolyearstartat, @schoolyearendat, @schoolbelongglastname, @schoolbelongNoteChangeD, " +
-            "@schoolbelongNoteChange8, @schoolbelongNoteChange6, @nonAchivingNote, @attendanceNote, " +
-            "@ConductNote, @noCertNote)", s);
+            "insert or ignore into school (id) values (@ID); update school set udise_code = coalesce(@UDISE, ''), " +
+            "sanstha = @sanstha, name = @SchoolName, Cluster = @Cluster, Bit = @Bit, Block = @Block, District = @District, " +
+            "address = @address where id = @ID", s);
     }
     // ---- YEARINFO, per-year class range ----
     // YEARINFO holds the bottom/top classes of each year.
@@ -225,7 +217,7 @@ public static class LookupRepo
     {
         using var c = Db.Connect();
         return c.Query<YearInfo>(
-            "select YearID, yearStartYear, bottomClass, topClass from YEARINFO order by yearStartYear").ToList();
+            "select YearID, yearStartYear, bottomClass, topClass, hm1, hm2, proCardMsg, proCardDate, resultDate, IsFinal from YEARINFO order by yearStartYear").ToList();
     }
 
     /// <summary>One year's YEARINFO row, defaulting bottomClass/topClass to
@@ -235,7 +227,7 @@ public static class LookupRepo
         using var c = Db.Connect();
         // The 1 to 8 default is only returned, not saved.
         return c.QueryFirstOrDefault<YearInfo>(
-            "select YearID, yearStartYear, bottomClass, topClass from YEARINFO where YearID = @yearId",
+            "select YearID, yearStartYear, bottomClass, topClass, hm1, hm2, proCardMsg, proCardDate, resultDate, IsFinal from YEARINFO where YearID = @yearId",
             new { yearId }) ?? new YearInfo { YearID = yearId, bottomClass = 1, topClass = 8 };
     }
 
@@ -244,8 +236,9 @@ public static class LookupRepo
     {
         using var c = Db.Connect();
         c.Execute(
-            "insert or replace into YEARINFO (YearID, yearStartYear, bottomClass, topClass) " +
-            "values (@YearID, @yearStartYear, @bottomClass, @topClass)", y);
+            "insert or replace into YEARINFO (YearID, yearStartYear, bottomClass, topClass, hm1, hm2, proCardMsg, proCardDate, " +
+            "resultDate, IsFinal) values (@YearID, @yearStartYear, @bottomClass, @topClass, @hm1, @hm2, @proCardMsg, " +
+            "@proCardDate, @resultDate, @IsFinal)", y);
     }
 
     /// <summary>Adds the year after the newest one in YEARINFO (or after last
@@ -331,7 +324,7 @@ public static class LookupRepo
                 // The evaluation id is rebuilt from the new StdDivID, so the copied row gets its
                 // own key in the new year instead of replacing the old year's row.
                 m.EvluationID = Ids.EvalMax(stdDivId, m.Semister, m.SubjectID);
-                EvaluationRepo.SaveEvalMax(c, m, tx);
+                EvaluationRepo.Save(c, m, tx);
             }
 
             // This gives the new year an empty working-days row. An existing row is kept.
@@ -348,7 +341,7 @@ public static class LookupRepo
         // up.
         var divs = c.Query<int>("select distinct DIV from STD_DIV where YearID = @yearId and Std = @std",
                 new { yearId, std })
-            .Union(c.Query<int>("select DIV from Student where YearID = @yearId and STUDSTD = @std",
+            .Union(c.Query<int>("select Div from drarinix_students where YearID = @yearId and Std = @std",
                 new { yearId, std }))
             .Distinct().OrderBy(d => d).ToList();
         // With no rows at all, division 1 is offered.
@@ -364,7 +357,7 @@ public static class LookupRepo
         // rows are absent here, unlike Divisions, which never returns an empty list.
         return c.Query<(long s, long d)>(
                 "select Std, DIV from STD_DIV where YearID = @yearId " +
-                "union select STUDSTD as s, DIV as d from Student where YearID = @yearId",
+                "union select Std as s, Div as d from drarinix_students where YearID = @yearId",
                 new { yearId })
             .GroupBy(r => (int)r.s)
             .ToDictionary(g => g.Key, g => g.Select(r => (int)r.d)
@@ -377,7 +370,7 @@ public static class LookupRepo
         // A missing division comes back as an unsaved object with its computed id, never null.
         return c.QueryFirstOrDefault<StdDiv>(
             "select StdDivID, YearID, Std, DIV, DivLabel, TeacherID_1, TeacherID_2, Rsd1, Rsd2, Rsd3, " +
-            "Rsd4, Rsd5, ClassEvaluation_AttachmentPath FROM STD_DIV where StdDivID = @id",
+            "Rsd4, Rsd5, ClassEvaluation_AttachmentPath, Medium FROM STD_DIV where StdDivID = @id",
             new { id = Ids.StdDiv(yearId, std, div) }) ?? new StdDiv
             { StdDivID = Ids.StdDiv(yearId, std, div), YearID = yearId, Std = std, Div = div };
     }
@@ -387,7 +380,7 @@ public static class LookupRepo
         using var c = Db.Connect();
         return c.Query<StdDiv>(
             "select StdDivID, YearID, Std, DIV, DivLabel, TeacherID_1, TeacherID_2, Rsd1, Rsd2, Rsd3, " +
-            "Rsd4, Rsd5, ClassEvaluation_AttachmentPath FROM STD_DIV where YearID = @yearId",
+            "Rsd4, Rsd5, ClassEvaluation_AttachmentPath, Medium FROM STD_DIV where YearID = @yearId",
             new { yearId }).ToList();
     }
 
@@ -398,10 +391,8 @@ public static class LookupRepo
         sd.StdDivID = Ids.StdDiv(sd.YearID, sd.Std, sd.Div);
         using var c = Db.Connect();
         c.Execute(
-            "insert or replace into STD_DIV (StdDivID, YearID, Std, DIV, DivLabel, TeacherID_1, TeacherID_2, " +
-            "Rsd1, Rsd2, Rsd3, Rsd4, Rsd5, ClassEvaluation_AttachmentPath) " +
-            "values (@StdDivID, @YearID, @Std, @Div, @DivLabel, @TeacherID_1, @TeacherID_2, @Rsd1, " +
-            "@Rsd2, @Rsd3, @Rsd4, @Rsd5, @ClassEvaluation_AttachmentPath)", sd);
+            "insert or replace into STD_DIV (StdDivID, YearID, Std, DIV, DivLabel, TeacherID_1, TeacherID_2, Medium) " +
+            "values (@StdDivID, @YearID, @Std, @Div, @DivLabel, @TeacherID_1, @TeacherID_2, @Medium)", sd);
     }
     public static void DeleteStdDiv(string stdDivId)
     {
@@ -417,7 +408,7 @@ public static class LookupRepo
     {
         using var c = Db.Connect();
         return c.Query<Teacher>(
-            "select TeacherID, TeacherNo, TeacherName, CasteID, Subject_3_Way, Subject_2_Way, Residenc, " +
+            "select TeacherID, YearID, Gender, TeacherNo, TeacherName, CasteID, Subject_3_Way, Subject_2_Way, Residenc, " +
             "BooksTeach, Qualification, SubjectForPc1245_1, SubjectForPc1245_2, SubjectForPc1245_3, " +
             "IndustrialTitle, Designation, Designation_Second, Designation_Third, GoodYear, " +
             "AddressForce1, Address1, Address2, City, Pin, Ph, Ph2, Ph3, PhStd1, PhStd2, Ph2Std1, Ph2Std2, " +
@@ -443,30 +434,8 @@ public static class LookupRepo
         if (t.TeacherID == 0)
             t.TeacherID = (c.ExecuteScalar<int?>("select coalesce(max(TeacherID),0) from TEACHER_GEN") ?? 0) + 1;
         c.Execute(
-            "insert or replace into TEACHER_GEN (TeacherID, TeacherNo, TeacherName, CasteID, Subject_3_Way, " +
-            "Subject_2_Way, Residenc, BooksTeach, Qualification, SubjectForPc1245_1, SubjectForPc1245_2, " +
-            "SubjectForPc1245_3, IndustrialTitle, Designation, Designation_Second, Designation_Third, GoodYear, " +
-            "AddressForce1, Address1, Address2, City, Pin, Ph, Ph2, Ph3, PhStd1, PhStd2, Ph2Std1, Ph2Std2, " +
-            "Ph3Std1, Ph3Std2, payScale, pay, postGradPassBoardUniversityYear1, postGradPassCollegName1, " +
-            "postGradScore1, postGradClassWithDistinction1, postGradSubject1, postGradFresh1, " +
-            "postGradPassBoardUniversityYear2, postGradPassCollegName2, " +
-            "postGradScore2, postGradClassWithDistinction2, postGradSubject2, " +
-            "postGradFresh2, postGradPassBoardUniversityYear3, postGradPassCollegName3, " +
-            "postGradScore3, postGradClassWithDistinction3, postGradSubject3, postGradFresh3, " +
-            "postGradPassBoardUniversityYear4, postGradPassCollegName4, " +
-            "postGradScore4, postGradClassWithDistinction4, postGradSubject4, postGradFresh4, YearID) " +
-            "values (@TeacherID, @TeacherNo, @TeacherName, @CasteID, @Subject_3_Way, @Subject_2_Way, @Residenc, " +
-            "@BooksTeach, @Qualification, @SubjectForPc1245_1, @SubjectForPc1245_2, @SubjectForPc1245_3, " +
-            "@IndustrialTitle, @Designation, @Designation_Second, @Designation_Third, @GoodYear, @AddressForce1, " +
-            "@Address1, @Address2, @City, @Pin, @Ph, @Ph2, @Ph3, @PhStd1, @PhStd2, @Ph2Std1, @Ph2Std2, @Ph3Std1, " +
-            "@Ph3Std2, @payScale, @pay, @postGradPassBoardUniversityYear1, @postGradPassCollegName1, " +
-            "@postGradScore1, @postGradClassWithDistinction1, @postGradSubject1, @postGradFresh1, " +
-            "@postGradPassBoardUniversityYear2, @postGradPassCollegName2, " +
-            "@postGradScore2, @postGradClassWithDistinction2, @postGradSubject2, " +
-            "@postGradFresh2, @postGradPassBoardUniversityYear3, @postGradPassCollegName3, " +
-            "@postGradScore3, @postGradClassWithDistinction3, @postGradSubject3, @postGradFresh3, " +
-            "@postGradPassBoardUniversityYear4, @postGradPassCollegName4, " +
-            "@postGradScore4, @postGradClassWithDistinction4, @postGradSubject4, @postGradFresh4, @YearID)", t);
+            "insert or replace into TEACHER_GEN (TeacherID, TeacherName, YearID, Gender) " +
+            "values (@TeacherID, @TeacherName, @YearID, @Gender)", t);
     }
 
     /// <summary>FrmMasterTeacher.cs (delete button) - also removes the
@@ -553,7 +522,7 @@ public static class LookupRepo
         if (id == null) return false;
         using var c = Db.Connect();
         var t = c.QueryFirstOrDefault<Teacher>(
-            "select TeacherID, TeacherNo, TeacherName, CasteID, Subject_3_Way, Subject_2_Way, Residenc, " +
+            "select TeacherID, YearID, Gender, TeacherNo, TeacherName, CasteID, Subject_3_Way, Subject_2_Way, Residenc, " +
             "BooksTeach, Qualification, SubjectForPc1245_1, SubjectForPc1245_2, SubjectForPc1245_3, " +
             "IndustrialTitle, Designation, Designation_Second, Designation_Third, GoodYear, " +
             "AddressForce1, Address1, Address2, City, Pin, Ph, Ph2, Ph3, PhStd1, PhStd2, Ph2Std1, Ph2Std2, " +
@@ -588,17 +557,14 @@ public static class LookupRepo
     {
         using var c = Db.Connect();
         c.Execute(
-            "insert or replace into SCHOOL_YEAR_COMPLATION (YearID, TotAttn, TotAttnMayJun, " +
-            "TotAttn_1_M, TotAttn_2_M, TotAttn_3_M, TotAttn_4_M, TotAttn_5_M, TotAttn_6_M, " +
-            "TotAttn_7_M, TotAttn_8_M, TotAttn_9_M, TotAttn_10_M, TotAttn_11_M, TotAttn_12_M) " +
-            "values (@YearID, @TotAttn, @TotAttnMayJun, @TotAttn_1_M, @TotAttn_2_M, @TotAttn_3_M, " +
-            "@TotAttn_4_M, @TotAttn_5_M, @TotAttn_6_M, @TotAttn_7_M, @TotAttn_8_M, @TotAttn_9_M, " +
-            "@TotAttn_10_M, @TotAttn_11_M, @TotAttn_12_M)", w);
+            "insert or replace into SCHOOL_YEAR_COMPLATION (YearID, Jun_, Jul_, Aug_, Sep_, Oct_, Nov_, Dec_, Jan_, " +
+            "Feb_, Mar_, Apr_, May_) values (@YearID, @Jun_, @Jul_, @Aug_, @Sep_, @Oct_, @Nov_, @Dec_, @Jan_, @Feb_, " +
+            "@Mar_, @Apr_, @May_)", w);
     }
 
     /// <summary>Student defaults: the first stored mother tongue and medium,
     /// the first address and the latest father/mother occupations.</summary>
-    public static (string tongue, string medium, string address, string fatherWork, string motherWork)
+    public static (string Mt, string Med, string Add, string Fw, string Mw)
         StudentDefaults()
     {
         using var c = Db.Connect();
@@ -607,11 +573,11 @@ public static class LookupRepo
         // be null.
         return c.QueryFirstOrDefault<(string, string, string, string, string)>(@"
             select
-              (select MOTHERTOUNGE    from Student      order by StudentID     limit 1),
-              (select MEDIUM          from Student      order by StudentID     limit 1),
-              (select coalesce(MOHALLA,'') from STD_RES       order by StdResID limit 1),
-              (select FatherOccupation from STD_RES       order by StdResID desc limit 1),
-              (select MotherOccupation from STD_RES       order by StdResID desc limit 1)");
+              (select MotherTongue    from drarinix_students order by StudentID limit 1),
+              (select Medium          from drarinix_students order by StudentID limit 1),
+              (select coalesce(Address,'') from drarinix_students order by rowid limit 1),
+              (select FatherWork      from drarinix_students order by rowid desc limit 1),
+              (select MotherWork      from drarinix_students order by rowid desc limit 1)");
     }
 
     /// <summary>Writes the five defaults into the student fields that are
@@ -622,13 +588,13 @@ public static class LookupRepo
         using var c = Db.Connect();
         // Null and '' count as blank and get the default; a value of only spaces is kept. Both
         // statements run in one call.
-        c.Execute(@"update Student set MOTHERTOUNGE=case when coalesce(MOTHERTOUNGE,'')='' then @motherTongue else MOTHERTOUNGE end,
-            MEDIUM=case when coalesce(MEDIUM,'')='' then @medium else MEDIUM end
-            where coalesce(MOTHERTOUNGE,'')='' or coalesce(MEDIUM,'')='';
-            update STD_RES set MOHALLA=case when coalesce(MOHALLA,'')='' then @address else MOHALLA end,
-            FatherOccupation=case when coalesce(FatherOccupation,'')='' then @fatherWork else FatherOccupation end,
-            MotherOccupation=case when coalesce(MotherOccupation,'')='' then @motherWork else MotherOccupation end
-            where coalesce(MOHALLA,'')='' or coalesce(FatherOccupation,'')='' or coalesce(MotherOccupation,'')=''",
+        c.Execute(@"update drarinix_students set MotherTongue=case when coalesce(MotherTongue,'')='' then @motherTongue else MotherTongue end,
+            Medium=case when coalesce(Medium,'')='' then @medium else Medium end
+            where coalesce(MotherTongue,'')='' or coalesce(Medium,'')='';
+            update drarinix_students set Address=case when coalesce(Address,'')='' then @address else Address end,
+            FatherWork=case when coalesce(FatherWork,'')='' then @fatherWork else FatherWork end,
+            MotherWork=case when coalesce(MotherWork,'')='' then @motherWork else MotherWork end
+            where coalesce(Address,'')='' or coalesce(FatherWork,'')='' or coalesce(MotherWork,'')=''",
             new { motherTongue, medium, address, fatherWork, motherWork });
     }
 }

@@ -20,21 +20,21 @@ namespace PelvaVan.Services;
 public static class Merge
 {
     /// <summary>
-    /// Comp1 to Comp11 line up by index with the component names; Label only searches these eleven,
-    /// so Total never takes a component name.
+    /// FE1 to SE3 line up by index with the component names; Label only searches these eleven,
+    /// so TET (the total) never takes a component name.
     /// </summary>
     private static readonly string[] EvalCols =
     {
-        "Comp1", "Comp2", "Comp3", "Comp4", "Comp5", "Comp6", "Comp7", "Comp8", "Comp9", "Comp10", "Comp11", "Total"
+        "FE1", "FE2", "FE3", "FE4", "FE5", "FE6", "FE7", "FE8", "SE1", "SE2", "SE3", "TET"
     };
 
     private static readonly string[] MonthCols =
     {
-        "M01", "M02", "M03", "M04", "M05", "M06", "M07", "M08", "M09", "M10", "M11", "M12"
+        "Jun_", "Jul_", "Aug_", "Sep_", "Oct_", "Nov_", "Dec_", "Jan_", "Feb_", "Mar_", "Apr_", "May_"
     };
 
     /// <summary>
-    /// Index-aligned with MonthCols, so M01 is shown as June and M12 as May.
+    /// Index-aligned with MonthCols, so Jun_ is shown as June and May_ as May.
     /// </summary>
     private static readonly string[] MonthNames =
     {
@@ -62,7 +62,7 @@ public static class Merge
         new("Standard",         new[] { "StandardID" }, null, null, Kind.Config, ""),
         new("Division",         new[] { "DivisionName" }, null, null, Kind.Config, ""),
         new("std_type_subject", new[] { "Std", "Language", "SubjectName", "ComponentName" }, null, null, Kind.Config, ""),
-        new("Student",          new[] { "StudentID" }, "StudentID", null, Kind.Data, "Student"),
+        new("drarinix_students", new[] { "StudentID" }, "StudentID", null, Kind.Data, "Student"),
         new("Guardian",         new[] { "RowID" }, "WardID", null, Kind.Data, "Guardian"),
         new("eval_result",      new[] { "ID" }, "StudentID", EvalCols, Kind.Data, "Evaluation"),
         new("term_result",      new[] { "TermID" }, "StudentID", null, Kind.Data, "Term result"),
@@ -116,8 +116,8 @@ public static class Merge
             using var other = Db.OpenFile(copy);
 
             // ToDictionary throws on a repeated StudentID, which fails the whole analysis.
-            lookup.Mine = here.Query<Student>("SELECT * FROM Student").ToDictionary(s => s.StudentID);
-            lookup.Theirs = other.Query<Student>("SELECT * FROM Student").ToDictionary(s => s.StudentID);
+            lookup.Mine = here.Query<Student>("SELECT * FROM drarinix_students").ToDictionary(s => s.StudentID);
+            lookup.Theirs = other.Query<Student>("SELECT * FROM drarinix_students").ToDictionary(s => s.StudentID);
             lookup.Subjects = here.Query<(long, string)>("SELECT SubjectID, SubjectName FROM Subject").ToDictionary(x => x.Item1, x => x.Item2);
             lookup.Standards = here.Query<(long, string)>("SELECT StandardID, Name FROM Standard").ToDictionary(x => x.Item1, x => x.Item2);
             lookup.Components = LookupRepo.ComponentNames();
@@ -142,7 +142,7 @@ public static class Merge
 
                 foreach (var row in theirs)
                 {
-                    if (table.Table == "Student")
+                    if (table.Table == "drarinix_students")
                         Renumber(row, "CategoryID", categories);
                     if (table.Table == "Class")
                     {
@@ -235,7 +235,7 @@ public static class Merge
 
             // ToList takes a snapshot of the planned student inserts. Only the first same-class
             // student with the same collapsed name is reported, and a blank name never matches.
-            foreach (var change in plan.Changes.Where(c => c.Table == "Student" && c.Insert).ToList())
+            foreach (var change in plan.Changes.Where(c => c.Table == "drarinix_students" && c.Insert).ToList())
             {
                 var theirs = lookup.Theirs[change.StudentId!];
                 var same = lookup.Mine.Values.FirstOrDefault(s =>
@@ -330,7 +330,7 @@ public static class Merge
                 // of planned inserts.
                 c.Execute($"INSERT OR IGNORE INTO [{change.Table}] ({string.Join(", ", cols.Select(Q))}) VALUES ({string.Join(", ", cols.Select((_, i) => "@c" + i))})", vals, p);
                 rows++;
-                if (change.Table == "Student")
+                if (change.Table == "drarinix_students")
                 {
                     students++;
                     // Classes that received students are checked for duplicate numbers afterwards.
@@ -392,7 +392,7 @@ public static class Merge
                 {
                     // Zero and negative numbers count as unassigned and are never reported.
                     var dupes = c.Query<long>(
-                        $"SELECT {col} FROM Student WHERE YearID = @Year AND Std = @Std AND Div = @Div AND {col} > 0 GROUP BY {col} HAVING COUNT(*) > 1",
+                        $"SELECT {col} FROM drarinix_students WHERE YearID = @Year AND Std = @Std AND Div = @Div AND {col} > 0 GROUP BY {col} HAVING COUNT(*) > 1",
                         new { Year = yearId, Std = std, Div = div }).ToList();
                     if (dupes.Count > 0)
                     {
@@ -411,7 +411,7 @@ public static class Merge
     // -- Helpers ----------------------------------------------------------------
 
     private static List<Dictionary<string, object?>> Rows(IDbConnection db, string table) =>
-        db.Query("SELECT * FROM " + table).Select((object r) => ToRow(r)).ToList();
+        db.Query("SELECT * FROM " + table).Select(r => ToRow((object)r)).ToList();
 
     private static Dictionary<string, object?> ToRow(object r)
     {
@@ -424,7 +424,7 @@ public static class Merge
     }
 
     private static List<string> Cols(IDbConnection db, string table) =>
-        db.Query<string>("SELECT name FROM pragma_table_info('" + table + "')").ToList();
+        db.Query("PRAGMA table_info('" + table + "')").Select(c => (string)c.name).ToList();
 
     private static string KeyOf(Dictionary<string, object?> r, string[] cols) =>
         string.Join((char)1, cols.Select(c => Norm(r.GetValueOrDefault(c))));
@@ -467,11 +467,11 @@ public static class Merge
     {
         if (table == "eval_result")
         {
-            // Only Comp1..Comp11 are searched. Total, or an index past the known components, falls
+            // Only FE1..SE3 are searched. TET, or an index past the known components, falls
             // back to a plain label.
             var i = Array.FindIndex(EvalCols, 0, 11, c => c.Equals(col, StringComparison.OrdinalIgnoreCase));
             if (i < 0 || i >= components.Length)
-                return col != "Total" ? col : "Total marks";
+                return col != "TET" ? col : "Total marks";
             return components[i];
         }
         if (table == "presenty_de")
@@ -557,7 +557,7 @@ public static class Merge
 
         public int Count(string table, bool insert) => Changes.Count(c => c.Table == table && c.Insert == insert);
 
-        public int NewStudents => Count("Student", true);
+        public int NewStudents => Count("drarinix_students", true);
         public int NewClasses => Count("Class", true);
         /// <summary>
         /// Counted before suspects are skipped, so this can exceed Apply's figure.

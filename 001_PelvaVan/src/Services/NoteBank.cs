@@ -10,7 +10,7 @@ public static class NoteBank
 {
     // --- Note banks --------------------------------------------------------
 
-    public static readonly (string code, string name)[] Mediums =
+    public static readonly (string Code, string Name)[] Mediums =
         [("mr", "मराठी"), ("semi", "सेमी इंग्रजी"), ("en", "इंग्रजी")];
 
     /// <summary>The languages a note can be written in, with their labels.</summary>
@@ -38,7 +38,7 @@ public static class NoteBank
     /// An unknown code yields a default tuple whose name is null, so the ?? falls back to Marathi.
     /// </summary>
     public static string MediumName(string code) =>
-        Mediums.FirstOrDefault(m => m.code == code).name ?? "मराठी";
+        Mediums.FirstOrDefault(m => m.Code == code).Name ?? "मराठी";
 
     public static string LangName(string code) =>
         Languages.FirstOrDefault(m => m.code == code).name ?? "मराठी";
@@ -73,8 +73,7 @@ public static class NoteBank
         // The version is written in the same transaction as the rows, so a failed seed is not
         // marked as done and is retried.
         cn.Execute(
-            @"INSERT INTO settings(key, value) VALUES('built_in_version', @v)
-              ON CONFLICT(key) DO UPDATE SET value=excluded.value", new { v = BuiltInVersion.ToString() }, tx);
+            @"INSERT OR REPLACE INTO settings(key, value) VALUES('built_in_version', @v)", new { v = BuiltInVersion.ToString() }, tx);
         tx.Commit();
     }
 
@@ -118,8 +117,7 @@ public static class NoteBank
     {
         using var cn = Db.Connect();
         cn.Execute(
-            @"INSERT INTO settings(key, value) VALUES('semi_english_cols', @v)
-              ON CONFLICT(key) DO UPDATE SET value=excluded.value",
+            @"INSERT OR REPLACE INTO settings(key, value) VALUES('semi_english_cols', @v)",
             new { v = string.Join(",", cols.OrderBy(c => c)) });
     }
 
@@ -188,12 +186,9 @@ public static class NoteBank
         using var cn = Db.Connect();
         // An empty medium is stored as NULL, so StudentMedium reports it as unset.
         cn.Execute(
-            @"INSERT INTO roster_facts(teacher_id, key, source, value, updated_at)
+            @"INSERT OR REPLACE INTO roster_facts(teacher_id, key, source, value, updated_at)
               VALUES(@studentId, 'note_medium', 'import',
-                     @medium, datetime('now'))
-              ON CONFLICT(teacher_id, key, source) DO UPDATE SET
-                 value = @medium,
-                 updated_at = datetime('now')",
+                     @medium, datetime('now'))",
             new { studentId, medium = string.IsNullOrEmpty(medium) ? null : medium });
     }
 
@@ -305,8 +300,8 @@ public static class NoteBank
         Dictionary<string, Dictionary<int, Evaluation>> marks;
         using (var cn = Db.Connect())
             marks = cn.Query<Evaluation>(
-                    @"SELECT * FROM evaluations
-                      WHERE year=@yearId AND std=@std AND div=@div AND sem=@sem",
+                    @"SELECT * FROM eval_result
+                      WHERE YearID=@yearId AND Std=@std AND Div=@div AND Semister=@sem",
                     new { yearId, std, div, sem })
                 .GroupBy(m => m.StudentID)
                 .ToDictionary(g => g.Key, g => g.GroupBy(m => m.SubjectID).ToDictionary(x => x.Key, x => x.First()));

@@ -31,8 +31,8 @@ SELECT n.* FROM desnotes n WHERE n.YearID=@yearId AND n.Std=@std AND n.Div=@div 
         // holding that NoteID unchanged.
         n = new DesNote { NoteID = Ids.Note(s.StudentID, sem), YearID = yearId, Std = std, Div = div, Semister = sem, StudentID = s.StudentID };
         cn.Execute("""
-INSERT OR IGNORE INTO desnotes (NoteID,YearID,Std,Div,Semister,StudentID,C1,C2,C3,C4,C5,C6,C7,C8,C9,C10,C11,C12,C13,Prac)
-VALUES (@NoteID,@YearID,@Std,@Div,@Semister,@StudentID,@C1,@C2,@C3,@C4,@C5,@C6,@C7,@C8,@C9,@C10,@C11,@C12,@C13,@Prac)
+INSERT OR IGNORE INTO desnotes (NoteID,YearID,Std,Div,Semister,StudentID,s1,s2,s3,s4,s5,s6,s7,s8,s9,s10,s11,s12,s13)
+VALUES (@NoteID,@YearID,@Std,@Div,@Semister,@StudentID,@s1,@s2,@s3,@s4,@s5,@s6,@s7,@s8,@s9,@s10,@s11,@s12,@s13)
 """, n);
       }
       // Output follows the active-student list, one entry per active student.
@@ -54,7 +54,7 @@ SELECT n.* FROM desnotes n WHERE n.YearID=@yearId AND n.Std=@std AND n.Div=@div 
   public static void SaveCells(DesNote n, IEnumerable<int> columns) {
     using (var cn = Db.Connect()) {
       cn.Execute("""
-UPDATE desnotes SET C1=@C1,C2=@C2,C3=@C3,C4=@C4,C5=@C5,C6=@C6,C7=@C7,C8=@C8,C9=@C9,C10=@C10,C11=@C11,C12=@C12,C13=@C13,Prac=@Prac
+UPDATE desnotes SET s1=@s1,s2=@s2,s3=@s3,s4=@s4,s5=@s5,s6=@s6,s7=@s7,s8=@s8,s9=@s9,s10=@s10,s11=@s11,s12=@s12,s13=@s13
 WHERE NoteID=@NoteID
 """, n);
     }
@@ -73,11 +73,11 @@ WHERE NoteID=@NoteID
   }
 
   public static void SaveCell(DesNote n, int column) {
-    // Only C1 to C13 are accepted, which also limits the column name built into the SQL.
+    // Only s1 to s13 are accepted, which also limits the column name built into the SQL.
     if (column is < 1 or > 13)
       return;
     using var cn = Db.Connect();
-    cn.Execute($"UPDATE desnotes SET C{column} = @v WHERE NoteID = @id", new { v = n.Get(column), id = n.NoteID });
+    cn.Execute($"UPDATE desnotes SET s{column} = @v WHERE NoteID = @id", new { v = n.Get(column), id = n.NoteID });
   }
 
   public static List<string> Suggestions(int column) {
@@ -87,7 +87,7 @@ WHERE NoteID=@NoteID
     // SQL UNION drops only exact repeats, so texts that differ only in surrounding spaces are
     // merged after trimming.
     return cn.Query<string>($"""
-SELECT C{column} FROM desnotes WHERE C{column} <> ''
+SELECT s{column} FROM desnotes WHERE s{column} <> ''
 UNION SELECT T FROM (SELECT C{column} AS T FROM notebank WHERE C{column}<>'')
 ORDER BY T
 """).Select(c => c.Trim()).Distinct().OrderBy(c => c).ToList();

@@ -23,14 +23,14 @@ public static class Promotion
 
         var rows = new List<PromoteRow>();
         // Only students with a roll number are listed, and those without RollNo2 default to
-        // Ignore.
+        // Left.
         foreach (var s in StudentRepo.AllInClass(yearId, std, div).Where(x => x.RollNo1.HasValue || x.RollNo2.HasValue)
                                                           .OrderBy(x => x.RollNo2 ?? 1000 + (x.RollNo1 ?? 0)))
         {
-            var (hf, hfp, pct, grade) = data.Result(s);
+            var (hf, hfp, pct, grade) = AnnualCombined.OverallResult(data, s);
             rows.Add(new PromoteRow(
                 s, std, div,
-                last: std >= topClass,
+                isTop: std >= topClass,
                 result: pct != null ? $"{pct:0.##}accuracy {data.GradeText(grade)}" : "moaa",
                 alreadyIn: nextRegs.TryGetValue(s.RegNo?.Trim() ?? "DST", out var existing)
                     ? $"gh {LookupRepo.ClassName(existing.Std)}"
@@ -46,7 +46,7 @@ public static class Promotion
         // Blank registration numbers are skipped, and among duplicates after trimming the first
         // row is kept.
         return conn.Query<Student>(
-                "SELECT * FROM student WHERE year_id=@y AND regist_no <> '' AND regist_no IS NOT NULL", new { y = nextYear })
+                "SELECT * FROM drarinix_students WHERE YearID=@y AND RegNo <> '' AND RegNo IS NOT NULL", new { y = nextYear })
             .Where(s => s.RegNo != null)
             .GroupBy(s => s.RegNo!.Trim())
             .ToDictionary(g => g.Key, g => g.First());
@@ -71,7 +71,7 @@ public static class Promotion
         var topClass = LookupRepo.Year(yearId).topClass ?? 8;
         var already = NextYearRegNos(nextYear);
         // Rows are rechecked against a fresh lookup, so students added to the next year after Load
-        // are still left out. Only Same rows, and Promote rows below the top class, go forward.
+        // are still left out. Only Same rows, and Next rows below the top class, go forward.
         var picked  = rows.Where(r => r.AlreadyIn == null && !already.ContainsKey(r.Student.RegNo?.Trim() ?? "DST"))   // already-in-next-year students are never picked
                           .Where(r => r.Action == PromoteAction.Same || (r.Action == PromoteAction.Next && r.Std < topClass))
                           .Select(r => (Row: r, Std: r.Action == PromoteAction.Next ? r.Std + 1 : r.Std))
@@ -87,13 +87,13 @@ public static class Promotion
                 var (from, to) = g.Key;
                 // OR IGNORE keeps an existing class-division row instead of failing.
                 conn.Execute(
-                    @"INSERT OR IGNORE INTO std_div (year_id, year_from, std, div)
-                      VALUES (@y, @y, @std, @div)",
+                    @"INSERT OR IGNORE INTO std_div (StdDivID, YearID, Std, DIV)
+                      VALUES (@id, @y, @std, @div)",
                     new { id = Ids.StdDiv(nextYear, from, to), y = nextYear, std = from, div = to }, tx);
                 // Roll numbers continue after the students already in the class; with 30 there,
                 // the first new student gets 31.
                 var roll = conn.ExecuteScalar<int?>(
-                    "SELECT COUNT(*) FROM student WHERE year_id=@y AND year_from=@y AND std=@std AND div=@div",
+                    "SELECT COUNT(*) FROM drarinix_students WHERE YearID=@y AND Std=@std AND Div=@div",
                     new { y = nextYear, std = from, div = to }, tx) ?? 0;        // students already in this std-div
 
                 // Promoted students take roll numbers before those kept in the same class.
@@ -125,17 +125,15 @@ public static class Promotion
                     };
                     s.StudentID = Ids.Student(nextYear, from, to, s.RegNo ?? "DST");
                     conn.Execute(
-                        @"INSERT INTO student (student_id,year_id,year_from,std,div,regist_no,student_name,
-                                               roll_no1,roll_no2,gender,cast_category,father_name,father_work,
-                                               mother_name,mother_work,mother_tongue,medium,birth_date,address,
-                                               student_saral_id,religion,minority,nationality,emailid,pen,apaar,
-                                               note_key,create_date,edit_date)
-                          VALUES (@StudentID,@YearID,@YearID,@Std,@Div,@RegNo,@StudentName,@RollNo1,@RollNo2,
+                        @"INSERT INTO drarinix_students (StudentID,YearID,Std,Div,RegNo,StudentName,RollNo,
+                                               RollNo1,RollNo2,Gender,CastCat,FatherName,FatherWork,
+                                               MotherName,MotherWork,MotherTongue,Medium,BirthDate,Address,
+                                               StudentSaralID,Minority,Pen,Apaar)
+                          VALUES (@StudentID,@YearID,@Std,@Div,@RegNo,@StudentName,@RollNo1,@RollNo1,@RollNo2,
                                   @Gender,@CastCat,@FatherName,@FatherWork,@MotherName,@MotherWork,@MotherTongue,
-                                  @Medium,@BirthDate,@Address,@StudentSaralID,@Religion,@Minority,@Nationality,
-                                  @EmailId,@Pen,@Apaar,@NoteKey,datetime('now'),datetime('now'))",
+                                  @Medium,@BirthDate,@Address,@StudentSaralID,@Minority,@Pen,@Apaar)",
                         s, tx);
-                    var extra = conn.QueryFirstOrDefault<StudentExtra>("students_next_year", new { id = p.StudentID }, tx);
+                    var extra = conn.QueryFirstOrDefault<StudentExtra>("SELECT * FROM student_extra WHERE student_id=@id", new { id = p.StudentID }, tx);
                     if (extra != null)
                     {
                         // The extra record is moved to the new student's id, year, class and
@@ -143,7 +141,7 @@ public static class Promotion
                         extra.id = extra.student_id = s.StudentID;
                         extra.year_id = nextYear; extra.std = from; extra.div = to;
                         extra.arogya_tapasani = null;
-                        conn.Execute("nt_extra fields_respective", new { id = s.StudentID }, tx);
+                        conn.Execute("DELETE FROM student_extra WHERE id=@id", new { id = s.StudentID }, tx);
                         SanchikaRepo.Copy(conn, extra, tx);   // Form data propagated into new year
                     }
                     admitted++;

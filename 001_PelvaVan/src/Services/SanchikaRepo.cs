@@ -30,6 +30,13 @@ public static class SanchikaRepo
     /// transaction as the save.</summary>
     internal static void AttachPhoto(System.Data.IDbConnection db, StudentExtra extra, System.Data.IDbTransaction tx) => db.Execute(Sql.AttachExtraPhoto, extra, transaction: tx);
 
+    /// <summary>Writes an extra record (re-keyed by the caller) in the caller's transaction, as SaveExtra does.</summary>
+    internal static void Copy(System.Data.IDbConnection db, StudentExtra extra, System.Data.IDbTransaction tx)
+    {
+        db.Execute(Sql.UpsertExtra, extra, tx);
+        AttachPhoto(db, extra, tx);
+    }
+
     public static System.Collections.Generic.Dictionary<string, SanchikaEntry> ForClass(int yearId, int std, int div)
     {
         var d = new System.Collections.Generic.Dictionary<string, SanchikaEntry>();

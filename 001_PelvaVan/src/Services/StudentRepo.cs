@@ -87,11 +87,11 @@ public static class StudentRepo
         using var c = Db.Connect();
         c.Execute(
             "INSERT INTO drarinix_students (StudentID, YearID, Std, Div, RollNo, RollNo1, RollNo2, RegNo, " +
-            "StudentName, FirstName, MiddleName, LastName, DOB, PlaceOfBirth, Age, Email, Gender, Caste, MobileNo, " +
-            "Address, StateID, DistrictID, TalukaID, Pincode, MotherTongue, Religion, Father, Mother, FatherOccupation, Income) " +
-            "VALUES (@StudentID, @YearID, @Std, @Div, @RollNo, @RollNo1, @RollNo2, @RegNo, " +
-            "@StudentName, @FirstName, @MiddleName, @LastName, @DOB, @PlaceOfBirth, @Age, @Email, @Gender, @Caste, @MobileNo, " +
-            "@Address, @StateID, @DistrictID, @TalukaID, @Pincode, @MotherTongue, @Religion, @Father, @Mother, @FatherOccupation, @Income)", s);
+            "StudentName, Gender, CastCat, FatherName, FatherWork, MotherName, MotherWork, MotherTongue, Medium, BirthDate, " +
+            "Address, Weight, Height, StudentSaralID, Weight2, Height2, Minority, Pen, Apaar) " +
+            "VALUES (@StudentID, @YearID, @Std, @Div, @RollNo1, @RollNo1, @RollNo2, @RegNo, " +
+            "@StudentName, @Gender, @CastCat, @FatherName, @FatherWork, @MotherName, @MotherWork, @MotherTongue, @Medium, @BirthDate, " +
+            "@Address, @Weight, @Height, @StudentSaralID, @Weight2, @Height2, @Minority, @Pen, @Apaar)", s);
         // Keeps the class's stored counts in step with the new row.
         SyncClass(s.YearID, s.Std, s.Div);
     }
@@ -100,12 +100,11 @@ public static class StudentRepo
     {
         using var c = Db.Connect();
         c.Execute(
-            "UPDATE drarinix_students SET RollNo=@RollNo, RollNo1=@RollNo1, RollNo2=@RollNo2, RegNo=@RegNo, " +
-            "StudentName=@StudentName, FirstName=@FirstName, MiddleName=@MiddleName, LastName=@LastName, " +
-            "DOB=@DOB, PlaceOfBirth=@PlaceOfBirth, Age=@Age, Email=@Email, Gender=@Gender, " +
-            "Caste=@Caste, MobileNo=@MobileNo, Address=@Address, StateID=@StateID, DistrictID=@DistrictID, " +
-            "TalukaID=@TalukaID, Pincode=@Pincode, MotherTongue=@MotherTongue, Religion=@Religion, " +
-            "Father=@Father, Mother=@Mother, FatherOccupation=@FatherOccupation, Income=@Income " +
+            "UPDATE drarinix_students SET RollNo=@RollNo1, RollNo1=@RollNo1, RollNo2=@RollNo2, RegNo=@RegNo, " +
+            "StudentName=@StudentName, Gender=@Gender, CastCat=@CastCat, FatherName=@FatherName, FatherWork=@FatherWork, " +
+            "MotherName=@MotherName, MotherWork=@MotherWork, MotherTongue=@MotherTongue, Medium=@Medium, " +
+            "BirthDate=@BirthDate, Address=@Address, Weight=@Weight, Height=@Height, StudentSaralID=@StudentSaralID, " +
+            "Weight2=@Weight2, Height2=@Height2, Minority=@Minority, Pen=@Pen, Apaar=@Apaar " +
             "WHERE StudentID=@StudentID", s);
     }
 
@@ -289,14 +288,22 @@ public static class StudentRepo
         // students store 0.
         c.Execute(
             "UPDATE drarinix_classdetails SET StdDiv = @stdDiv, " +
-            "1_Count = COALESCE((SELECT COUNT(*) FROM drarinix_students s WHERE s.YearID = drarinix_classdetails.YearID " +
+            "\"1_Count\" = COALESCE((SELECT COUNT(*) FROM drarinix_students s WHERE s.YearID = drarinix_classdetails.YearID " +
             "AND s.Std = drarinix_classdetails.Std AND s.Div = drarinix_classdetails.Div " +
             "AND s.RollNo1 IS NOT NULL AND s.RollNo1 <> ''), 0), " +
-            "2_Count = COALESCE((SELECT COUNT(*) FROM drarinix_students s WHERE s.YearID = drarinix_classdetails.YearID " +
+            "\"2_Count\" = COALESCE((SELECT COUNT(*) FROM drarinix_students s WHERE s.YearID = drarinix_classdetails.YearID " +
             "AND s.Std = drarinix_classdetails.Std AND s.Div = drarinix_classdetails.Div " +
             "AND s.RollNo2 IS NOT NULL AND s.RollNo2 <> ''), 0)" +
             " WHERE YearID = @yearId AND Std = @std AND Div = @div",
             new { yearId, std, div, stdDiv = Ids.StdDiv(yearId, std, div) });
+    }
+
+    /// <summary>Adds the class's row to <c>classes</c> unless it is there.</summary>
+    public static void EnsureClass(int yearId, int std, int div)
+    {
+        using var c = Db.Connect();
+        c.Execute("INSERT OR IGNORE INTO classes (year, std, div, std_div) VALUES (@yearId, @std, @div, @sd)",
+            new { yearId, std, div, sd = Ids.StdDiv(yearId, std, div) });
     }
 
     /// <summary>Counts the active students per standard in a school year for one semester.</summary>

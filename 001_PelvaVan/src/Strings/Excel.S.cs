@@ -18,7 +18,7 @@ public static class S
     public static string ErrRange => Placeholder.Name();
     public static string ErrRatingRange => Placeholder.Name();
     public static string ErrWholeSuffix => Placeholder.Name();
-    public static string Female => Placeholder.Name();
+    public static string Female => ExcelExportService.SEX_F;
     public static string Id => Placeholder.Name();
     public static string InfoTip1 => Placeholder.Name();
     public static string InfoTip10 => Placeholder.Name();
@@ -34,14 +34,14 @@ public static class S
     public static string InfoTitle => Placeholder.Name();
     public static string ItemNumberSep => Placeholder.Name();
     public static string ListSep => Placeholder.Name();
-    public static string Male => Placeholder.Name();
+    public static string Male => ExcelExportService.SEX_M;
     public static string MarksSub => Placeholder.Name();
     public static string MarksSubA => Placeholder.Name();
     public static string MarksSubB => Placeholder.Name();
     public static string MarksTotal => Placeholder.Name();
     public static string MetaVersion => Placeholder.Name();
     public static string MustBe => Placeholder.Name();
-    public static string No => Placeholder.Name();
+    public static string No => ExcelExportService.NO;
     public static string NotesMark => Placeholder.Name();
     public static string PartSep => Placeholder.Name();
     public static string RatingList => Placeholder.Name();
@@ -55,13 +55,13 @@ public static class S
     public static string RollNo => Placeholder.Name();
     public static string SanchikaBhavSub => Placeholder.Name();
     public static string SanchikaRatingSub => Placeholder.Name();
-    public static string SanchikaSheetPrefix => Placeholder.Name();
-    public static string SheetAttendance => Placeholder.Name();
-    public static string SheetDes => Placeholder.Name();
+    public static string SanchikaSheetPrefix => ExcelExportService.PfxAnec;
+    public static string SheetAttendance => ExcelExportService.AttSheet;
+    public static string SheetDes => ExcelExportService.DescSheet;
     public static string SheetInfo => Placeholder.Name();
-    public static string SheetMarksPrefix => Placeholder.Name();
+    public static string SheetMarksPrefix => ExcelExportService.Pfx;
     public static string SheetMeta => Placeholder.Name();
-    public static string SheetStudents => Placeholder.Name();
+    public static string SheetStudents => ExcelExportService.StudentSheet;
     public static string StudAddress => Placeholder.Name();
     public static string StudApaar => Placeholder.Name();
     public static string StudCategory => Placeholder.Name();
@@ -91,5 +91,5 @@ public static class S
     public static string TitleNotes => Placeholder.Name();
     public static string TitleSanchika => Placeholder.Name();
     public static string TitleStudents => Placeholder.Name();
-    public static string Yes => Placeholder.Name();
+    public static string Yes => ExcelExportService.YES;
 }

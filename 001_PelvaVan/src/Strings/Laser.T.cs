@@ -1,14 +1,17 @@
 // Stand-in for a strings holder whose texts the sources hide: every entry returns a placeholder,
-// its own name (never the hidden text). See README, "Hidden strings".
+// its own name (never the hidden text). See README, "Hidden strings". Names that the export writes
+// (sheets, headers, registry kinds) return the export's entry (S, ExcelExportService), so the two agree.
+using PelvaVan.Services.Excel;
+
 namespace PelvaVan.Services.Laser;
 
 public static class T
 {
     public static string Aa => Placeholder.Name();
-    public static string Addrs => Placeholder.Name();
+    public static string Addrs => S.StudAddress;
     public static string AlsoOrOtherName => Placeholder.Name();
     public static string AlsoRowTail => Placeholder.Name();
-    public static string APAARID => Placeholder.Name();
+    public static string APAARID => S.StudApaar;
     public static string asc => Placeholder.Name();
     public static string C_ManthColumns => Placeholder.Name();
     public static string Caste1 => Placeholder.Name();
@@ -26,43 +29,43 @@ public static class T
     public static string ColonSpace => Placeholder.Name();
     public static string Comma => Placeholder.Name();
     public static string CouldNotRead => Placeholder.Name();
-    public static string cstcat => Placeholder.Name();
-    public static string Ctrl => Placeholder.Name();
-    public static string CtrlMagic => Placeholder.Name();
+    public static string cstcat => S.StudCategory;
+    public static string Ctrl => S.SheetMeta;
+    public static string CtrlMagic => S.MetaVersion;
     public static string DateRangeOff => Placeholder.Name();
-    public static string Dob => Placeholder.Name();
-    public static string Enrl => Placeholder.Name();
+    public static string Dob => S.StudDob;
+    public static string Enrl => S.StudReg;
     public static string EnrlAlsoRow => Placeholder.Name();
     public static string EnrlNo_ => Placeholder.Name();
     public static string EnrlOnRecordAs => Placeholder.Name();
     public static string EnrlPrefix => Placeholder.Name();
-    public static string EthnicMinority => Placeholder.Name();
-    public static string f => Placeholder.Name();
+    public static string EthnicMinority => S.StudMinority;
+    public static string f => ExcelExportService.SEX_F;
     public static string f_en => Placeholder.Name();
     public static string f_gj => Placeholder.Name();
     public static string Female_r => Placeholder.Name();
     public static string fmnb => Placeholder.Name();
     public static string FmtDMY => Placeholder.Name();
-    public static string FthNm => Placeholder.Name();
-    public static string FthWk => Placeholder.Name();
-    public static string Gender => Placeholder.Name();
-    public static string Hieg => Placeholder.Name();
-    public static string Hieg2 => Placeholder.Name();
+    public static string FthNm => S.StudFather;
+    public static string FthWk => S.StudFatherWork;
+    public static string Gender => S.StudGender;
+    public static string Hieg => S.StudHeight;
+    public static string Hieg2 => S.StudHeight2;
     public static string HigherMxSaved => Placeholder.Name();
-    public static string HOSIARI => Placeholder.Name();
+    public static string HOSIARI => ExcelExportService.AttSheet;
     public static string IdNotFound => Placeholder.Name();
     public static string IdNotFoundTail => Placeholder.Name();
     public static string IfAnyYouWant => Placeholder.Name();
     public static string inMnrCol => Placeholder.Name();
     public static string Is89 => Placeholder.Name();
     public static string ItemColon => Placeholder.Name();
-    public static string kA => Placeholder.Name();
+    public static string kA => S.RegAttendance;
     public static string Keys => Placeholder.Name();
-    public static string kH => Placeholder.Name();
-    public static string kM => Placeholder.Name();
-    public static string kN => Placeholder.Name();
-    public static string kS => Placeholder.Name();
-    public static string m => Placeholder.Name();
+    public static string kH => S.RegSanchika;
+    public static string kM => S.RegMarks;
+    public static string kN => S.RegNotes;
+    public static string kS => S.RegStudents;
+    public static string m => ExcelExportService.SEX_M;
     public static string m_en => Placeholder.Name();
     public static string m_gj => Placeholder.Name();
     public static string ma => Placeholder.Name();
@@ -72,7 +75,7 @@ public static class T
     public static string MaximumMarks_Changed => Placeholder.Name();
     public static string MaxTail => Placeholder.Name();
     public static string mdfs => Placeholder.Name();
-    public static string Medium => Placeholder.Name();
+    public static string Medium => S.StudMedium;
     public static string MemberwiseClone => Placeholder.Name();
     public static string MfS => Placeholder.Name();
     public static string Minus03Days => Placeholder.Name();
@@ -82,17 +85,17 @@ public static class T
     public static string mpcv_type => Placeholder.Name();
     public static string MrkLine => Placeholder.Name();
     public static string msc => Placeholder.Name();
-    public static string MthNm => Placeholder.Name();
-    public static string MthWk => Placeholder.Name();
-    public static string MTongue => Placeholder.Name();
+    public static string MthNm => S.StudMother;
+    public static string MthWk => S.StudMotherWork;
+    public static string MTongue => S.StudMotherTongue;
     public static string MyS => Placeholder.Name();
     public static string NameNoise => Placeholder.Name();
     public static string NegativeMark => Placeholder.Name();
     public static string NewStudentCredentials => Placeholder.Name();
     public static string NIDAN => Placeholder.Name();
-    public static string Nidan => Placeholder.Name();
+    public static string Nidan => ExcelExportService.PfxAnec;
     public static string NO => Placeholder.Name();
-    public static string no => Placeholder.Name();
+    public static string no => ExcelExportService.NO;
     public static string no_gj => Placeholder.Name();
     public static string NoColsNote => Placeholder.Name();
     public static string NoIdMarks => Placeholder.Name();
@@ -102,7 +105,7 @@ public static class T
     public static string NoSubjectFor => Placeholder.Name();
     public static string NoSubjectTail => Placeholder.Name();
     public static string NoSuchClass => Placeholder.Name();
-    public static string NOTE => Placeholder.Name();
+    public static string NOTE => ExcelExportService.DescSheet;
     public static string NOTE_gj => Placeholder.Name();
     public static string NotExamPrt => Placeholder.Name();
     public static string NothingSaved => Placeholder.Name();
@@ -112,26 +115,26 @@ public static class T
     public static string OutOfRange => Placeholder.Name();
     public static string OutOfSlashPart => Placeholder.Name();
     public static string PanintaNotIdentified => Placeholder.Name();
-    public static string pxLvMaxValue => Placeholder.Name();
+    public static string pxLvMaxValue => @"^(.*)\((\d+)";   // a marks header "label (max"
     public static string RangeTo => Placeholder.Name();
     public static string RatingColon => Placeholder.Name();
     public static string RecounderJeha => Placeholder.Name();
-    public static string RollNo1 => Placeholder.Name();
-    public static string RollNo2 => Placeholder.Name();
+    public static string RollNo1 => S.StudRoll1;
+    public static string RollNo2 => S.StudRoll2;
     public static string SANCHIKA => Placeholder.Name();
     public static string Semicolon => Placeholder.Name();
     public static string sh => Placeholder.Name();
-    public static string Sher => Placeholder.Name();
+    public static string Sher => ExcelExportService.Pfx;
     public static string SHET => Placeholder.Name();
     public static string StdGetMoreLimit_ => Placeholder.Name();
-    public static string StdUniqueNumber => Placeholder.Name();
-    public static string STUD => Placeholder.Name();
+    public static string StdUniqueNumber => S.StudPen;
+    public static string STUD => ExcelExportService.StudentSheet;
     public static string StudentIdProp => Placeholder.Name();
-    public static string StudentName => Placeholder.Name();
-    public static string StudentSaralKey => Placeholder.Name();
-    public static string T_Total => Placeholder.Name();
+    public static string StudentName => S.StudName;
+    public static string StudentSaralKey => S.StudSaral;
+    public static string T_Total => S.AttExpectedId;
     public static string Temp1 => Placeholder.Name();
-    public static string Total2 => Placeholder.Name();
+    public static string Total2 => S.AttExpectedLabel;
     public static string TotalPrefix => Placeholder.Name();
     public static string UnrecCaste => Placeholder.Name();
     public static string UnrecDate => Placeholder.Name();
@@ -140,13 +143,13 @@ public static class T
     public static string ValueNotNumber => Placeholder.Name();
     public static string ValueOpen => Placeholder.Name();
     public static string WBCorrect => Placeholder.Name();
-    public static string Wieg => Placeholder.Name();
-    public static string Wieg2 => Placeholder.Name();
+    public static string Wieg => S.StudWeight;
+    public static string Wieg2 => S.StudWeight2;
     public static string workbook => Placeholder.Name();
     public static string WorkingDaysIssue => Placeholder.Name();
     public static string WorkingDaysWillUpdate => Placeholder.Name();
     public static string YES => Placeholder.Name();
-    public static string yes => Placeholder.Name();
+    public static string yes => ExcelExportService.YES;
     public static string yes_en => Placeholder.Name();
     public static string yes_gj => Placeholder.Name();
 }

@@ -5,6 +5,7 @@ using System.Windows;
 using Microsoft.Win32;
 using PelvaVan.Models;
 using PelvaVan.Services;
+using Licensing = PelvaVan.Services.Licensing;
 
 namespace PelvaVan.Views;
 
@@ -104,7 +105,7 @@ public static class Dialogs
 	/// </summary>
 	static bool Run(CommonDialog d) => (Owner != null ? d.ShowDialog(Owner) : d.ShowDialog()) == true;
 
-	public static string? OpenFile(string filter, string? title = null, string? initialFolder = null)
+	public static string? OpenFile(string? title, string filter, string? initialFolder = null)
 	{
 		var d = new OpenFileDialog { Filter = L.T(filter), Title = L.T(title ?? "Choose a file") };
 		// A missing folder is ignored and the dialog keeps its own starting folder.
@@ -112,7 +113,7 @@ public static class Dialogs
 		return Run(d) ? d.FileName : null;
 	}
 
-	public static string? SaveFile(string filter, string fileName, string? title = null)
+	public static string? SaveFile(string? title, string fileName, string filter)
 	{
 		var d = new SaveFileDialog { Filter = L.T(filter), FileName = fileName, Title = L.T(title ?? "Save a file") };
 		return Run(d) ? d.FileName : null;

@@ -237,7 +237,7 @@ public partial class GraceView : UserControl, IPage
             // memory that was never saved.
             var before = Papers.Select(p => p.Grace).ToArray();
             foreach (var p in Papers) p.Grace = grace.TryGetValue(p.SubjectId, out var g) ? g : 0;
-            string? komp = GraceMarks.Check(Papers, checkAllFailed: false);
+            string? komp = GraceMarks.Check(Papers, complete: false);
             if (komp == null)
             {
                 // A save exception is handled like a rule refusal: the message goes to Rejected

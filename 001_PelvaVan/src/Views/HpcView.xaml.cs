@@ -466,12 +466,12 @@ public partial class HpcView : UserControl, IPage
             var strengths = record.Strengths(n);
             var improvements = record.Improvements(n);
             inner.Children.Add(MultiSelect(Loc.T("hpc.tickPerformance"),
-                bank.StatementsFor(n, strengths: true).Select(s => (s.Id, s.For(Girl))),
+                bank.StatementsFor(n, strength: true).Select(s => (s.Id, s.For(Girl))),
                 strengths,
                 ids => { record.SetStrengths(n, ids); Save(); },
                 expanded: false));
             inner.Children.Add(MultiSelect(Loc.T("hpc.tickImprove"),
-                bank.StatementsFor(n, strengths: false).Select(s => (s.Id, s.For(Girl))),
+                bank.StatementsFor(n, strength: false).Select(s => (s.Id, s.For(Girl))),
                 improvements,
                 ids => { record.SetImprovements(n, ids); Save(); },
                 expanded: false));

@@ -62,6 +62,42 @@ public sealed partial class MessageWindow : Window
     /// <summary>The zero-based index of the button the user clicked (-1 if closed without one).</summary>
     public int Result { get; private set; } = -1;
 
+    private MessageWindow(string message, Kind kind, string[] buttons, int defaultIndex, int cancelIndex, int dangerIndex)
+    {
+        InitializeComponent();
+        Title = ajf.atd.ba();
+        MessageText.Text = message;
+        var (icon, hex) = kind switch
+        {
+            Kind.Success => ("✔", "#2E7D32"),
+            Kind.Question => ("?", "#1565C0"),
+            Kind.Warning => ("⚠", "#EF6C00"),
+            Kind.Error => ("✖", "#C62828"),
+            _ => ("ℹ", "#1565C0"),
+        };
+        IconText.Text = icon;
+        IconText.Foreground = Strip.Background = Brush(hex);
+        for (int i = 0; i < buttons.Length; i++)
+        {
+            int index = i;
+            var b = new Button
+            {
+                Content = buttons[i],
+                Margin = new Thickness(8, 0, 0, 0),
+                IsDefault = i == defaultIndex,
+                IsCancel = i == cancelIndex,
+                Style = i == defaultIndex && i != dangerIndex ? PurpleButtonStyle() : (Style)FindResource(ajf.atd.DS()),
+            };
+            // The destructive choice is red, whatever else it is.
+            if (i == dangerIndex) { b.Background = b.BorderBrush = Brush("#C62828"); b.Foreground = Brushes.White; }
+            b.Click += (_, _) => { Result = index; Close(); };
+            ButtonPanel.Children.Add(b);
+        }
+        // With no cancel button, Esc closes with -1.
+        if (cancelIndex < 0)
+            KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Escape) Close(); };
+    }
+
     /// <summary>
     /// Builds a new Style on each call; nothing is cached.
     /// </summary>

@@ -131,7 +131,7 @@ public partial class PromotionView : UserControl, IPage
         // Session and context are touched only when the class actually changes.
         if (c.Std != Session.Std || c.Div != Session.Div)
         {
-            Session.SetQuiet(classVal: c.Std, divVal: c.Div);
+            Session.SetQuiet(std: c.Std, div: c.Div);
             MainWindow.Current?.LoadContext();
         }
         LoadGrid();
@@ -231,7 +231,7 @@ public partial class PromotionView : UserControl, IPage
         if (Dialogs.Confirm(ajf.atd.TW() + promoted + ajf.atd.Tw() + AcademicYear.Text(newYearId) +
                             ajf.atd.TX() + AcademicYear.Text(newYearId) + ajf.atd.Tx()))
         {
-            Session.Set(yearVal: newYearId);
+            Session.Set(yearId: newYearId);
             MainWindow.Current?.LoadContext();
         }
     }

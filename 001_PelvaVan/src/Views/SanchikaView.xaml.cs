@@ -150,7 +150,7 @@ public partial class SanchikaView : UserControl, IPage
         ButtonBar.Children.Clear();
         string[] marks = _group.IsRating
             ? [GradeScale.SAsterisk, GradeScale.A, GradeScale.B]
-            : [GradeScale.APlus, GradeScale.A];
+            : [GradeScale.APlus, SanchikaItems.No];
         foreach (var mark in marks)
         {
             var b = new Button

@@ -59,7 +59,7 @@ public static class SchoolActions
             " — जोड़ते समय यह ज़रूर देखते हैं, ताकि गलत ठिकाने न ठहर जाएँ।");
         // A null answer means the user cancelled. The package stays as it was.
         if (name == null) return false;
-        p.SetSchool(name.Value.name, name.Value.udise);
+        p.SetSchool(name.Value.Udise, name.Value.Name);
         return true;
     }
 
@@ -146,7 +146,7 @@ public static class SchoolActions
                         "\n\nजो यहाँ अभी कम है, उसके लिए यही रिकॉर्ड इस्तेमाल होंगे — क्या लेना है, यह वही कहेगा जो कार्ड पर लिखा है।")) return Outcome.None;
                 // Only reached when the package had no valid code. Stamping it with the current
                 // code makes what is brought in match this school.
-                if (p.Udise != current) p.SetSchool(current);     // a bare backup carries none — here it is, keep the record tidy
+                if (p.Udise != current) p.SetSchool(current, p.Name ?? "");     // a bare backup carries none — here it is, keep the record tidy
                 Mouse.OverrideCursor = Cursors.Wait;
                 // The wait cursor stays on through the import. The finally block clears it on
                 // every exit.

@@ -382,6 +382,9 @@ public partial class SettingsView : UserControl, IPage
     void RefreshAll() { GradeCalc.Reload(); Session.Load(); MainWindow.Current?.LoadContext(); MainWindow.Current?.RefreshSchool(); Reload(); Session.RaiseChanged(); }
 
     // ---------- mark-sheet colour ----------
+    const string HEADFOOT_GRAY = "#546E7A", HEADFOOT_BLUE = "#1565C0", HEADFOOT_ROSE = "#C2185B", HEADFOOT_GREEN = "#2E7D32",
+        HEADFOOT_ORANGE = "#EF6C00", HEADFOOT_PURPLE = "#6A1B9A", HEADFOOT_TEAL = "#00796B";
+
     static readonly (string Name, string Hex)[] _accents =
     {
         (U.T("settings.reportcolour.gray"), HEADFOOT_GRAY), (U.T("settings.reportcolour.blue"), HEADFOOT_BLUE),

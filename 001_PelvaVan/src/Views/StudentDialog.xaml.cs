@@ -19,7 +19,7 @@ public partial class StudentDialog : Window
   private bool hasExtra;
   private string originalRegno;
 
-  public StudentDialog(Student? student)
+  public StudentDialog(Student? student = null)
   {
     InitializeComponent();
     add = student == null;
@@ -38,12 +38,12 @@ public partial class StudentDialog : Window
     CmbReligion.ItemsSource = new[] { "Hindu", "Muslim", "Christian", "Sikh", "Buddhism", "Jain" };
     CmbHandicap.ItemsSource = new[] { "Yes", "No" };
     CmbBpl.ItemsSource = new[] { "Yes", "No" };
-    CmbMedium.ItemsSource = new[] { "" }.Concat(NoteBank.Mediums.Select(m => m.Label)).ToList();
+    CmbMedium.ItemsSource = new[] { "" }.Concat(NoteBank.Mediums.Select(m => m.Name)).ToList();
     string? mid = student == null ? null : NoteBank.StudentMedium(student.StudentID);
     // Index 0 is the blank "no medium" entry, so a stored medium maps to 1 + its position in
     // NoteBank.Mediums. For example, a match at position 2 selects index 3. A stored value not in
     // the list gives FindIndex -1, which is clamped to 0 and selects the first real medium.
-    CmbMedium.SelectedIndex = mid == null ? 0 : 1 + Math.Max(0, Array.FindIndex(NoteBank.Mediums, m => m.Value == mid));
+    CmbMedium.SelectedIndex = mid == null ? 0 : 1 + Math.Max(0, Array.FindIndex(NoteBank.Mediums, m => m.Code == mid));
 
     s = student ?? NewStudent();
     // The value is trimmed to match the trimmed text that Validate compares it with.
@@ -288,7 +288,7 @@ public partial class StudentDialog : Window
       }
       // This reverses the mapping used in the constructor. Index 0 (blank) or -1 (nothing
       // selected) stores null, and index n stores Mediums[n - 1].
-      NoteBank.SetStudentMedium(s.StudentID, CmbMedium.SelectedIndex <= 0 ? null : NoteBank.Mediums[CmbMedium.SelectedIndex - 1].Value);
+      NoteBank.SetStudentMedium(s.StudentID, CmbMedium.SelectedIndex <= 0 ? null : NoteBank.Mediums[CmbMedium.SelectedIndex - 1].Code);
 
       // personal details are stored only once there is something to store
       if (hasExtra || AnyExtra())

@@ -116,7 +116,7 @@ public static class ExcelExport
     {
         name = L.T(name); title = L.T(title); sub = L.T(sub);
         headers = headers.Select(L.T).ToList();
-        var ws = wb.AddWorksheet(SheetNames.Unique(wb, name));
+        var ws = wb.AddWorksheet(ExcelExportService.ShNm(wb, name));
         int last = headers.Count;
         var t = ws.Range(1, 1, 1, last).Merge(); t.Value = title;
         t.Style.Font.SetBold().Font.SetFontSize(14).Font.SetFontColor(Green);
@@ -319,7 +319,7 @@ public static class ExcelExport
     }
 
     /// <summary>Subjects shown for a std plus the subjects 10..13.</summary>
-    internal static List<Subject> SubjectsFor(int std)
+    internal static List<Subject> NoteSubjects(int std)
     {
         // Subjects below 10 appear only when listed for this std. IDs 10 to 13 are always kept,
         // and IDs above 13 are always dropped.
@@ -330,7 +330,7 @@ public static class ExcelExport
 
     static void NotesSheet(XLWorkbook wb, ClassKey k, List<string[]> reg)
     {
-        var subs = SubjectsFor(k.Std);
+        var subs = NoteSubjects(k.Std);
         var headers = new List<string> { S.Id, S.RollNo, S.StudentName, S.StudGender };
         headers.AddRange(subs.Select(x => x.Name));
         var widths = new List<double> { 12, 8, 28, 8 };

@@ -87,7 +87,7 @@ public static class Activation
             {
                 // Blank lines and lines starting with '#' are dropped, and the rest are joined
                 // into one base64 string.
-                var base64 = string.Concat(Db.ReadText(Trust.PublicKey).Split('\n')
+                var base64 = string.Concat(Db.Script(Trust.PublicKey).Split('\n')
                     .Select(l => l.Trim())
                     .Where(l => l.Length > 0 && !l.StartsWith('#')));
                 _publicKey = base64.Length == 0 ? [] : Convert.FromBase64String(base64);
@@ -259,13 +259,12 @@ public static class Activation
                     "हा codes इतर PC साठी आहे. येथे मजकूर कोड code योग्य आहे. Perpetual codes आणि multiple machines साठी customer care चा संपर्क करा.");
 
             // Signed codes are stored with no year, because the code carries its own. A duplicate
-            // is ignored by ON CONFLICT, so entering the same code again still reports success.
+            // is ignored (OR IGNORE), so entering the same code again still reports success.
             using (var cn = Db.Connect())
                 cn.Execute(
                     """
-                    INSERT INTO activation_codes(year_id, code, mode, entered_at, kind)
+                    INSERT OR IGNORE INTO activation_codes(year_id, code, mode, entered_at, kind)
                     VALUES(NULL, @code, 'Paid', @at, @kind)
-                    ON CONFLICT(COALESCE(udise,''), COALESCE(issued_for,''), code) DO NOTHING
                     """,
                     new { code = SignedCode.Format(ParseSigned(code).Signed, ParseSigned(code).Sig), kind = signed.Kind.ToString(), at = DateTime.Now.ToString("o") });
 
@@ -302,9 +301,8 @@ public static class Activation
         using (var cn = Db.Connect())
             cn.Execute(
                 """
-                INSERT INTO activation_codes(year_id, code, mode, entered_at)
+                INSERT OR IGNORE INTO activation_codes(year_id, code, mode, entered_at)
                 VALUES(@y, @code, 'Paid', @at)
-                ON CONFLICT(COALESCE(udise,''), COALESCE(issued_for,''), code) DO NOTHING
                 """,
                 new { y = yearId, code, at = DateTime.Now.ToString("o") });
 

@@ -1,0 +1,32 @@
+using System.Net;
+using System.Text;
+using PelvaVan.Models;
+
+namespace PelvaVan.Reports;
+
+/// <summary>The student-number column and the grade counts under the result sheet.</summary>
+internal static class ResultSheetSummary
+{
+    // The general-register number, when it is a number.
+    public static int? StudentNumber(ReportData d, Student s, int sem) => int.TryParse(s.RegNo, out var n) ? n : null;
+
+    /// <summary>Students per grade in each taught subject, then overall; the last cell counts the graded ones.</summary>
+    public static void Append(StringBuilder sb, ReportData d, int sem, List<Student> students, List<Subject> subjects)
+    {
+        var grades = d.Grades.OrderByDescending(g => g.marks).ToList();
+        sb.Append("<table class=\"summary\"><tr><th></th>");
+        foreach (var g in grades) sb.Append($"<th>{WebUtility.HtmlEncode(g.gradeText)}</th>");
+        sb.Append("<th>एकूण</th></tr>");
+        foreach (var s in subjects.Where(s => d.Teaches(s.SubjectID)))
+            Row(sb, s.Name, grades, students.Select(st => d.Mark(sem, st.StudentID, s.SubjectID)?.Grd).ToList());
+        Row(sb, "एकूण", grades, students.Select(st => d.Overall(sem, st.StudentID).Percent is double p ? d.GradeFor(p) : null).ToList());
+        sb.Append("</table>");
+    }
+
+    static void Row(StringBuilder sb, string name, List<Grade> grades, List<int?> got)
+    {
+        sb.Append($"<tr><td>{WebUtility.HtmlEncode(name)}</td>");
+        foreach (var g in grades) sb.Append($"<td class=\"c\">{got.Count(x => x == g.ID)}</td>");
+        sb.Append($"<td class=\"c\">{got.Count(x => x != null)}</td></tr>");
+    }
+}

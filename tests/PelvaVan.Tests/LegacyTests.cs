@@ -1,0 +1,138 @@
+using System.Data;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using Dapper;
+using PelvaVan.Data;
+using PelvaVan.Services;
+
+namespace PelvaVan.Tests;
+
+/// <summary>The old Access file: the 002_part reader (Mono, mdbtools stand-in), AccessImporter, LegacyFinder.</summary>
+public class LegacyTests
+{
+    /// <summary>../shared/testdata/legacy-sample.accdb beside the repository (see its README).</summary>
+    static string Sample([CallerFilePath] string me = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(me)!, "../../../shared/testdata/legacy-sample.accdb"));
+
+    /// <summary>A copy of the sample with page 91, a data page of tblPupils, zeroed.</summary>
+    static string Damaged()
+    {
+        var file = Path.Combine(TestDb.Folder(), "damaged.accdb");
+        File.Copy(Sample(), file);
+        using var s = File.OpenWrite(file);
+        s.Position = 91 * 4096;
+        s.Write(new byte[4096]);
+        return file;
+    }
+
+    /// <summary>Runs the reader as AccessImporter does; its exit code and the DataSet it wrote.</summary>
+    static (int Code, DataSet Data) Read(string file)
+    {
+        var xml = Path.Combine(TestDb.Folder(), "out.xml");
+        var run = new ProcessStartInfo("mono") { RedirectStandardError = true };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "DrarinixAccessReader.exe"), file, xml }) run.ArgumentList.Add(a);
+        using var p = Process.Start(run)!;
+        p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        var ds = new DataSet();
+        if (p.ExitCode == 0) ds.ReadXml(xml, XmlReadMode.ReadSchema);
+        return (p.ExitCode, ds);
+    }
+
+    static DataRow Log(DataSet ds, string table) =>
+        ds.Tables["__drarinix_log"]!.Select().Single(r => (string)r["table"] == table);
+
+    [Fact]
+    public void Reader_writes_every_tbl_table_with_typed_values_and_skips_the_others()
+    {
+        var (code, ds) = Read(Sample());
+
+        Assert.Equal(0, code);
+        Assert.Equal(new[] { "tblPupils", "tblClasses", "tblLog", "__drarinix_log" }, ds.Tables.Cast<DataTable>().Select(t => t.TableName));
+        var pupils = ds.Tables["tblPupils"]!;
+        Assert.Equal(300, pupils.Rows.Count);
+        Assert.Equal(new object[] { 1, "Pupil 1 ä", new DateTime(2010, 2, 2), 13.5m, false, (short)1, "note \"1\", line\nsecond" }, pupils.Rows[0].ItemArray);
+        Assert.Equal(DBNull.Value, pupils.Rows[6]["Notes"]);
+        Assert.Equal(3, ds.Tables["tblClasses"]!.Rows.Count);
+        Assert.Equal(DBNull.Value, ds.Tables["tblLog"]!.Rows[1]["At"]);
+        Assert.Equal(0, Log(ds, "tblPupils")["bad"]);
+    }
+
+    [Fact]
+    public void Damaged_page_is_salvaged_from_both_ends_and_logged()
+    {
+        var (code, ds) = Read(Damaged());
+
+        Assert.Equal(0, code);
+        var ids = ds.Tables["tblPupils"]!.Select().Select(r => (int)r["ID"]).ToList();
+        Assert.Equal(262, ids.Count);
+        Assert.Contains(1, ids);
+        Assert.Contains(300, ids);
+        Assert.True((int)Log(ds, "tblPupils")["bad"] >= 1);
+        Assert.Equal(0, Log(ds, "tblClasses")["bad"]);
+    }
+
+    [Fact]
+    public void Missing_or_non_access_file_exits_with_code_3()
+    {
+        var junk = Path.Combine(TestDb.Folder(), "junk.accdb");
+        File.WriteAllText(junk, "not an Access file");
+
+        Assert.Equal(3, Read(junk).Code);
+        Assert.Equal(3, Read(Path.Combine(TestDb.Folder(), "missing.accdb")).Code);
+    }
+
+    [Fact]
+    public void Import_copies_shared_columns_into_the_table_without_tbl_and_reports_each_table()
+    {
+        TestDb.Fresh();
+        using (var c = Db.Connect())
+            c.Execute("CREATE TABLE Pupils (ID INTEGER PRIMARY KEY, Name TEXT, Fee REAL, Town TEXT); INSERT INTO Pupils VALUES (1, 'old', 0, 'here')");
+
+        var lines = AccessImporter.Import(Damaged()).ToList();
+
+        Assert.Equal(3, lines.Count);
+        Assert.Contains("tblPupils: 262 rows brought in, 1 damaged", lines);
+        Assert.Contains("tblLog: 0 rows brought in, 0 damaged", lines);
+        using var db = Db.Connect();
+        Assert.Equal(262, db.ExecuteScalar<long>("SELECT COUNT(*) FROM Pupils"));
+        // a row with the same key replaces ours whole
+        Assert.Equal(("Pupil 1 ä", 13.5, (string?)null), db.QuerySingle<(string, double, string?)>("SELECT Name, Fee, Town FROM Pupils WHERE ID = 1"));
+    }
+
+    [Fact]
+    public void Import_of_an_unreadable_file_throws_the_readers_message()
+    {
+        TestDb.Fresh();
+        Assert.Throws<InvalidOperationException>(() => AccessImporter.Import(Path.Combine(TestDb.Folder(), "missing.accdb")));
+    }
+
+    [Fact]
+    public void Finder_ranks_existing_files_first_newest_first_and_flags_a_logged_one_best()
+    {
+        // The file name and folder patterns are hidden strings: here their placeholders gL and gq.
+        var dir = TestDb.Folder();
+        string At(params string[] parts)
+        {
+            var f = Path.Combine(new[] { dir }.Concat(parts).ToArray());
+            Directory.CreateDirectory(Path.GetDirectoryName(f)!);
+            return f;
+        }
+        var logged = At("gq", "gL");
+        var gone = At("gone", "gL");
+        var scanned = At("gq", "gq", "gL");
+        File.WriteAllText(logged, "");
+        File.WriteAllText(scanned, "");
+        var log = At("log.txt");
+        File.WriteAllLines(log, new[] { $"2024-06-09 10:00 | {logged} | x", $"2024-06-01 10:00 | {gone} | x", $"2024-06-01 10:00 | {logged} | x" });
+
+        var known = LegacyFinder.ReadLog(log, "u1", "y1");
+        var all = LegacyFinder.Merge(known, LegacyFinder.SearchFolders(new List<DirectoryInfo> { new(dir) }, null, CancellationToken.None));
+
+        Assert.Equal(new[] { scanned, logged, gone }, all.Select(f => f.Path));
+        Assert.Equal(new DateTime(2024, 6, 1, 10, 0, 0), all[1].When);
+        Assert.Equal(logged, all.Single(f => f.Best).Path);
+        Assert.Equal(LegacyFinder.Source.Used, all[1].Source);
+        Assert.False(all[2].Exists);
+    }
+}
