@@ -5,58 +5,107 @@ using PelvaVan.Services;
 
 namespace PelvaVan.Tests;
 
+/// <summary>The report centre's job: a class entered through the repositories, ReportDataLoader.Load,
+/// then every catalogue report's HTML.</summary>
 public class ReportTests
 {
-    [Fact]
-    public void Draft()
+    static readonly int Year = AcademicYear.IdFor(DateTime.Today);
+    static readonly string[] Names = ["Asha Patil", "Ravi More", "Neha Jadhav"];
+    static readonly int[] Fe = [185, 150, 110];
+
+    // Every subject, out of 600: FE1 p, FE6 (the test) p - 1 and SE1 p + 3, each out of 200.
+    static int Part(int i, int sem) => Fe[i] + sem - 1;
+    static int Tet(int i, int sem) => 3 * Part(i, sem) + 2;
+
+    /// <summary>Three students with marks in every subject of both terms, notes and attendance.</summary>
+    static ReportData Seed(int std)
     {
-        TestDb.Fresh();
-        int y = AcademicYear.IdFor(DateTime.Today), std = 5, div = 1;
-        LookupRepo.SaveSchool(new School { SchoolName = "Model School", UDISE = "27000000009" });
-        var t = new Teacher { TeacherName = "Class Teacher", YearID = y, Gender = 1 };
+        var t = new Teacher { TeacherName = "Class Teacher", YearID = Year, Gender = 2 };
         LookupRepo.SaveTeacher(t);
-        LookupRepo.SaveStdDiv(new StdDiv { YearID = y, Std = std, Div = div, DivLabel = "A", TeacherID_1 = t.TeacherID, TeacherID_2 = t.TeacherID });
-        var names = new[] { "Asha Patil", "Ravi More", "Neha Jadhav" };
-        for (int i = 0; i < names.Length; i++)
-            StudentRepo.Insert(new Student { YearID = y, Std = std, Div = div, RegNo = (i + 1).ToString(), StudentName = names[i], RollNo1 = i + 1, RollNo2 = i + 1, Gender = i % 2 + 1, CastCat = 1, BirthDate = "2015-06-0" + (i + 1) });
-        var wd = LookupRepo.WorkingDays(y); wd.Months = [20, 22, 24, 20, 18, 21, 22, 20, 23, 22, 20, 10]; LookupRepo.SaveWorkingDays(wd);
+        LookupRepo.SaveStdDiv(new StdDiv { YearID = Year, Std = std, Div = 1, DivLabel = "A", TeacherID_1 = t.TeacherID, TeacherID_2 = t.TeacherID });
+        for (int i = 0; i < Names.Length; i++)
+            StudentRepo.Insert(new Student { YearID = Year, Std = std, Div = 1, RegNo = $"{std}0{i + 1}", StudentName = Names[i], RollNo1 = i + 1, RollNo2 = i + 1,
+                                             Gender = i % 2 + 1, CastCat = 9, BirthDate = $"2012-06-1{i}" });
         for (int sem = 1; sem <= 2; sem++)
         {
             foreach (var sub in LookupRepo.SubjectsFor(std))
             {
-                var max = EvaluationRepo.SuggestMax(y, std, div, sem, sub.SubjectID);
-                max.Parts = new int?[11]; max.FE1 = 100; max.SE1 = 100;
+                var max = EvaluationRepo.SuggestMax(Year, std, 1, sem, sub.SubjectID);
+                max.Parts = new int?[11]; max.FE1 = max.FE6 = max.SE1 = 200;
                 EvaluationRepo.SaveMax(max);
-                foreach (var (st, e) in EvaluationRepo.LoadClass(y, std, div, sem, sub.SubjectID))
+                foreach (var (st, e) in EvaluationRepo.LoadClass(Year, std, 1, sem, sub.SubjectID))
                 {
-                    e!.FE1 = 90 + st.RollNo1; e.SE1 = 50 + sem * 10;
+                    int p = Part(st.RollNo1!.Value - 1, sem);
+                    (e!.FE1, e.FE6, e.SE1) = (p, p - 1, p + 3);
                     EvaluationRepo.Save(e, max);
                 }
             }
-            foreach (var (st, n) in NoteRepo.LoadClass(y, std, div, sem))
+            foreach (var (_, n) in NoteRepo.LoadClass(Year, std, 1, sem))
             {
-                for (int c = 1; c <= 13; c++) n.Set(c, "note" + c);
+                for (int c = 1; c <= DesNote.Count; c++) n.Set(c, "छान प्रगती");
                 NoteRepo.SaveCells(n, []);
             }
         }
-        foreach (var p in AttendanceRepo.LoadClass(y, std, div, 1))
+        foreach (var (st, p) in AttendanceRepo.LoadClass(Year, std, 1, 1))
         {
-            p.Presenty.Months = [18, 20, 22, 19, 17, 20, 21, 19, 22, 21, 19, 9];
-            AttendanceRepo.Upsert(p.Presenty);
+            p.Months = [20, 22, 24, 20, 18, 21, 22, 20, 23, 22, 20, st.RollNo1 * 3];
+            AttendanceRepo.Upsert(p);
         }
-        var d = ReportDataLoader.Load(y, std, div, 2);
-        var outDir = "/tmp/rep"; 
+        return ReportDataLoader.Load(Year, std, 1, 2);
+    }
+
+    /// <summary>What a page may show of student i's marks: a part, a term or year total, a grade.</summary>
+    static IEnumerable<string> Marks(int i) => new[] { 1, 2 }.SelectMany(sem => new[]
+    {
+        Part(i, sem), Part(i, sem) - 1, Part(i, sem) + 3, Tet(i, sem), Tet(i, 1) + Tet(i, 2)
+    }.Select(m => m.ToString()).Append(GradeCalc.GradeText(GradeCalc.GradeFor(Math.Round(Tet(i, sem) / 6.0)))));
+
+    [Fact]
+    public void EveryCatalogueReport_ShowsTheSeededClass_AndTheLoaderTotalsIt()
+    {
+        TestDb.Fresh();
+        LookupRepo.SaveSchool(new School { SchoolName = "Model School", UDISE = "27000000009" });
+        var wd = LookupRepo.WorkingDays(Year);
+        wd.Months = [20, 22, 24, 20, 18, 21, 22, 20, 23, 22, 20, 10];
+        LookupRepo.SaveWorkingDays(wd);
+        // The completion certificate is for one class and the holistic card for the first two.
+        var d = Seed(CompletionCertificateReport.ForStd);
+        var young = Seed(2);
+
+        // Loader: both terms' rosters and marks, the totals over the subjects, the attendance.
+        Assert.Equal(Names, d.StudentsFor(1).Select(s => s.StudentName));
+        var asha = d.Students[0];
+        int marked = d.Subjects.Count(s => d.MaxFor(2, s.SubjectID) != null);
+        Assert.Equal((Tet(0, 2) * marked, 600 * marked, 93.33), d.Overall(2, asha.StudentID));
+        Assert.Equal((Tet(2, 1) * marked, 600 * marked, 55.33), d.Overall(1, d.Students[2].StudentID));
+        Assert.Equal((Tet(0, 1) + Tet(0, 2)) * marked, AnnualCombined.OverallResult(d, asha).Obtained);
+        Assert.Equal(232 + 3, AnnualResultSheetReport.AttendanceDays(d, asha));
+        Assert.Equal(242, d.WorkingDays.Months.Sum());
+
+        // Count tables name no student; cards, lists and certificates without marks show none.
+        Type[] counts = [typeof(AnnualCoverReport), typeof(CasteGradeTableReport), typeof(CasteSubjectGradeAbstractReport), typeof(EnrolmentReport),
+                         typeof(GradeSummaryReport), typeof(OverallGradeAbstractReport), typeof(SchoolResultSummaryReport), typeof(SchoolSubjectSummaryReport),
+                         typeof(SubjectGradeAbstractReport), typeof(SubjectGradeTableReport)];
+        Type[] unmarked = [typeof(AgeListReport), typeof(AttendanceReport), typeof(BlankListReport), typeof(BonafideReport), typeof(HeightWeightReport),
+                           typeof(IdCardModernReport), typeof(IdCardReport), typeof(MonthlyRegisterReport), typeof(SanchikaCoverReport), typeof(StudentListReport),
+                           typeof(SubjectNotesRegisterReport), typeof(HpcReport)];
         foreach (var r in ReportCatalog.All)
         {
-            var o = new ReportOptions { BothSemesters = r.SupportsBothSemesters, WithCover = r.SupportsCover, AngledHeaders = r.UsesAngled, ShowTotals = r.UsesTotals, Purpose = r.UsesPurpose ? BonafideReport.Purposes[0] : null, CoverStyle = 1 };
-            var ids = r.PerStudent ? d.Students.Select(s => s.StudentID).ToArray() : [null];
-            foreach (var id in ids)
+            var data = r is HpcReport ? young : d;
+            var o = new ReportOptions { BothSemesters = r.SupportsBothSemesters, WithCover = r.SupportsCover, Detailed = r.UsesDetailed, ShowPercent = r.UsesPercent,
+                                        AngledHeaders = r.UsesAngled, ShowTotals = r.UsesTotals, Purpose = r.UsesPurpose ? BonafideReport.Purposes[0] : null, CoverStyle = 1 };
+            foreach (var s in r.PerStudent ? data.Students : [null])
             {
-                o.StudentId = id;
-                string html;
-                try { html = r.BuildHtml(d, o); }
-                catch (Exception ex) { File.AppendAllText(outDir + "/errors.txt", r.GetType().Name + ": " + ex + "\n\n"); continue; }
-                File.WriteAllText($"{outDir}/{r.GetType().Name}_{id?.Replace('|','_')}.html", html);
+                o.StudentId = s?.StudentID;
+                var html = r.BuildHtml(data, o);
+                File.WriteAllText($"/tmp/rep/{r.GetType().Name}_{s?.RollNo1}.html", html);
+                if (counts.Contains(r.GetType())) continue;
+                for (int i = 0; i < Names.Length; i++)
+                {
+                    if (s != null && s.StudentName != Names[i]) continue;
+                    Assert.True(html.Contains(Names[i]), $"{r.GetType().Name} lacks {Names[i]}");
+                    Assert.True(unmarked.Any(u => u.IsInstanceOfType(r)) || Marks(i).Any(html.Contains), $"{r.GetType().Name} lacks a mark of {Names[i]}");
+                }
             }
         }
     }
