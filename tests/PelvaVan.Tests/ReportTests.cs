@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using PelvaVan.Data;
 using PelvaVan.Models;
 using PelvaVan.Reports;
@@ -11,7 +12,7 @@ public class ReportTests
 {
     static readonly int Year = AcademicYear.IdFor(DateTime.Today);
     static readonly string[] Names = ["Asha Patil", "Ravi More", "Neha Jadhav"];
-    static readonly int[] Fe = [185, 150, 110];
+    static readonly int[] Fe = [175, 160, 110];
 
     // Every subject, out of 600: FE1 p, FE6 (the test) p - 1 and SE1 p + 3, each out of 200.
     static int Part(int i, int sem) => Fe[i] + sem - 1;
@@ -54,11 +55,12 @@ public class ReportTests
         return ReportDataLoader.Load(Year, std, 1, 2);
     }
 
-    /// <summary>What a page may show of student i's marks: a part, a term or year total, a grade.</summary>
-    static IEnumerable<string> Marks(int i) => new[] { 1, 2 }.SelectMany(sem => new[]
+    /// <summary>What a page may show of student i's marks: a part, a term or year total; on the student's own
+    /// card also the grade (class sheets list every grade in their legends).</summary>
+    static IEnumerable<string> Marks(int i, bool own) => new[] { 1, 2 }.SelectMany(sem => new[]
     {
         Part(i, sem), Part(i, sem) - 1, Part(i, sem) + 3, Tet(i, sem), Tet(i, 1) + Tet(i, 2)
-    }.Select(m => m.ToString()).Append(GradeCalc.GradeText(GradeCalc.GradeFor(Math.Round(Tet(i, sem) / 6.0)))));
+    }.Select(m => m.ToString()).Concat(own ? [GradeCalc.GradeText(GradeCalc.GradeFor(Math.Round(Tet(i, sem) / 6.0)))] : []));
 
     [Fact]
     public void EveryCatalogueReport_ShowsTheSeededClass_AndTheLoaderTotalsIt()
@@ -76,11 +78,19 @@ public class ReportTests
         Assert.Equal(Names, d.StudentsFor(1).Select(s => s.StudentName));
         var asha = d.Students[0];
         int marked = d.Subjects.Count(s => d.MaxFor(2, s.SubjectID) != null);
-        Assert.Equal((Tet(0, 2) * marked, 600 * marked, 93.33), d.Overall(2, asha.StudentID));
+        Assert.Equal((Tet(0, 2) * marked, 600 * marked, 88.33), d.Overall(2, asha.StudentID));
         Assert.Equal((Tet(2, 1) * marked, 600 * marked, 55.33), d.Overall(1, d.Students[2].StudentID));
         Assert.Equal((Tet(0, 1) + Tet(0, 2)) * marked, AnnualCombined.OverallResult(d, asha).Obtained);
-        Assert.Equal(232 + 3, AnnualResultSheetReport.AttendanceDays(d, asha));
+        Assert.Equal((104.0, 232.0 + 3), (d.Attendance[asha.StudentID].sem1, d.Attendance[asha.StudentID].total));
         Assert.Equal(242, d.WorkingDays.Months.Sum());
+        // Months under 75 % of the working days are marked: May, 3 and 6 of 10 but not 9; the sheet takes the colour.
+        var att = new AttendanceReport().BuildHtml(d, new() { Accent = "#123456" });
+        Assert.Equal(2, Regex.Count(att, Regex.Escape(ajf.atd.YO())));
+        Assert.Contains("border-bottom:2px solid #123456", att);
+        // The class register is a Marathi page with the school's footer.
+        var register = new NondvahiReport().BuildHtml(d, new());
+        Assert.Contains("<html lang=\"mr\">", register);
+        Assert.Contains("Model School   — UDISE 27000000009", register);
 
         // Count tables name no student; cards, lists and certificates without marks show none.
         Type[] counts = [typeof(AnnualCoverReport), typeof(CasteGradeTableReport), typeof(CasteSubjectGradeAbstractReport), typeof(EnrolmentReport),
@@ -98,13 +108,12 @@ public class ReportTests
             {
                 o.StudentId = s?.StudentID;
                 var html = r.BuildHtml(data, o);
-                File.WriteAllText($"/tmp/rep/{r.GetType().Name}_{s?.RollNo1}.html", html);
                 if (counts.Contains(r.GetType())) continue;
                 for (int i = 0; i < Names.Length; i++)
                 {
                     if (s != null && s.StudentName != Names[i]) continue;
                     Assert.True(html.Contains(Names[i]), $"{r.GetType().Name} lacks {Names[i]}");
-                    Assert.True(unmarked.Any(u => u.IsInstanceOfType(r)) || Marks(i).Any(html.Contains), $"{r.GetType().Name} lacks a mark of {Names[i]}");
+                    Assert.True(unmarked.Any(u => u.IsInstanceOfType(r)) || Marks(i, s != null).Any(html.Contains), $"{r.GetType().Name} lacks a mark of {Names[i]}");
                 }
             }
         }

@@ -219,7 +219,7 @@ public static class L
             // 1. Load the shipped dictionary first so later loads can override entries.
             using (var res = Assembly.GetExecutingAssembly().GetManifestResourceStream(
                        Assembly.GetExecutingAssembly().GetManifestResourceNames()
-                              .FirstOrDefault(n => n.EndsWith("mr-en.tsv")) ?? ""))
+                              .FirstOrDefault(n => n.EndsWith("mr-en.tsv")) ?? "mr-en.tsv"))
             {
                 if (res != null) Load(new StreamReader(res, Encoding.UTF8), exact, rules, en);
             }

@@ -162,9 +162,9 @@ public static class NoteBank
     {
         using var cn = Db.Connect();
         return cn.Query<(string, string)>(
-            @"SELECT t.enrollment_id, t.value FROM roster_facts t
-              WHERE t.year_tag=@yearId AND t.class_tag=@std AND t.div_tag=@div
-                AND t.key='StudentLiveryStyle' AND t.source='import'",
+            @"SELECT t.teacher_id, t.value FROM roster_facts t
+              WHERE t.teacher_id IN (SELECT StudentID FROM drarinix_students WHERE YearID=@yearId AND Std=@std AND Div=@div)
+                AND t.key='note_medium' AND t.source='import' AND t.value IS NOT NULL",
             new { yearId, std, div })
             .ToDictionary(x => x.Item1, x => x.Item2);
     }
@@ -199,7 +199,7 @@ public static class NoteBank
         // (sem 0).
         var semFilter = sem == 0 ? "" : " AND sem IN (0, @sem)";
         return cn.Query<NoteBankEntry>(
-            $"SELECT * FROM notes WHERE col=@col AND lang=@lang{semFilter} "
+            $"SELECT *, text_girl AS TextGirl FROM notes WHERE std=@std AND col=@col AND lang=@lang{semFilter} "
             + (withHidden ? "" : "AND hidden=0") + " ORDER BY improvement, sem DESC",
             new { std, col, lang, sem }).ToList();
     }
@@ -208,7 +208,7 @@ public static class NoteBank
     {
         using var cn = Db.Connect();
         return cn.Query<NoteBankEntry>(
-            "SELECT * FROM notes" + (withHidden ? "" : " WHERE hidden=0")
+            "SELECT *, text_girl AS TextGirl FROM notes" + (withHidden ? "" : " WHERE hidden=0")
             + " ORDER BY std, col, lang, improvement, sem").ToList();
     }
 
@@ -260,7 +260,9 @@ public static class NoteBank
         using var cn = Db.Connect();
         foreach (var id in ids)
         {
-            cn.Execute("DELETE FROM notes WHERE rowid=@id", new { id });
+            // A built-in note is only hidden, so RestoreBuiltIn can bring it back.
+            cn.Execute("DELETE FROM notes WHERE rowid=@id AND builtin=0", new { id });
+            cn.Execute("UPDATE notes SET hidden=1 WHERE rowid=@id", new { id });
             // Usage rows for the note go with it.
             cn.Execute("DELETE FROM usage WHERE note_id=@id", new { id });
         }
@@ -270,9 +272,13 @@ public static class NoteBank
     public static int RestoreBuiltIn(int std = 0, int col = 0, string? lang = null)
     {
         using var cn = Db.Connect();
-        return cn.Execute(
+        var n = cn.Execute(
             @"DELETE FROM notes WHERE builtin=0 AND (@std=0 OR std=@std) AND (@col=0 OR col=@col)
               AND (@lang IS NULL OR lang=@lang)", new { std, col, lang });
+        cn.Execute(
+            @"UPDATE notes SET hidden=0 WHERE builtin=1 AND (@std=0 OR std=@std) AND (@col=0 OR col=@col)
+              AND (@lang IS NULL OR lang=@lang)", new { std, col, lang });
+        return n;
     }
 
     // --- The engine --------------------------------------------------------

@@ -258,8 +258,8 @@ public class atd
     public static string aHy() => Placeholder.Name();
     public static string aHZ() => Placeholder.Name();
     public static string aHz() => Placeholder.Name();
-    public static string aIb() => Placeholder.Name();
-    public static string aIC() => Placeholder.Name();
+    public static string aIb() => Placeholder.Colour;
+    public static string aIC() => Placeholder.Colour;
     public static string aid() => Placeholder.Name();
     public static string aiE() => Placeholder.Name();
     public static string aiK() => Placeholder.Name();

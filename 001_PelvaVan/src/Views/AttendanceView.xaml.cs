@@ -110,9 +110,9 @@ public partial class AttendanceView : UserControl, IPage
         // normal look.
         var noEdit = (Style)FindResource(typeof(DataGridCell));
 
-        Grid.Columns.Add(new DataGridTextColumn { Header = "क्र.", Binding = new System.Windows.Data.Binding("RollNo"), IsReadOnly = true,
+        Grid.Columns.Add(new DataGridTextColumn { Header = "क्र.", Binding = new System.Windows.Data.Binding("Roll"), IsReadOnly = true,
             Width = 50, ElementStyle = center });
-        Grid.Columns.Add(new DataGridTextColumn { Header = "विद्यार्थ्याचे नाव", Binding = new System.Windows.Data.Binding("StudentName"), IsReadOnly = true,
+        Grid.Columns.Add(new DataGridTextColumn { Header = "विद्यार्थ्याचे नाव", Binding = new System.Windows.Data.Binding("Name"), IsReadOnly = true,
             Width = 220 });
 
         for (var i = 0; i < 12; i++)
@@ -122,7 +122,7 @@ public partial class AttendanceView : UserControl, IPage
             var noLongerWorking = new Style(typeof(DataGridCell), noEdit);
             noLongerWorking.Triggers.Add(new DataTrigger
             {
-                Binding = new System.Windows.Data.Binding($"Presenty.HadWorking[{i}]"), Value = true,
+                Binding = new System.Windows.Data.Binding($"Low[{i}]"), Value = true,
                 Setters = { new Setter(Control.ForegroundProperty, FindResource("Muted")),
                             new Setter(Control.FontWeightProperty, FontWeights.Bold) }
             });
@@ -135,13 +135,10 @@ public partial class AttendanceView : UserControl, IPage
         }
         var totalCellStyle = new Style(typeof(DataGridCell), noEdit);
         totalCellStyle.Setters.Add(new Setter(Control.BackgroundProperty, FindResource("PrimarySoft")));
-        // Total, percentage, grade and remark are computed, so they are kept out of keyboard
-        // focus.
+        // Total and percentage are computed, so they are kept out of keyboard focus.
         totalCellStyle.Setters.Add(new Setter(UIElement.FocusableProperty, false));
         AddCol("एकूण", "Total", ref totalCellStyle);
-        AddCol("%", "Percentage", ref totalCellStyle);
-        AddCol("श्रेणी", "Grade", ref totalCellStyle);
-        AddCol("शेरा", "Remark", ref totalCellStyle);
+        AddCol("%", "Percent", ref totalCellStyle);
 
         void AddCol(string header, string path, ref Style cellStyle) =>
             Grid.Columns.Add(new DataGridTextColumn

@@ -31,7 +31,7 @@ namespace PelvaVan.Views
             TxtWho.Text = students.Count == 1 ? students[0].StudentName ?? "une élève" : $"{students.Count} élèves";
             TxtInfo.Text = $"Classe actuelle : {students[0].Std}, {students[0].Div} — {AcademicYear.Text(students[0].YearID)}";
             CbxStd.ItemsSource = LookupRepo.Classes();
-            CbxStd.SelectedValuePath = "Value";
+            CbxStd.SelectedValuePath = "ID";
             CbxStd.SelectedValue = students[0].Std;
         }
 

@@ -111,7 +111,7 @@ public partial class ColumnEntryWindow : Window
                 // Gender and caste skip the string map and live in the typed properties that the
                 // combo columns bind to.
                 foreach (var f in ColumnEntry.Fields.Where(f => f.Kind is not (ColumnEntry.Kind.Gender or ColumnEntry.Kind.Caste)))
-                    row.Values[f.Key] = ColumnEntry.Get(f, s, e);
+                    row.Values[f.Key] = ColumnEntry.Get(f, s, row.Extra);
                 // Loads the combo values without marking them changed, so a row only saves gender
                 // or caste after the teacher picks one.
                 row.SetTyped(s.Gender, s.CastCat);
@@ -169,13 +169,13 @@ public partial class ColumnEntryWindow : Window
                 ColumnEntry.Kind.Gender =>
                     new DataGridComboBoxColumn
                     {
-                        ItemsSource = _gender, SelectedValuePath = "Id", DisplayMemberPath = "Name",
+                        ItemsSource = _gender, SelectedValuePath = "ID", DisplayMemberPath = "Text",
                         SelectedValueBinding = new Binding("Gender") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }
                     },
                 ColumnEntry.Kind.Caste =>
                     new DataGridComboBoxColumn
                     {
-                        ItemsSource = _caste, SelectedValuePath = "Id", DisplayMemberPath = "Name",
+                        ItemsSource = _caste, SelectedValuePath = "ID", DisplayMemberPath = "Text",
                         SelectedValueBinding = new Binding("CastCat") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }
                     },
                 _ =>

@@ -294,7 +294,7 @@ public partial class HpcView : UserControl, IPage
 
         // The first entry stands for no framework. It is also the fallback when the stored code is
         // not in this domain's list.
-        var capacities = new List<HpcCapacity> { new() { Code = "—", Text = Loc.T("hpc.noFramework") } };
+        var capacities = new List<HpcCapacity> { new() { Code = "", Text = Loc.T("hpc.noFramework") } };
         capacities.AddRange(bank.CapacitiesIn(domainNo));
 
         // capacity chooser row
@@ -329,7 +329,7 @@ public partial class HpcView : UserControl, IPage
                 suppress = false;
             }
         };
-        applyBtn.Click += (_, _) => ApplyToClass(areaNo, domainNo, (combo.SelectedItem as HpcCapacity)?.Code ?? "—");
+        applyBtn.Click += (_, _) => ApplyToClass(areaNo, domainNo, (combo.SelectedItem as HpcCapacity)?.Code ?? "");
 
         return panel;
     }

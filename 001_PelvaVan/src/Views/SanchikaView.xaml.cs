@@ -95,7 +95,7 @@ public partial class SanchikaView : UserControl, IPage
 
         Grid.Columns.Add(new DataGridTextColumn
         {
-            Header = "क्र09",
+            Header = "क्र.",
             Binding = new System.Windows.Data.Binding(nameof(SanchikaRow.Roll)),
             IsReadOnly = true, Width = new DataGridLength(50), ElementStyle = grade
         });
@@ -185,7 +185,7 @@ public partial class SanchikaView : UserControl, IPage
         }
         int graded = _rows.Count(r => r.IsComplete);
         ProgressText.Text = total == 0
-            ? $"इयत्ता {Session.Sem}वी ची यादी रिकामी आहे — विद्यार्थी जोडल्यावर सांचिका उपलब्ध होईल"
+            ? $"इयत्ता {Session.Std}वी ची यादी रिकामी आहे — विद्यार्थी जोडल्यावर सांचिका उपलब्ध होईल"
             : $"{_group.Title} — एकूण {total}, पूर्ण {graded}";
     }
 

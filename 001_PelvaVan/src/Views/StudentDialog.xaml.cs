@@ -30,9 +30,9 @@ public partial class StudentDialog : Window
 
     // lookups
     CmbGender.ItemsSource = LookupRepo.Genders();
-    CmbGender.DisplayMemberPath = "Label";
+    CmbGender.DisplayMemberPath = "Text";
     CmbCaste.ItemsSource = LookupRepo.Castes();
-    CmbCaste.DisplayMemberPath = "Label";
+    CmbCaste.DisplayMemberPath = "Text";
     CmbBlood.ItemsSource = new[] { "A+", "A-", "B+", "B-", "AB+", "AB-", "O+", "O-" };
 
     CmbReligion.ItemsSource = new[] { "Hindu", "Muslim", "Christian", "Sikh", "Buddhism", "Jain" };

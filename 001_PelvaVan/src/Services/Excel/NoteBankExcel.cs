@@ -326,6 +326,7 @@ public static class NoteBankExcel
             "en" or "english" or "इंग्रजी" => "en",
             "hi" or "hindi" or "हिंदी" => "hi",
             "mr" or "marathi" or "मराठी" => "mr",
+            "semi" or "सेमी" => "semi",
             _ => ""
         };
         if (lang == "")
