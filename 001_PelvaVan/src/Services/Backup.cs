@@ -27,7 +27,7 @@ public static class Backups
     public const int KeepMonths = 12;
     public const int KeepSafe = 10;
 
-    static readonly Regex Name = new(@"^DRARINIX_(\d{4}-\d{2}-\d{2}_\d{2}-\d{2}-\d{2})(?:_(manual|safe|last))?\.zip$",
+    static readonly Regex Name = new(@"^DRARINIX_(auto|manual|safe)_(\d{8}_\d{6})\.db$",
                                      RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
@@ -61,7 +61,7 @@ public static class Backups
             "manual" => Kind.Manual,
             _ => Kind.Auto,
         };
-        var when = DateTime.TryParseExact(m.Groups[2].Value, "yyyy-MM-dd_HH-mm-ss",
+        var when = DateTime.TryParseExact(m.Groups[2].Value, "yyyyMMdd_HHmmss",
                                           System.Globalization.CultureInfo.InvariantCulture,
                                           System.Globalization.DateTimeStyles.None, out var t)
             ? t : f.LastWriteTime;
@@ -73,7 +73,7 @@ public static class Backups
     {
         if (!Directory.Exists(Folder)) return new();
         // The wildcard is only a first filter. Parse rejects any name outside the pattern.
-        return new DirectoryInfo(Folder).GetFiles("DRARINIX_*.zip")
+        return new DirectoryInfo(Folder).GetFiles("DRARINIX_*.db")
                                         .Select(Parse).OfType<Item>()
                                         .OrderByDescending(c => c.Time).ToList();
     }
@@ -111,7 +111,7 @@ public static class Backups
     public static string? CreateOnCloseIfChanged()
     {
         if (!HasChangesSinceBackup()) return null;
-        var path = Data.Db.Backup(Folder);
+        var path = Data.Db.Backup(Folder, "auto");
         MarkClean();
         // Pruning runs after the new copy exists, so it is counted among the newest five.
         PruneAuto(DateTime.Now);

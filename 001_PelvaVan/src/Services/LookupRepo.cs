@@ -69,18 +69,18 @@ public static class LookupRepo
             "values (@ID, @castCatWord, @castCatShort, @castCat)", c);
     }
 
-    /// <summary>How many RESULT rows reference this caste.</summary>
+    /// <summary>How many students have this caste.</summary>
     public static int CasteUseCount(int id)
     {
         using var c = Db.Connect();
-        return c.ExecuteScalar<int>("select count(*) from RESULT where CASTEID = @id", new { id });
+        return c.ExecuteScalar<int>("select count(*) from drarinix_students where CastCat = @id", new { id });
     }
 
     /// <summary>Deletes a CASTE row. FrmMasterCaste.cs (delete button).</summary>
     public static void DeleteCaste(int id)
     {
         using var c = Db.Connect();
-        // RESULT rows that use this id are not touched. CasteUseCount is there to check first.
+        // Students that use this id are not touched. CasteUseCount is there to check first.
         c.Execute("delete from CASTE where ID = @id", new { id });
     }
 
@@ -292,17 +292,17 @@ public static class LookupRepo
             }
 
             foreach (var sd in c.Query<StdDiv>(
-                "select StdDivID, YearID, Std, DIV, DivLabel, TeacherID_1, TeacherID_2 from STD_DIV where YearID = @yearId",
+                "select StdDivID, YearID, Std, DIV, DivLabel, TeacherID_1, TeacherID_2, Medium from STD_DIV where YearID = @yearId",
                 new { yearId = default_ }, tx).ToList())
             {
                 // A class teacher whose old id is not among the previous year's teachers is
                 // carried as null, not as the old id.
                 c.Execute(
-                    "insert or replace into STD_DIV (StdDivID, YearID, Std, DIV, DivLabel, TeacherID_1, TeacherID_2) " +
-                    "values (@id, @next, @Std, @Div, @DivLabel, @t1, @t2)",
+                    "insert or replace into STD_DIV (StdDivID, YearID, Std, DIV, DivLabel, TeacherID_1, TeacherID_2, Medium) " +
+                    "values (@id, @next, @Std, @Div, @DivLabel, @t1, @t2, @Medium)",
                     new
                     {
-                        id = Ids.StdDiv(next, sd.Std, sd.Div), next, sd.Std, sd.Div, sd.DivLabel,
+                        id = Ids.StdDiv(next, sd.Std, sd.Div), next, sd.Std, sd.Div, sd.DivLabel, sd.Medium,
                         t1 = sd.TeacherID_1 is int old1 && newIds.TryGetValue(old1, out var new1) ? new1 : (int?)null,
                         t2 = sd.TeacherID_2 is int old2 && newIds.TryGetValue(old2, out var new2) ? new2 : (int?)null,
                     }, tx);
@@ -445,7 +445,7 @@ public static class LookupRepo
         using var c = Db.Connect();
         // References are cleared before the teacher row is deleted, so no assignment, division or
         // result row keeps pointing at the removed id.
-        c.Execute("delete from SUBJECT_TEACHER where TeacherID = @teacherId", new { teacherId });
+        c.Execute("delete from SUBJECT_TEACHER where DIV_SubjectTeacher = @teacherId or DIV_SubjectTeacher2 = @teacherId", new { teacherId });
         c.Execute("update STD_DIV set TeacherID_1 = NULL where TeacherID_1 = @teacherId", new { teacherId });
         c.Execute("update STD_DIV set TeacherID_2 = NULL where TeacherID_2 = @teacherId", new { teacherId });
         c.Execute("update STD_RES set TeacherID = NULL where TeacherID = @teacherId", new { teacherId });

@@ -103,7 +103,7 @@ public static class Promotion
                     RollOrder.BoysThenGirls =>
                         ordered.ThenBy(z => z.Row.Student.IsGirl != false ? 1 : 0).ThenBy(z => z.Row.Roll ?? int.MaxValue),
                     RollOrder.ByName =>
-                        ordered.ThenBy(z => z.Row.Student.StudentName, StringComparer.Create(new("gu-IN"), false)),
+                        ordered.ThenBy(z => z.Row.Student.StudentName, StringComparer.Create(new("mr-IN"), false)),
                     _ => ordered.ThenBy(z => z.Row.Roll ?? int.MaxValue),
                 };
                 foreach (var z in ordered)

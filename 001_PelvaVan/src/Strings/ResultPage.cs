@@ -4,9 +4,9 @@ namespace PelvaVan.Services;
 
 public static class ResultPage
 {
-    public const string Departments = nameof(Departments);
-    public const string Homeroom = nameof(Homeroom);
-    public const string Roster = nameof(Roster);
-    public const string Search = nameof(Search);
-    public const string Subjects = nameof(Subjects);
+    public const string Departments = nameof(Updates.UpdateService.Channel.Attendance);   // page key (MainWindow.Navigate)
+    public const string Homeroom = nameof(Updates.UpdateService.Channel.Settings);   // page key (MainWindow.Navigate)
+    public const string Roster = nameof(Updates.UpdateService.Channel.Students);   // page key (MainWindow.Navigate)
+    public const string Search = nameof(Updates.UpdateService.Channel.Notes);   // page key (MainWindow.Navigate)
+    public const string Subjects = nameof(Updates.UpdateService.Channel.Marks);   // page key (MainWindow.Navigate)
 }

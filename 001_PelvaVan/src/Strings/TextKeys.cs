@@ -11,5 +11,10 @@ public static partial class U
 /// <summary>Key-based UI texts; the same table as U.T.</summary>
 public static class Loc
 {
-    public static string T(string key, params object?[] args) => key;
+    public static string T(string key, params object?[] args) => key switch
+    {
+        // A working value: the file-dialog filter of the given extensions (the dialog refuses a bare key).
+        "common.imagefilter" => string.Join(";", args.Select(a => "*" + a)) is var p ? p + "|" + p : key,
+        _ => key,
+    };
 }

@@ -42,8 +42,8 @@ public static partial class UpdateService
         public static string InactiveColor() => Placeholder.Colour;
         public static string InactiveIcon() => Placeholder.Name();
         public static string InactiveText() => Placeholder.Name();
-        public static string LangEnglish() => Placeholder.Name();
-        public static string LangMarathi() => Placeholder.Name();
+        public static string LangEnglish() => "en";   // a working value: compared with AppSettings.Language
+        public static string LangMarathi() => "mr";
         public static string LangPromptEnglish() => Placeholder.Name();
         public static string LangPromptMarathi() => Placeholder.Name();
         public static string LastBackup() => Placeholder.Name();

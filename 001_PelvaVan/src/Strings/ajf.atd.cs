@@ -124,7 +124,8 @@ public class atd
     public static string aFo() => Placeholder.Name();
     public static string afQ() => Placeholder.Name();
     public static string aFW() => Placeholder.Name();
-    public static string aG() => Placeholder.Name();
+    // aG, eO, iz: the empty value and the separators of the HPC record format, which HpcRecord.Parse reads
+    public static string aG() => "";
     public static string agA() => Placeholder.Name();
     public static string aga() => Placeholder.Name();
     public static string agB() => Placeholder.Name();
@@ -277,13 +278,13 @@ public class atd
     public static string aiZ() => Placeholder.Name();
     public static string aiz() => Placeholder.Name();
     public static string aJA() => Placeholder.Name();
-    public static string aP() => Placeholder.Name();
-    public static string ap() => Placeholder.Name();
-    public static string aQ() => Placeholder.Name();
-    public static string aq() => Placeholder.Name();
-    public static string aS() => Placeholder.Name();
-    public static string @as() => Placeholder.Name();
-    public static string aT() => Placeholder.Name();
+    public static string aP() => PelvaVan.Updates.UpdateService.Channel.Entries;   // page key (DashboardView)
+    public static string ap() => PelvaVan.Updates.UpdateService.Channel.Marks();   // page key (DashboardView)
+    public static string aQ() => PelvaVan.Updates.UpdateService.Channel.Attendance();   // page key (DashboardView)
+    public static string aq() => PelvaVan.Updates.UpdateService.Channel.Entries;   // page key (DashboardView)
+    public static string aS() => PelvaVan.Updates.UpdateService.Channel.Notes();   // page key (DashboardView)
+    public static string @as() => PelvaVan.Updates.UpdateService.Channel.Students();   // page key (DashboardView)
+    public static string aT() => PelvaVan.Updates.UpdateService.Channel.Promotion();   // page key (DashboardView)
     public static string ba() => Placeholder.Name();
     public static string bB() => Placeholder.Name();
     public static string BD() => Placeholder.Name();
@@ -337,7 +338,7 @@ public class atd
     public static string eJ() => Placeholder.Name();
     public static string eK() => Placeholder.Name();
     public static string ek() => Placeholder.Name();
-    public static string eO() => Placeholder.Name();
+    public static string eO() => "|";
     public static string eP() => Placeholder.Name();
     public static string EX() => Placeholder.Name();
     public static string FG() => Placeholder.Name();
@@ -401,7 +402,7 @@ public class atd
     public static string ig() => Placeholder.Name();
     public static string IW() => Placeholder.Name();
     public static string IY() => Placeholder.Name();
-    public static string iz() => Placeholder.Name();
+    public static string iz() => ",";
     public static string ja() => Placeholder.Name();
     public static string jB() => Placeholder.Name();
     public static string jb() => Placeholder.Name();

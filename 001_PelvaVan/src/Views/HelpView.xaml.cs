@@ -12,16 +12,16 @@ public partial class HelpView : UserControl, IPage
 {
     public static readonly Step[] Steps =
     [
-        new(1, "Stap 1 — Gegevens", "Algemene gegevens → naam school, taalniveau.", "_GotoSettingsOrg", "Ga naar Gegevens"),
-        new(2, "Stap 2 — School-mappen", "Scholen → mapkeuze die straks het deeloverzicht bevat.", "_GotoSettingsSchool", "Stap 2 — School-mappen"),
-        new(3, "_Foto's", "Leerlingenlijst → tabel openen per leerkracht.", "_GotoStudentsList", "Ga naar Leerlingenlijst"),
-        new(4, "Stap 4 — Fotogegevens", "Exact → foto-koppeling + foto-tabblad.", "_GotoSettingsExact", "Ga naar Fotogegevens"),
-        new(5, "Stap 5 — Eindenquête", "Eindenquête → enquête kiezen.", "_GotoEnguetes", "Ga naar Eindenquête"),
-        new(6, "Stap 6 — Leerlingen klassen", "Leerlingen klassen → klassenlijst instellen.", "_GotoClassLists", "Stap 6 — Leerlingen klassen"),
-        new(7, "Stap 7 — Eindoverzicht", "Eindoverzicht → maak nieuw overzicht.", "_GotoWizardList", "Ga naar Eindoverzicht"),
-        new(8, "Stap 8 — Deeloverzicht", "Deeloverzicht → maak nieuw overzicht.", "_GotoSubWizardList", "Ga naar Deeloverzicht"),
-        new(9, "Stap 9 — Toekenningsbrief", "Toekenningsbrief → maak nieuwe toekenningsbrief.", "_GotoLetterList", "Ga naar Toekenningsbrieven"),
-        new(10, "Stap 10 — Lijsten", "Lijsten → maak nieuwe prijslijst.", "_GotoPricelistList", "Ga naar Lijsten")
+        new(1, "Stap 1 — Gegevens", "Algemene gegevens → naam school, taalniveau.", UpdateService.Channel.Settings(), "Ga naar Gegevens"),
+        new(2, "Stap 2 — School-mappen", "Scholen → mapkeuze die straks het deeloverzicht bevat.", UpdateService.Channel.Settings(), "Stap 2 — School-mappen"),
+        new(3, "_Foto's", "Leerlingenlijst → tabel openen per leerkracht.", UpdateService.Channel.Students(), "Ga naar Leerlingenlijst"),
+        new(4, "Stap 4 — Fotogegevens", "Exact → foto-koppeling + foto-tabblad.", UpdateService.Channel.Photo(), "Ga naar Fotogegevens"),
+        new(5, "Stap 5 — Eindenquête", "Eindenquête → enquête kiezen.", UpdateService.Channel.Entries, "Ga naar Eindenquête"),
+        new(6, "Stap 6 — Leerlingen klassen", "Leerlingen klassen → klassenlijst instellen.", UpdateService.Channel.Settings(), "Stap 6 — Leerlingen klassen"),
+        new(7, "Stap 7 — Eindoverzicht", "Eindoverzicht → maak nieuw overzicht.", UpdateService.Channel.Reports(), "Ga naar Eindoverzicht"),
+        new(8, "Stap 8 — Deeloverzicht", "Deeloverzicht → maak nieuw overzicht.", UpdateService.Channel.Reports(), "Ga naar Deeloverzicht"),
+        new(9, "Stap 9 — Toekenningsbrief", "Toekenningsbrief → maak nieuwe toekenningsbrief.", UpdateService.Channel.Reports(), "Ga naar Toekenningsbrieven"),
+        new(10, "Stap 10 — Lijsten", "Lijsten → maak nieuwe prijslijst.", UpdateService.Channel.Reports(), "Ga naar Lijsten")
     ];
 
     public HelpView()

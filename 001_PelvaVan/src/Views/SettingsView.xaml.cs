@@ -25,7 +25,7 @@ public partial class SettingsView : UserControl, IPage
     public SettingsView()
     {
         InitializeComponent();
-        SDiv.ItemsSource = new[] { new Lookup { ID = 1, Text = U.T("students.tab.current") }, new Lookup { ID = 2, Text = U.T("students.tab.left") } };
+        SDiv.ItemsSource = LookupRepo.Genders();
         PopulateThemes();
         // The Checked event fires when IsChecked is set in code. With this flag false, OnLang
         // returns at once, so showing the current language never calls SwitchLanguage.
@@ -134,8 +134,8 @@ public partial class SettingsView : UserControl, IPage
         CClassFrom.SelectedValue = _year.bottomClass ?? 1; CClassTo.SelectedValue = _year.topClass ?? 8;
         DpResult.SelectedDate = DateTime.TryParse(_year.resultDate, out var rd) ? rd : null;
         TProCard.Text = _year.proCardMsg;
-        var (mother, father, surname, guardian, address) = LookupRepo.StudentDefaults();
-        TDefMother.Text = mother; TDefFather.Text = father; TDefSurname.Text = surname?.Trim(); TDefGuardian.Text = guardian; TDefAddress.Text = address;
+        var (tongue, medium, address, fatherWork, motherWork) = LookupRepo.StudentDefaults();
+        TDefTongue.Text = tongue; TDefMedium.Text = medium; TDefAddress.Text = address?.Trim(); TDefFatherWork.Text = fatherWork; TDefMotherWork.Text = motherWork;
     }
 
     void OnSaveYear(object s, RoutedEventArgs e)
@@ -176,7 +176,7 @@ public partial class SettingsView : UserControl, IPage
 
     void OnSaveDefaults(object s, RoutedEventArgs e)
     {
-        LookupRepo.SaveStudentDefaults(Nz(TDefMother), Nz(TDefFather), Nz(TDefSurname), Nz(TDefGuardian), Nz(TDefAddress));
+        LookupRepo.SaveStudentDefaults(Nz(TDefTongue), Nz(TDefMedium), Nz(TDefAddress), Nz(TDefFatherWork), Nz(TDefMotherWork));
         MainWindow.ShowToast(U.T("settings.defaults.title"));
     }
 
