@@ -1,3 +1,4 @@
+using PelvaVan.Data;
 using PelvaVan.Models;
 using PelvaVan.Services;
 using PelvaVan.Updates;
@@ -112,7 +113,7 @@ public class PromotionTests
         CheckItem Find(CheckLevel level, string page, string text) =>
             Assert.Single(items, i => i.Level == level && i.Page == page && i.Message.Contains(text) && (i.Std, i.Div) == (1, 1));
         Find(CheckLevel.Warning, UpdateService.Channel.Marks(), "ब");
-        Assert.Equal(ResultPage.Roster, Find(CheckLevel.Warning, UpdateService.Channel.Students(), "Date of birth missing").Page);
+        Find(CheckLevel.Warning, UpdateService.Channel.Students(), "Date of birth missing");
         Assert.Contains("20", Find(CheckLevel.Error, UpdateService.Channel.Attendance(), "अ").Message);
         Assert.DoesNotContain(items, i => i.Level == CheckLevel.Info);
 

@@ -30,7 +30,8 @@ public static class Msg
     public static string LIB_30 => Placeholder.Name();
     public static string LIB_33 => Placeholder.Name();
     public static string LIB_34 => Placeholder.Name();
-    public static string LIB_35 => Placeholder.Name();
+    // a file-dialog filter: the plainest working value (the dialog refuses a bare name)
+    public static string LIB_35 => Placeholder.Name() + "|*.*";
     public static string LIB_36 => Placeholder.Name();
     public static string LIB_37 => Placeholder.Name();
     public static string LIB_38 => Placeholder.Name();

@@ -13,8 +13,8 @@ public static class Loc
 {
     public static string T(string key, params object?[] args) => key switch
     {
-        // A working value: the file-dialog filter of the given extensions (the dialog refuses a bare key).
-        "common.imagefilter" => string.Join(";", args.Select(a => "*" + a)) is var p ? p + "|" + p : key,
+        // A working value: a file-dialog filter (the dialog refuses a bare key), of the given extensions or of all files.
+        "common.imagefilter" or "common.databasefilter" => key + "|" + (args.Length == 0 ? "*.*" : string.Join(";", args.Select(a => "*" + a))),
         _ => key,
     };
 }
