@@ -31,9 +31,9 @@ public partial class ReportsView : UserControl, IPage
 
     public static readonly System.Collections.Generic.Dictionary<string, string> CategoryIcons = new()
     {
-        ["Everything"] = "📚", ["Result Sheet"] = "📊", ["Statistics"] = "📈",
-        ["Memo & Institution"] = "📝", ["Certificates"] = "🎯️", ["Master List"] = "📋", ["Class View"] = "🏫",
-        ["Register & Attendance"] = "✅", ["Health"] = "🩺", ["Co-curricular"] = "🏅", ["Roster"] = "👥",
+        ["Everything"] = "📚", ["Student Result"] = "📊", ["Performance"] = "📈",
+        ["शाळा अहवाल"] = "📝", ["दाखले"] = "🎯️", ["Class list"] = "📋", ["Combined"] = "🏫",
+        [PelvaVan.Helpers.Strings.ReportCategoryMonthly] = "✅", ["Holistic Progress Card"] = "🩺", ["Exams"] = "🏅", ["Teacher"] = "👥",
     };
 
     private bool ready, suppress;
