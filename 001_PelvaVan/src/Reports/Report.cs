@@ -11,7 +11,7 @@ namespace PelvaVan.Reports;
 public abstract class Report
 {
     private static string? _css;
-    private static readonly Regex _transNum = new(@"[0-9]+", RegexOptions.Compiled);
+    private static readonly Regex _transNum = new(@"(?<=>)[^<>]+(?=<)", RegexOptions.Compiled);
 
     public abstract string Title { get; }
     public abstract string Description { get; }

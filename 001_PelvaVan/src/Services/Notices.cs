@@ -43,7 +43,7 @@ public static class Notices
                 && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
             // The Hindi fields are optional; without them the notice shows
             // exactly as it did before
-            var hindi = L.En && (S("titleHi").Length > 0 || S("textHi").Length > 0);
+            var hindi = !L.En && (S("titleHi").Length > 0 || S("textHi").Length > 0);
             var id = S("id");
             var title = hindi ? S("titleHi") : S("title");
             var text = hindi ? S("textHi") : S("text");

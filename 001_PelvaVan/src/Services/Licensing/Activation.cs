@@ -175,7 +175,7 @@ public static class Activation
             // A legacy code found after the cut-off gives LegacyExpired rather than Demo, so the
             // status still carries the kind and the code.
             if (!LegacyAllowed)
-                return new Status(Level.LegacyExpired, "Demo mode", "हे आर्थिक वर्ष संपले (1 जुलै 2026 नंतर).",
+                return new Status(Level.LegacyExpired, "Demo mode", "हे आर्थिक वर्ष संपले (1 जुलै 2027 नंतर).",
                     LegacyKind: kind, LegacyCode: code2);
 
             return new Status(Level.Legacy,
