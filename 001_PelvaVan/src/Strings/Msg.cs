@@ -5,8 +5,8 @@ namespace PelvaVan;
 public static class Msg
 {
     public static string LIB_1 => Placeholder.Name();
-    public static string LIB_10 => Placeholder.Name();
-    public static string LIB_11 => Placeholder.Name();
+    public static string LIB_10 => Placeholder.Colour;
+    public static string LIB_11 => Placeholder.Colour;
     public static string LIB_12 => Placeholder.Name();
     public static string LIB_13 => Placeholder.Name();
     public static string LIB_14 => Placeholder.Name();
@@ -36,11 +36,11 @@ public static class Msg
     public static string LIB_37 => Placeholder.Name();
     public static string LIB_38 => Placeholder.Name();
     public static string LIB_39 => Placeholder.Name();
-    public static string LIB_4 => Placeholder.Name();
+    public static string LIB_4 => Placeholder.Colour;
     public static string LIB_40 => Placeholder.Name();
-    public static string LIB_5 => Placeholder.Name();
+    public static string LIB_5 => Placeholder.Colour;
     public static string LIB_6 => Placeholder.Name();
-    public static string LIB_7 => Placeholder.Name();
-    public static string LIB_8 => Placeholder.Name();
+    public static string LIB_7 => Placeholder.Colour;
+    public static string LIB_8 => Placeholder.Colour;
     public static string LIB_9 => Placeholder.Name();
 }
