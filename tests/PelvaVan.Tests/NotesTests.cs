@@ -132,5 +132,10 @@ public class NotesTests
         Assert.Equal("तिने नवीन सराव केला.", NoteBank.For(5, 4, "mr").Single(n => n.Text == "नवीन सराव केला.").TextGirl);
         Assert.Equal(girl.TextGirl, NoteBank.For(5, 2, "semi").Single(n => n.Text == girl.Text).TextGirl);
         Assert.True(NoteBankExcel.Read(file).Empty);
+
+        var grid = Path.Combine(TestDb.Folder(), "grid.csv");      // the grid layout has no language column
+        File.WriteAllText(grid, "grid,std,#2\n,5,हिंदी वाचन सुंदर है।\n");
+        Assert.Equal(1, NoteBankExcel.Apply(NoteBankExcel.Read(grid)));
+        Assert.Contains("हिंदी वाचन सुंदर है।", NoteBank.For(5, 2, "semi").Select(n => n.Text));
     }
 }

@@ -94,7 +94,7 @@ public partial class LegacyFindWindow : Window
 
     private void Browse_Click(object sender, RoutedEventArgs e)
     {
-        var path = Dialogs.OpenFile("Locate the legacy database", "Database files (*.db)|*.db|All files (*.*)|*.*", LegacyFinder.LastFolder());
+        var path = Dialogs.OpenFile("Locate the legacy database", "Database files (*.accdb)|*.accdb|All files (*.*)|*.*", LegacyFinder.LastFolder());
         if (path == null) return;
         _chosenPath = path;
         DialogResult = true;

@@ -6,7 +6,7 @@ using Dapper;
 namespace PelvaVan.Services.Excel;
 
 /// <summary>
-/// Import / export of the editable note bank (the note_bank table) as an Excel workbook,
+/// Import / export of the editable note bank (the notes table) as an Excel workbook,
 /// or as a CSV file in the grid layout.
 /// Imports are merge-only: a row already in the bank (by std+column+lang+text) is left
 /// untouched, the same row with a new girls' version is an <i>update</i>, and anything
@@ -297,9 +297,9 @@ public static class NoteBankExcel
                 // and an empty cell.
                 var text = NoteBank.Clean(Cell(Array.FindIndex(names, h => h.Equals("#" + col, StringComparison.OrdinalIgnoreCase)), c));
                 if (text.Length == 0) continue;
-                // Grid rows have no girls' version; column 2 is Hindi, column 3 English, others
-                // Marathi if any Devanagari appears.
-                string lang = col == 2 ? "hi" : col == 3 ? "en" : IsUtf8(text) ? "mr" : "en";
+                // Grid rows have no girls' version; column 2 is Semi (as NoteBank.LangFor reads it),
+                // column 3 English, others Marathi if any Devanagari appears.
+                string lang = col == 2 ? NoteBank.Semi : col == 3 ? "en" : IsUtf8(text) ? "mr" : "en";
                 yield return (row + 1, new NoteBankEntry { Std = std, Col = col, Lang = lang, Sem = sem, Text = text }, null);
             }
         }
@@ -322,7 +322,7 @@ public static class NoteBankExcel
             return (row, null, "Unknown subject «" + raw + "»");
         string lang = langText.Trim().ToLowerInvariant() switch
         {
-            "" => col == 2 ? "hi" : col == 3 ? "en" : IsUtf8(text) ? "mr" : "en",
+            "" => col == 2 ? NoteBank.Semi : col == 3 ? "en" : IsUtf8(text) ? "mr" : "en",
             "en" or "english" or "इंग्रजी" => "en",
             "hi" or "hindi" or "हिंदी" => "hi",
             "mr" or "marathi" or "मराठी" => "mr",

@@ -387,7 +387,7 @@ public static class Activation
                 // a typed-in code.
                 var got = Enter(c.GetString(), yearId);
                 return got.Ok
-                    ? new Result(true, "2026-27 चे activation मिळाले. " + got.Message)
+                    ? new Result(true, AcademicYear.Text(yearId) + " चे activation मिळाले. " + got.Message)
                     : got;
             }
             return new Result(false, notice.Length > 0 ? notice : "feature not available is not enabled on this build; using the API activation server. Activation code support");
@@ -446,7 +446,7 @@ public static class Activation
                 // Enter also accepts legacy codes, so a claim succeeds only if the year now reads
                 // as signed. Enter cleared the cache, so For recomputes here.
                 return For(yearId).Level == Level.Signed
-                    ? new Result(true, "2026-27 चे loyalty activation मिळाले — " + For(yearId).Detail + ". " + (notice.Length > 0 ? "\n" + notice : ""))
+                    ? new Result(true, AcademicYear.Text(yearId) + " चे loyalty activation मिळाले — " + For(yearId).Detail + ". " + (notice.Length > 0 ? "\n" + notice : ""))
                     : new Result(false, got.Message);
             }
             return new Result(false, notice.Length > 0 ? notice
