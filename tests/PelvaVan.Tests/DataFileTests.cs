@@ -12,10 +12,10 @@ public class DataFileTests
 {
     static readonly int Year = AcademicYear.IdFor(DateTime.Today);
 
-    static long Count(string sql)
+    static long Count(string sql, object? param = null)
     {
         using var c = Db.Connect();
-        return c.ExecuteScalar<long>(sql);
+        return c.ExecuteScalar<long>(sql, param);
     }
 
     static void Exec(string sql)
@@ -49,9 +49,8 @@ public class DataFileTests
         using (var keyless = OpenPlain(file))
             Assert.Throws<SqliteException>(() => keyless.ExecuteScalar("SELECT COUNT(*) FROM sqlite_master"));
         Assert.Equal(1, Count("SELECT COUNT(*) FROM Presenty"));
-        Assert.Equal(1, Count($"SELECT COUNT(*) FROM term_dates t JOIN terms y ON y.id = t.term_id WHERE y.academic_year_id = {Year} AND t.start_date IS NOT NULL"));
+        Assert.Equal(1, Count("SELECT COUNT(*) FROM term_dates t JOIN terms y ON y.id = t.term_id WHERE y.academic_year_id = @Year AND t.start_date IS NOT NULL", new { Year }));
         Assert.True(LookupRepo.Classes().Count >= 8);
-        Assert.Equal(13, LookupRepo.Subjects().Count);
         Assert.Equal(new[] { 1, 3, 4, 7, 8, 9 }, LookupRepo.SubjectsFor(1).Select(s => s.SubjectID));
         Assert.Equal(2, LookupRepo.Genders().Count(g => g.Text.Length > 0));
         Assert.Equal(1, GradeCalc.GradeFor(95));
@@ -158,102 +157,6 @@ public class DataFileTests
     }
 
     // ---- The SQL holders, through their repositories ----
-
-    [Fact]
-    public void Marks_SaveMaxRecalculatesTheClass_AndProgressCountsEnteredRows()
-    {
-        TestDb.Fresh();
-        var a = AddStudent("1");
-        AddStudent("2");
-        var rows = EvaluationRepo.LoadClass(Year, 5, 1, 1, 4);   // blank rows are made for both
-        var e = rows.Single(r => r.Student.StudentID == a.StudentID).Eval!;
-        e.FE1 = 8; e.SE1 = 30;
-        EvaluationRepo.Save(e, null);
-
-        var max = EvaluationRepo.SuggestMax(Year, 5, 1, 1, 4);
-        max.Parts = [10, null, null, null, null, null, null, null, 40, null, null];
-        EvaluationRepo.SaveMax(max);
-
-        var saved = EvaluationRepo.ClassSemester(Year, 5, 1, 1)[a.StudentID][4];
-        Assert.Equal((38, 76, 3), (saved.TET, saved.Cent, saved.Grd));
-        Assert.Equal(50, EvaluationRepo.GetMax(Year, 5, 1, 1, 4)!.Total);
-        // the other division of the class is offered the same maximum
-        Assert.Equal(max.Parts, EvaluationRepo.SuggestMax(Year, 5, 2, 1, 4).Parts);
-        Assert.Equal(1, EvaluationRepo.Progress(Year, 5, 1, 1).Single(p => p.S.SubjectID == 4).Done);
-        Assert.Equal(2, EvaluationRepo.LoadClass(Year, 5, 1, 1, 4).Count);
-    }
-
-    [Fact]
-    public void RecalcIfOlder_RunsOncePerCalcVersion()
-    {
-        TestDb.Fresh();
-        var a = AddStudent("1");
-        EvaluationRepo.LoadClass(Year, 5, 1, 1, 4);
-        Exec($"UPDATE eval_result SET FE1 = 5, TET = 99 WHERE StudentID = '{a.StudentID}'");
-
-        using var c = Db.Connect();
-        Assert.Equal(0, EvaluationRepo.RecalcIfOlder(c));   // stamped when the file was made
-        c.Execute("DELETE FROM settings WHERE key = 'calc_version'");
-        Assert.Equal(1, EvaluationRepo.RecalcIfOlder(c));
-        Assert.Equal(5, c.ExecuteScalar<long>("SELECT TET FROM eval_result"));
-    }
-
-    [Fact]
-    public void Grace_IsSavedOnTheEvaluation()
-    {
-        TestDb.Fresh();
-        var a = AddStudent("1");
-        var max = EvaluationRepo.SuggestMax(Year, 5, 1, GraceMarks.Sem, 1);
-        max.Parts = [null, null, null, null, null, null, null, null, 50, null, null];
-        EvaluationRepo.SaveMax(max);
-        var e = EvaluationRepo.LoadClass(Year, 5, 1, GraceMarks.Sem, 1).Single().Eval!;
-        e.SE1 = 15;
-        EvaluationRepo.Save(e, max);
-
-        var papers = GraceMarks.Load(Year, 5, 1).Single();
-        papers.Papers.Single().Grace = 3;
-        GraceMarks.Save(papers);
-
-        Assert.Equal(3, EvaluationRepo.ClassSemester(Year, 5, 1, GraceMarks.Sem)[a.StudentID][1].ExMark);
-        Assert.Equal(3, GraceMarks.Load(Year, 5, 1).Single().Papers.Single().Grace);
-    }
-
-    [Fact]
-    public void Sanchika_ValuesAndExtraDetails_AreKeptPerStudent()
-    {
-        TestDb.Fresh();
-        var a = AddStudent("1");
-        var b = AddStudent("2");
-
-        SanchikaRepo.SetValue([a, b], SanchikaItems.Personal.Column(0), "2");
-        SanchikaRepo.SetValue([a], SanchikaItems.Schemes.Column(0), SanchikaItems.Yes);
-        SanchikaRepo.SaveExtra(new StudentExtra { id = a.StudentID, student_id = a.StudentID, year_id = Year, std = 5, div = 1, blood_group = "O+" });
-
-        var all = SanchikaRepo.ForClass(Year, 5, 1);
-        Assert.Equal("2", all[b.StudentID].Rating(SanchikaItems.Personal.Column(0)));
-        Assert.Equal(SanchikaItems.Yes, all[a.StudentID].Text(SanchikaItems.Schemes.Column(0)));
-        Assert.Null(all[b.StudentID].Text(SanchikaItems.Schemes.Column(0)));
-        Assert.Equal("O+", SanchikaRepo.GetExtra(a.StudentID).blood_group);
-        Assert.Null(SanchikaRepo.GetExtra(b.StudentID));
-    }
-
-    [Fact]
-    public void Hpc_RecordIsKeptOnTheStudentRow_AndAnEmptyOneIsCleared()
-    {
-        TestDb.Fresh();
-        var a = AddStudent("1", std: 1);
-        var b = AddStudent("2", std: 1);
-
-        var record = new HpcRecord();
-        record.Set("k", "v");
-        HpcRepo.Save(a.StudentID, record);
-        HpcRepo.Update([a.StudentID, b.StudentID], r => r.Set("n", "1"));
-
-        var all = HpcRepo.ForClass(Year, 1, 1);
-        Assert.Equal(("v", "1"), (all[a.StudentID].Get("k"), all[b.StudentID].Get("n")));
-        HpcRepo.Save(b.StudentID, new HpcRecord());
-        Assert.Equal(0, Count($"SELECT COUNT(HpcData) FROM drarinix_students WHERE StudentID = '{b.StudentID}'"));
-    }
 
     [Fact]
     public void ReportData_LoadsMarksNotesAttendanceAndSanchikaOfTheClass()

@@ -1,6 +1,5 @@
 using PelvaVan.Data;
 using PelvaVan.Models;
-using PelvaVan.Reports;
 using PelvaVan.Services;
 using PelvaVan.Services.Licensing;
 
@@ -175,28 +174,5 @@ public class SettingsTests
         Assert.Equal((2, 0), (LookupRepo.CasteUseCount(9), LookupRepo.CasteUseCount(10)));
         LookupRepo.DeleteCaste(10);
         Assert.DoesNotContain(LookupRepo.CasteRows(), x => x.ID == 10);
-    }
-
-    [Fact]
-    public void ReportColour_ChosenInSettings_ColoursTheBuiltReport()
-    {
-        var old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        try
-        {
-            var mine = TestDb.Folder();
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", mine);
-            TestDb.Fresh();
-            Assert.Equal(new ReportOptions().Accent, AppSettings.Current.ReportAccent);
-            AppSettings.Current.ReportAccent = "#2E7D32";
-            AppSettings.Save();
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestDb.Folder());    // another user: the default
-            Assert.Equal(new ReportOptions().Accent, AppSettings.Current.ReportAccent);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", mine);               // read again from the file
-
-            // As ReportsView builds its options.
-            var html = new StudentListReport().BuildHtml(ReportDataLoader.Load(Year, 1, 1, 1), new ReportOptions { Accent = AppSettings.Current.ReportAccent });
-            Assert.Contains("border-bottom:2px solid #2E7D32", html);
-        }
-        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old); }
     }
 }

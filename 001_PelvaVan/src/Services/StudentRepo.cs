@@ -125,16 +125,21 @@ public static class StudentRepo
             c.Execute("DELETE FROM drarinix_skillstudent WHERE StudentID = @studentId", p, t);
             c.Execute("DELETE FROM drarinix_projectstudent WHERE StudentID = @studentId", p, t);
             c.Execute("DELETE FROM drarinix_achievementstudent WHERE StudentID = @studentId", p, t);
-            foreach (var (table, col) in Linked)
+            foreach (var (table, col, _) in Linked)
                 c.Execute($"DELETE FROM {table} WHERE {col} = @studentId", p, t);
             c.Execute("DELETE FROM drarinix_students WHERE StudentID = @studentId", p, t);
         });
     }
 
-    /// <summary>Tables outside drarinix_* that hold rows of one student, with the column naming the student.</summary>
-    static readonly (string Table, string Col)[] Linked =
-        [("eval_result", "StudentID"), ("desnotes", "StudentID"), ("presenty_de", "StudentID"), ("sanchika", "StudentID"),
-         ("student_extra", "student_id"), ("roster_facts", "teacher_id")];
+    /// <summary>Tables outside drarinix_* that hold rows of one student: the column naming the student, and what else
+    /// a class change sets there (row ids that begin with the student id, the class columns).</summary>
+    static readonly (string Table, string Col, string Set)[] Linked =
+        [("eval_result", "StudentID", ", ID = @newId || substr(ID, @idLen + 1), Std = @newStd, Div = @newDiv"),
+         ("desnotes", "StudentID", ", NoteID = @newId || substr(NoteID, @idLen + 1), Std = @newStd, Div = @newDiv"),
+         ("presenty_de", "StudentID", ", PresentyID = @newId, Std = @newStd, Div = @newDiv"),
+         ("sanchika", "StudentID", ", Std = @newStd, Div = @newDiv"),
+         ("student_extra", "student_id", ", id = @newId, std = @newStd, div = @newDiv"),
+         ("roster_facts", "teacher_id", "")];
 
     /// <summary>
     /// Re-generates both ids after a class change: StudentID from the new class plus the student's
@@ -240,14 +245,9 @@ public static class StudentRepo
             c.Execute("UPDATE drarinix_achievementstudent SET " + RepointId("StudentID"), p, t);
             c.Execute("UPDATE drarinix_skillstudent SET " + RepointId("StudentID"), p, t);
             // The rows the other pages keep under the student (marks, notes, attendance, Sanchika,
-            // personal details, own medium) follow to the new id and class; their own ids begin
-            // with the student id.
-            c.Execute("UPDATE eval_result SET ID = @newId || substr(ID, @idLen + 1), StudentID = @newId, Std = @newStd, Div = @newDiv WHERE StudentID = @oldId", p, t);
-            c.Execute("UPDATE desnotes SET NoteID = @newId || substr(NoteID, @idLen + 1), StudentID = @newId, Std = @newStd, Div = @newDiv WHERE StudentID = @oldId", p, t);
-            c.Execute("UPDATE presenty_de SET PresentyID = @newId, StudentID = @newId, Std = @newStd, Div = @newDiv WHERE StudentID = @oldId", p, t);
-            c.Execute("UPDATE sanchika SET StudentID = @newId, Std = @newStd, Div = @newDiv WHERE StudentID = @oldId", p, t);
-            c.Execute("UPDATE student_extra SET id = @newId, student_id = @newId, std = @newStd, div = @newDiv WHERE student_id = @oldId", p, t);
-            c.Execute("UPDATE roster_facts SET teacher_id = @newId WHERE teacher_id = @oldId", p, t);
+            // personal details, own medium) follow to the new id and class.
+            foreach (var (table, col, set) in Linked)
+                c.Execute($"UPDATE {table} SET {col} = @newId{set} WHERE {col} = @oldId", p, t);
         });
 
         // Runs after the transaction on its own connection, and only for the class the student
