@@ -49,10 +49,10 @@ public class SchoolFilesTests : IDisposable
         return c.Query<string>("SELECT StudentName FROM drarinix_students ORDER BY RegNo").ToArray();
     }
 
-    /// <summary>The first mark of subject 3, term 1, as the marks page saves it.</summary>
-    static void Mark(Student s, int fe1)
+    /// <summary>The first mark of a subject (3 unless given), term 1, as the marks page saves it.</summary>
+    static void Mark(Student s, int fe1, int subject = 3)
     {
-        var e = EvaluationRepo.LoadClass(Year, 5, 1, 1, 3).Single(r => r.Student.StudentID == s.StudentID).Eval!;
+        var e = EvaluationRepo.LoadClass(Year, 5, 1, 1, subject).Single(r => r.Student.StudentID == s.StudentID).Eval!;
         e.FE1 = fe1;
         EvaluationRepo.Save(e, null);
     }
@@ -143,13 +143,19 @@ public class SchoolFilesTests : IDisposable
         var copy = Path.Combine(TestDb.Folder(), "other.db");
         Db.CopyTo(here, copy);
         Db.Open(copy);                                            // the other computer
-        Add("2", "S1");                                           // same name, same class: a suspect
+        var s2 = Add("2", "S1");                                  // same name, same class: a suspect
         Mark(s1, 15);
+        var note = NoteRepo.LoadClass(Year, 5, 1, 1).Single(n => n.Student.StudentID == s2.StudentID).Note;
+        note.s1 = "Reads well";
+        NoteRepo.SaveCells(note, []);
+        SanchikaRepo.SaveExtra(new StudentExtra { id = s2.StudentID, student_id = s2.StudentID, year_id = Year, std = 5, div = 1, blood_group = "O+" });   // and its Sanchika row
+        EvaluationRepo.SaveMax(new EvalMax { YearID = Year, StdDivID = Ids.StdDiv(Year, 5, 1), Semister = 1, SubjectID = 4, FE1 = 20 });   // maximum set only there
+        Mark(s2, 10, 4);
         Db.Open(here);
 
         using var plan = Merge.Analyse(copy);
         var conflict = Assert.Single(plan.Conflicts);
-        Assert.Equal((1, "eval_result", "10 → 15"), (plan.NewStudents, conflict.Table, $"{conflict.Conflicts["FE1"].mine} → {conflict.Conflicts["FE1"].them}"));
+        Assert.Equal((1, "Evaluation of इंग्रजी, semester 1", "10 → 15"), (plan.NewStudents, conflict.What, $"{conflict.Conflicts["FE1"].mine} → {conflict.Conflicts["FE1"].them}"));
         Assert.Equal("S1 (reg. 2)", Assert.Single(plan.Suspects).Theirs);
 
         conflict.TakeTheirs = true;                               // MergeWindow: take theirs
@@ -159,6 +165,9 @@ public class SchoolFilesTests : IDisposable
         Assert.Equal((1, 1), (result.Students, result.ConflictsTaken));
         Assert.Equal(new[] { "S1", "S1" }, Names());
         Assert.Equal(15, Fe1(s1));
+        var marks = EvaluationRepo.ClassSemester(Year, 5, 1, 1)[s2.StudentID][4];
+        Assert.Equal(("Reads well", "O+", true, 50, GradeCalc.GradeFor(50)), (NoteRepo.Get(s2.StudentID, 1)?.s1, SanchikaRepo.GetExtra(s2.StudentID)?.blood_group,
+            SanchikaRepo.ForClass(Year, 5, 1).ContainsKey(s2.StudentID), marks.Cent, marks.Grd));
     }
 
     [Fact]

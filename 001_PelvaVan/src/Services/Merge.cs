@@ -64,11 +64,15 @@ public static class Merge
         new("std_type_subject", new[] { "Std", "Language", "SubjectName", "ComponentName" }, null, null, Kind.Config, ""),
         new("drarinix_students", new[] { "StudentID" }, "StudentID", null, Kind.Data, "Student"),
         new("Guardian",         new[] { "RowID" }, "WardID", null, Kind.Data, "Guardian"),
+        new("EVALUATION_MAX",   new[] { "EvluationID" }, null, null, Kind.Data, "Maximum marks"),
         new("eval_result",      new[] { "ID" }, "StudentID", EvalCols, Kind.Data, "Evaluation"),
         new("term_result",      new[] { "TermID" }, "StudentID", null, Kind.Data, "Term result"),
         new("presenty_de",      new[] { "PresentyID" }, "StudentID", MonthCols, Kind.Data, "Attendance"),
         new("Remark",           new[] { "RowID" }, "PupilID", null, Kind.Data, "Remark"),
         new("Achievement",      new[] { "RowID" }, "PupilID", null, Kind.Data, "Achievement"),
+        new("desnotes",         new[] { "NoteID" }, "StudentID", null, Kind.Data, "Note"),
+        new("sanchika",         new[] { "StudentID" }, "StudentID", null, Kind.Data, "Sanchika"),
+        new("student_extra",    new[] { "id" }, "student_id", null, Kind.Data, "Personal details"),
     };
 
     private static readonly Dictionary<string, string> ColumnNames = new(StringComparer.OrdinalIgnoreCase)
@@ -118,7 +122,7 @@ public static class Merge
             // ToDictionary throws on a repeated StudentID, which fails the whole analysis.
             lookup.Mine = here.Query<Student>("SELECT * FROM drarinix_students").ToDictionary(s => s.StudentID);
             lookup.Theirs = other.Query<Student>("SELECT * FROM drarinix_students").ToDictionary(s => s.StudentID);
-            lookup.Subjects = here.Query<(long, string)>("SELECT SubjectID, SubjectName FROM Subject").ToDictionary(x => x.Item1, x => x.Item2);
+            lookup.Subjects = here.Query<(long, string)>("SELECT SUBJECT_ID, SubjectName FROM CLASS_SUBJECT_GEN").ToDictionary(x => x.Item1, x => x.Item2);
             lookup.Standards = here.Query<(long, string)>("SELECT StandardID, Name FROM Standard").ToDictionary(x => x.Item1, x => x.Item2);
             lookup.Components = LookupRepo.ComponentNames();
 
@@ -314,6 +318,7 @@ public static class Merge
         var skip = plan.Suspects.Where(s => !s.Include).Select(s => s.StudentId).ToHashSet();
         var evals = new HashSet<string?>();
         var presenties = new HashSet<string?>();
+        var maxes = new HashSet<string?>();
         var newStudentClasses = new HashSet<(long Year, long Std, long Div)>();
         var students = 0; var classes = 0; var rows = 0; var filled = 0; var conflicts = 0;
         Db.InTransaction((c, p) => {
@@ -359,10 +364,12 @@ public static class Merge
                 for (var i = 0; i < change.KeyCols.Length; i++) b.Add("@k" + i, change.KeyValues[i]);
                 c.Execute($"UPDATE [{change.Table}] SET {string.Join(", ", names.Select((n, i) => Q(n) + " = @c" + i))} WHERE {string.Join(" AND ", change.KeyCols.Select((k, i) => Q(k) + " = @k" + i))}", b, p);
             }
-            // eval_result and presenty_de each have a single key column, so KeyValues[0] is the
-            // row's id. Both inserts and updates are queued for recomputing.
+            // eval_result, presenty_de and EVALUATION_MAX each have a single key column, so
+            // KeyValues[0] is the row's id. Both inserts and updates are queued for recomputing;
+            // a maximum brings every mark under it.
             if (change.Table == "eval_result") evals.Add(Text(change.KeyValues[0]));
             if (change.Table == "presenty_de") presenties.Add(Text(change.KeyValues[0]));
+            if (change.Table == "EVALUATION_MAX") maxes.Add(Text(change.KeyValues[0]));
         }
         });
 
@@ -370,7 +377,7 @@ public static class Merge
         using (var c = Db.Connect())
         {
             foreach (var group in c.Query<Evaluation>("SELECT * FROM eval_result")
-                         .Where(e => evals.Contains(e.ID))
+                         .Where(e => evals.Contains(e.ID) || maxes.Contains(Ids.EvalMax(Ids.StdDiv(e.YearID, e.Std, e.Div), e.Semister, e.SubjectID)))
                          .GroupBy(e => (e.YearID, e.Std, e.Div, e.Semister, e.SubjectID)))
             {
                 // The maximum is fetched once per year, standard, division, semester and subject,
