@@ -139,5 +139,7 @@ public class MarksTests
         Db.Open(file);
 
         Assert.Equal((38, 76, GradeCalc.GradeFor(76)), Evals(5, 1, 1, 4).Select(x => (x.TET, x.Cent, x.Grd)).Single());
+        using var again = Db.Connect();
+        Assert.Equal(0, EvaluationRepo.RecalcIfOlder(again));   // stamped now: the next open recalculates nothing
     }
 }
