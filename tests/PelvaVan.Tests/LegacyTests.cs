@@ -14,14 +14,17 @@ public class LegacyTests
     static string Sample([CallerFilePath] string me = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(me)!, "../../../shared/testdata/legacy-sample.accdb"));
 
-    /// <summary>A copy of the sample with page 91, a data page of tblPupils, zeroed.</summary>
+    /// <summary>A copy of the sample with page 91, a data page of tblPupils, and page 101, tblLog's definition, zeroed.</summary>
     static string Damaged()
     {
         var file = Path.Combine(TestDb.Folder(), "damaged.accdb");
         File.Copy(Sample(), file);
         using var s = File.OpenWrite(file);
-        s.Position = 91 * 4096;
-        s.Write(new byte[4096]);
+        foreach (var page in new[] { 91, 101 })
+        {
+            s.Position = page * 4096;
+            s.Write(new byte[4096]);
+        }
         return file;
     }
 
@@ -87,15 +90,17 @@ public class LegacyTests
     {
         TestDb.Fresh();
         using (var c = Db.Connect())
-            c.Execute("CREATE TABLE Pupils (ID INTEGER PRIMARY KEY, Name TEXT, Fee REAL, Town TEXT); INSERT INTO Pupils VALUES (1, 'old', 0, 'here')");
+            c.Execute("CREATE TABLE Pupils (ID INTEGER PRIMARY KEY, Name TEXT, Fee REAL, Notes TEXT, Town TEXT); INSERT INTO Pupils VALUES (1, 'old', 0, '', 'here')");
 
         var lines = AccessImporter.Import(Damaged()).ToList();
 
         Assert.Equal(3, lines.Count);
         Assert.Contains("tblPupils: 262 rows brought in, 1 damaged", lines);
-        Assert.Contains("tblLog: 0 rows brought in, 0 damaged", lines);
+        // the table the reader could not read carries the reader's error
+        Assert.Contains(lines, l => l.StartsWith("tblLog: 0 rows brought in, 0 damaged, ") && l.Contains("Page 101"));
         using var db = Db.Connect();
         Assert.Equal(262, db.ExecuteScalar<long>("SELECT COUNT(*) FROM Pupils"));
+        Assert.Null(db.ExecuteScalar<string?>("SELECT Notes FROM Pupils WHERE ID = 7"));      // a NULL comes in as NULL
         // a row with the same key replaces ours whole
         Assert.Equal(("Pupil 1 ä", 13.5, (string?)null), db.QuerySingle<(string, double, string?)>("SELECT Name, Fee, Town FROM Pupils WHERE ID = 1"));
     }
@@ -110,7 +115,7 @@ public class LegacyTests
     [Fact]
     public void Finder_ranks_existing_files_first_newest_first_and_flags_a_logged_one_best()
     {
-        // The file name and folder patterns are hidden strings: here their placeholders gL and gq.
+        // The old file's name is DRARINIX_be.accdb; any folder is searched.
         var dir = TestDb.Folder();
         string At(params string[] parts)
         {
@@ -118,9 +123,9 @@ public class LegacyTests
             Directory.CreateDirectory(Path.GetDirectoryName(f)!);
             return f;
         }
-        var logged = At("gq", "gL");
-        var gone = At("gone", "gL");
-        var scanned = At("gq", "gq", "gL");
+        var logged = At("school", "DRARINIX_be.accdb");
+        var gone = At("gone", "DRARINIX_be.accdb");
+        var scanned = At("school", "old", "DRARINIX_be.accdb");
         File.WriteAllText(logged, "");
         File.WriteAllText(scanned, "");
         var log = At("log.txt");

@@ -30,7 +30,7 @@ public class NotesTests
     public void NotesTypedForTwoStudents_AreReadBack()
     {
         TestDb.Fresh();
-        Add(1); Add(2);
+        Add(1); var b = Add(2);
         int column = 1;
         var rows = Load().Select(n => new NoteRow(n.Student, n.Note, () => column)).ToList();
         rows[0].Text = "वाचन चांगले."; rows[1].Text = "लेखन चांगले.";
@@ -41,6 +41,11 @@ public class NotesTests
         Assert.Equal(["वाचन चांगले.", "लेखन चांगले."], back.Select(n => n.Note.Get(1)));
         Assert.Equal([null, "गणित चांगले."], back.Select(n => n.Note.Get(4)));
         Assert.Equal(2, NoteRepo.LoadClassReadOnly(Year, 5, 1, 1).Count);
+
+        // The Excel notes import saves a term whose Notes page was never opened: the row is made.
+        var n = new DesNote { NoteID = Ids.Note(b.StudentID, 2), YearID = Year, Std = 5, Div = 1, Semister = 2, StudentID = b.StudentID, s4 = "गणित छान." };
+        NoteRepo.SaveCells(n, [4]);
+        Assert.Equal("गणित छान.", NoteRepo.LoadClassReadOnly(Year, 5, 1, 2)[b.StudentID].Get(4));
     }
 
     [Fact]
@@ -81,7 +86,8 @@ public class NotesTests
     {
         TestDb.Fresh();
         Add(1); var b = Add(2);
-        NoteBank.SetClassMedium(Year, 5, 1, NoteBank.English);
+        // Settings (OnSaveClasses) saves the class's medium on its STD_DIV row.
+        LookupRepo.SaveStdDiv(new StdDiv { YearID = Year, Std = 5, Div = 1, Medium = NoteBank.English });
         NoteBank.SetStudentMedium(b.StudentID, NoteBank.Marathi_);
         Assert.Equal(NoteBank.English, NoteBank.ClassMedium(Year, 5, 1));
         Assert.Equal(NoteBank.Marathi_, NoteBank.StudentMediums(Year, 5, 1)[b.StudentID]);
@@ -90,6 +96,9 @@ public class NotesTests
         var notes = Load().Select(n => n.Note.Get(4)).ToList();
         Assert.Contains(notes[0], NoteBank.For(5, 4, "en").Select(n => n.Text));
         Assert.Contains(notes[1], NoteBank.For(5, 4, "mr").Select(n => n.Text));
+        // The Notes page's choice is what Settings shows.
+        NoteBank.SetClassMedium(Year, 5, 1, NoteBank.Semi);
+        Assert.Equal(NoteBank.Semi, LookupRepo.StdDiv(Year, 5, 1).Medium);
 
         // a Semi class writes English only in its Semi-English columns; columns 1–3 keep their own language
         NoteBank.SetSemiEnglishColumns([4]);

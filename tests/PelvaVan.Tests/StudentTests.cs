@@ -74,16 +74,23 @@ public class StudentTests
     [Fact]
     public void EditStudent_SavesMainFormPersonalDetailsAndOwnMedium_AndARegNoChangeKeepsThem()
     {
+        CultureInfo.CurrentCulture = new CultureInfo("en-US");     // a PC that reads dates month first
         Fresh();
         var s = Add("Asha Patil");
-        s.FatherName = "Ramesh"; s.CastCat = 7; s.Gender = 2; s.Dob = new DateTime(2015, 6, 1); s.Pen = "P1";
+        s.FatherName = "Ramesh"; s.CastCat = 7; s.Gender = 2; s.Dob = new DateTime(2015, 6, 5); s.Pen = "P1";
         StudentRepo.Update(s);
         SanchikaRepo.SaveExtra(new StudentExtra { id = s.StudentID, student_id = s.StudentID, year_id = s.YearID, std = s.Std, div = s.Div,
                                                   birth_place = "पुणे", adhaar = "123456789012" });
         NoteBank.SetStudentMedium(s.StudentID, "en");
 
         var back = StudentRepo.Get(s.StudentID)!;
-        Assert.Equal(("Ramesh", true, "1/6/2015", "P1"), (back.FatherName, back.IsGirl, back.BirthDate, back.Pen));
+        Assert.Equal(("Ramesh", true, "5/6/2015", "P1", new DateTime(2015, 6, 5)), (back.FatherName, back.IsGirl, back.BirthDate, back.Pen, back.Dob));
+        // Column entry shows the birth date as Dob reads it, and what it sets Dob reads back.
+        var dob = ColumnEntry.FieldOf(nameof(Student.BirthDate));
+        Assert.Equal("15.06.05", ColumnEntry.Get(dob, back, new StudentExtra()));
+        ColumnEntry.Set(dob, back, new StudentExtra(), "15.06.13");
+        StudentRepo.Update(back);
+        Assert.Equal(new DateTime(2015, 6, 13), StudentRepo.Get(s.StudentID)!.Dob);
         Assert.Equal("OBC", LookupRepo.Castes().Single(c => c.ID == back.CastCat).Short);   // the list's caste column
         Assert.Equal("पुणे", SanchikaRepo.GetExtra(s.StudentID).birth_place);
         Assert.Equal("en", NoteBank.StudentMedium(s.StudentID));
@@ -178,8 +185,8 @@ public class StudentTests
     public void RollOrder_RenumbersTheActiveStudentsInNameOrder()
     {
         Fresh();
-        Add("Zoya"); Add("Asha"); Add("Meera");
-        var left = Add("Bela");
+        Add("सुनील"); Add("अमित"); Add("मीरा");
+        var left = Add("गणेश");
         left.RollNo1 = null;
         StudentRepo.Update(left);
 
@@ -188,7 +195,7 @@ public class StudentTests
         var active = Class().Where(s => s.RollNo(Session.Sem) != null).OrderBy(s => s.StudentName, cmp).Select(s => s.StudentID).ToList();
         StudentRepo.SetRollOrder(active, Session.Sem);
 
-        Assert.Equal(["Asha", "Meera", "Zoya"], StudentRepo.ActiveInClass(Session.YearId, Session.Std, Session.Div, 1).Select(s => s.StudentName));
+        Assert.Equal(["अमित", "मीरा", "सुनील"], StudentRepo.ActiveInClass(Session.YearId, Session.Std, Session.Div, 1).Select(s => s.StudentName));
         Assert.Equal([1, 2, 3], StudentRepo.ActiveInClass(Session.YearId, Session.Std, Session.Div, 1).Select(s => s.RollNo1!.Value));
         Assert.Null(StudentRepo.Get(left.StudentID)!.RollNo1);
     }

@@ -1,6 +1,7 @@
 using PelvaVan.Data;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -297,11 +298,11 @@ public class Student
     public bool IsGirl => Gender == 2;
     public DateTime? Dob
     {
-        // A null or unparseable BirthDate gives null rather than throwing. Parsing follows the
-        // current culture.
-        get => DateTime.TryParse(BirthDate, out var d) ? d : (DateTime?)null;
+        // A null or unparseable BirthDate gives null rather than throwing. Read and written in the
+        // one format, whatever the PC's culture.
+        get => DateTime.TryParseExact(BirthDate, "d/M/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : (DateTime?)null;
         // Writes day, month, year without leading zeros. Setting null clears BirthDate.
-        set => BirthDate = value?.ToString("d/M/yyyy");
+        set => BirthDate = value?.ToString("d/M/yyyy", CultureInfo.InvariantCulture);
     }
 }
 

@@ -244,8 +244,8 @@ public abstract class Report
     /// </summary>
     static string? Admin(string prefix, string? b) => string.IsNullOrWhiteSpace(b) ? null : prefix + b.Trim().TrimEnd('.');
     /// <summary>
-    /// An unparseable date yields an empty string.
+    /// Reads the stored birth date as Student.Dob does; an unparseable date yields an empty string.
     /// </summary>
-    protected static string FormatDate(string isoDate)
-        => DateTime.TryParse(isoDate, out var dt) ? dt.ToString("d MMM yyyy") : "";
+    protected static string FormatDate(string birthDate)
+        => DateTime.TryParseExact(birthDate, "d/M/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt) ? dt.ToString("d MMM yyyy") : "";
 }

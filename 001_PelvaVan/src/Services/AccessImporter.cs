@@ -39,35 +39,35 @@ public static class AccessImporter
             ds.ReadXml(xml, XmlReadMode.ReadSchema);
             var log = ds.Tables["__drarinix_log"];
             var lines = new List<string>();
+            // Only columns present in both are copied (none when this program has no such table).
+            Dictionary<DataTable, List<string>> here;
+            using (var d = Db.Connect()) here = ds.Tables.Cast<DataTable>().ToDictionary(t => t, t => Merge.Cols(d, t.TableName.Substring(3)));
             Db.InTransaction((c, tx) =>
             {
                 foreach (DataTable t in ds.Tables)
                 {
                     if (t == log) continue;
                     var target = t.TableName.Substring(3);
-                    // Only columns present in both are copied (none when this program has no such table).
-                    var here = c.Query($"PRAGMA table_info({Q(target)})", null, tx).Select(x => (string)x.name).ToList();
-                    var cols = t.Columns.Cast<DataColumn>().Where(x => here.Contains(x.ColumnName, StringComparer.OrdinalIgnoreCase)).ToList();
+                    var cols = t.Columns.Cast<DataColumn>().Where(x => here[t].Contains(x.ColumnName, StringComparer.OrdinalIgnoreCase)).ToList();
                     var rows = 0;
                     if (cols.Count > 0)
                     {
-                        var sql = $"INSERT OR REPLACE INTO {Q(target)} ({string.Join(", ", cols.Select(x => Q(x.ColumnName)))}) " +
+                        var sql = $"INSERT OR REPLACE INTO {Merge.Q(target)} ({string.Join(", ", cols.Select(x => Merge.Q(x.ColumnName)))}) " +
                                   $"VALUES ({string.Join(", ", cols.Select((_, i) => "@c" + i))})";
                         foreach (DataRow r in t.Rows)
                         {
                             var vals = new DynamicParameters();
-                            for (var i = 0; i < cols.Count; i++) vals.Add("@c" + i, r[cols[i]]);
+                            for (var i = 0; i < cols.Count; i++) vals.Add("@c" + i, r.IsNull(cols[i]) ? null : r[cols[i]]);
                             rows += c.Execute(sql, vals, tx);
                         }
                     }
-                    var bad = log?.Select().FirstOrDefault(x => (string)x["table"] == t.TableName)?["bad"];
-                    lines.Add($"{t.TableName}: {rows} rows brought in, {bad ?? 0} damaged");
+                    // A table the reader could not read carries its error on its line.
+                    var entry = log?.Select().FirstOrDefault(x => (string)x["table"] == t.TableName);
+                    lines.Add($"{t.TableName}: {rows} rows brought in, {entry?["bad"] ?? 0} damaged{(entry?["error"] is string e ? ", " + e : "")}");
                 }
             });
             return lines;
         }
         finally { File.Delete(xml); }
     }
-
-    static string Q(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 }

@@ -89,15 +89,15 @@ public static class ColumnEntry
         var p = obj.GetType().GetProperty(f.Key)!;
         // Set expects text that Check has already accepted. A non-number makes int.Parse throw,
         // and an unreadable date makes ParseTyped(...)!.Value throw. Dates are stored as text:
-        // two-digit year on StudentExtra and four-digit year on Student, so "2024-03-05" becomes
-        // "24.03.05" or "2024.03.05".
+        // two-digit year on StudentExtra and Student.Dob's format on Student, so "2024-03-05"
+        // becomes "24.03.05" or "5/3/2024".
         object? v = f.Kind switch
         {
             _ when text.Length == 0 => null,
             Kind.Number => int.Parse(text),
             Kind.Date => (f.Extra
                 ? ParseTyped(text)!.Value.ToString("yy.MM.dd", CultureInfo.InvariantCulture)
-                : ParseTyped(text)!.Value.ToString("yyyy.MM.dd", CultureInfo.InvariantCulture)),
+                : ParseTyped(text)!.Value.ToString("d/M/yyyy", CultureInfo.InvariantCulture)),
             Kind.Text when f.Key == nameof(StudentExtra.adhaar) => text.Replace("-", "").Replace(".", ""),  // 뺄 것은 뺌
             _ => text,
         };
@@ -115,7 +115,7 @@ public static class ColumnEntry
 
     /// <summary>날짜 글을 풀어요 — 못 풀면 <c>null</c>.</summary>
     static DateTime? Parse(string? a) =>
-        DateTime.TryParse(a, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
+        DateTime.TryParseExact(a, "d/M/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
 
     /// <summary>
     /// The invariant calendar maps two-digit years up to 49 into the 2000s and from 50 into the

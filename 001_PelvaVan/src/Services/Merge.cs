@@ -423,7 +423,7 @@ public static class Merge
         return row;
     }
 
-    private static List<string> Cols(IDbConnection db, string table) =>
+    internal static List<string> Cols(IDbConnection db, string table) =>
         db.Query("PRAGMA table_info('" + table + "')").Select(c => (string)c.name).ToList();
 
     private static string KeyOf(Dictionary<string, object?> r, string[] cols) =>
@@ -432,7 +432,7 @@ public static class Merge
     /// <summary>
     /// Doubles embedded quotes: a"b becomes "a""b".
     /// </summary>
-    private static string Q(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
+    internal static string Q(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
     private static string? Text(object? v) =>
         v != null && v is not DBNull ? Convert.ToString(v, CultureInfo.InvariantCulture) : null;

@@ -137,23 +137,23 @@ public static class NoteBank
         };
 
     /// <summary>The class's medium — Marathi / Semi / English, held on the
-    /// class row. Marathi when unset.</summary>
+    /// class's STD_DIV row, which Settings edits. Marathi when unset.</summary>
     public static string ClassMedium(int yearId, int std, int div)
     {
         using var cn = Db.Connect();
         var m = cn.ExecuteScalar<string>(
-            "SELECT medium FROM classes WHERE year=@yearId AND std=@std AND div=@div",
-            new { yearId, std, div });
+            "SELECT Medium FROM STD_DIV WHERE StdDivID=@id", new { id = Ids.StdDiv(yearId, std, div) });
         // An empty medium is treated the same as no medium.
         return m is { Length: > 0 } ? m : Marathi_;
     }
 
     public static void SetClassMedium(int yearId, int std, int div, string medium)
     {
-        StudentRepo.EnsureClass(yearId, std, div);   // A class exists the moment anyone asks.
         using var cn = Db.Connect();
-        cn.Execute("UPDATE classes SET medium=@medium WHERE std_div=@std",
-            new { medium, std = Ids.StdDiv(yearId, std, div) });
+        var id = Ids.StdDiv(yearId, std, div);
+        // A class exists the moment anyone asks.
+        cn.Execute("INSERT OR IGNORE INTO STD_DIV (StdDivID, YearID, Std, DIV) VALUES (@id, @yearId, @std, @div)", new { id, yearId, std, div });
+        cn.Execute("UPDATE STD_DIV SET Medium=@medium WHERE StdDivID=@id", new { medium, id });
     }
 
     /// <summary>Students' own media for one class, which override the class's.

@@ -364,7 +364,7 @@ public class atd
     public static string gk() => Placeholder.Name();
     public static string GL() => Placeholder.Name();
     public static string Gl() => Placeholder.Name();
-    public static string gL() => Placeholder.Name();
+    public static string gL() => "DRARINIX_be.accdb";
     public static string gl() => Placeholder.Name();
     public static string GM() => Placeholder.Name();
     public static string Gm() => Placeholder.Name();
@@ -379,7 +379,7 @@ public class atd
     public static string gP() => Placeholder.Name();
     public static string gp() => Placeholder.Name();
     public static string gQ() => Placeholder.Name();
-    public static string gq() => Placeholder.Name();
+    public static string gq() => "*";
     public static string gR() => Placeholder.Name();
     public static string gr() => Placeholder.Name();
     public static string gS() => Placeholder.Name();

@@ -312,11 +312,11 @@ public partial class NotesView : UserControl, IPage
         string colName = _heads.FirstOrDefault(IsCurrentColumn)?.Name ?? ajf.atd.aG();
 
         // A null result means the dialog was cancelled. Item1 true fills every listed column;
-        // Item2 (the tick, on by default) keeps notes already typed, so only its absence overwrites.
+        // Item2 is passed through to AutoFill.
         var ask = AutoFillWindow.Ask(Window.GetWindow(this)!, colName);
         if (ask == null) return;
         var cols = ask.Value.Item1 ? _heads.Select(h => h.Column).ToList() : new List<int> { _column };
-        var res = NoteBank.AutoFill(_rows.Select(r => new StudentNote(r.Student, r.Note)).ToList(), Session.YearId, Session.Std, Session.Div, Session.Sem, cols, !ask.Value.Item2,
+        var res = NoteBank.AutoFill(_rows.Select(r => new StudentNote(r.Student, r.Note)).ToList(), Session.YearId, Session.Std, Session.Div, Session.Sem, cols, ask.Value.Item2,
             ChkFeminine.IsChecked ?? false);
         // Rows refresh so the grid shows what AutoFill wrote.
         foreach (var r in _rows) r.Refresh();
