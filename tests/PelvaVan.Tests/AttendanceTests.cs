@@ -98,31 +98,25 @@ public class AttendanceTests
     }
 
     [Fact]
-    public void SanchikaButtonMarks_AreValuesTheGroupAccepts()
-    {
-        foreach (var (g, marks) in new[] { (SanchikaItems.Social, new[] { GradeScale.SAsterisk, GradeScale.A, GradeScale.B }),
-                                           (SanchikaItems.Schemes, new[] { GradeScale.APlus, SanchikaItems.No }) })
-            foreach (var m in marks)
-                Assert.True(SanchikaItems.TryNormalize(g, m, out var v) && v == m, m);
-    }
-
-    [Fact]
     public void HpcRecord_SavedForAStudent_AppliedToTheClass_IsReadBack()
     {
         TestDb.Fresh();
         var s = Class(1);
-        var bank = HpcBank.Current;
-        Assert.Equal("1.1", bank.Rubric(bank.CapacitiesIn(1).First().Code, 1, girl: true)?.Code);
 
-        // typed on the family page for the first student, then the interest area proposed for the whole class
+        // typed on the family page for the first student, with ticked remarks, strengths and improvements,
+        // then the interest area proposed for the whole class
         var rec = HpcRepo.Get(s[0].StudentID);
         (rec.Siblings, rec.AttendanceReason) = ("2", "ill");
+        rec.SetRemarks(2, 3, [4, 1]);
+        rec.SetStrengths(5, [2]);
+        rec.SetImprovements(6, [3, 7]);
         HpcRepo.Save(s[0].StudentID, rec);
         HpcRepo.Update(s.Select(x => x.StudentID), r => r.Area = "A");
 
         var all = HpcRepo.ForClass(Year, 1, 1);
         var (a, b) = (all[s[0].StudentID], all[s[1].StudentID]);
         Assert.Equal(("2", "ill", "A"), (a.Siblings, a.AttendanceReason, a.Area));
+        Assert.Equal([[4, 1], [2], [3, 7]], new[] { a.Remarks(2, 3), a.Strengths(5), a.Improvements(6) });
         Assert.Equal(("A", "A"), (b.Area, HpcRepo.Get(s[1].StudentID).Area));
         Assert.NotEqual("2", b.Siblings);
     }

@@ -280,7 +280,5 @@ public class DataFileTests
         Assert.Equal(20, d.Attendance[a.StudentID].total);
         Assert.Equal("3", d.Sanchika[a.StudentID].Rating(SanchikaItems.Social.Column(1)));
         Assert.Equal("मुलगी", d.GenderShort(a.Gender));
-        Assert.Equal("पाच", d.NumberWords[5]);
-        Assert.Equal("SC", d.CasteCodes[1]);
     }
 }

@@ -27,6 +27,7 @@ public class ExcelTests
         EvaluationRepo.Save(ev, max);
         var note = NoteRepo.LoadClass(Y, Std, Div, Sem)[0].Note;
         note.Set(ExcelExport.NoteSubjects(Std)[0].SubjectID, "वाचन चांगले");
+        note.Set(ExcelExport.NoteSubjects(Std)[1].SubjectID, "");          // a note typed and cleared
         NoteRepo.SaveCells(note, []);
         LookupRepo.SaveWorkingDays(new WorkingDays { YearID = Y, Jun_ = 20, Jul_ = 25 });
         var p = AttendanceRepo.LoadClass(Y, Std, Div, Sem)[0].Presenty;
@@ -56,6 +57,11 @@ public class ExcelTests
     public void Export_edit_import_applies_exactly_the_changes()
     {
         var (file, a, b) = SeededWorkbook();
+        // each value written under a dropdown is an item of its list, and the untouched book changes nothing
+        using (var book = new XLWorkbook(file))
+            foreach (var dv in book.Worksheets.SelectMany(w => w.DataValidations).Where(v => v.AllowedValues == XLAllowedValues.List))
+                Assert.All(dv.Ranges.SelectMany(r => r.CellsUsed()), c => Assert.Contains(c.GetString(), dv.Value.Trim('"').Split(',')));
+        Assert.Equal(0, ExcelImport.Read(file, Key).TotalChanges);
         Edit(file, wb =>
         {
             var (st, r) = Find(wb, S.SheetStudents, b);

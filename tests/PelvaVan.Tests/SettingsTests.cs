@@ -164,17 +164,17 @@ public class SettingsTests
         TestDb.Fresh();
         var c = new Caste { castCatWord = "इतर", castCatShort = "OTH", castCat = "Other" };
         LookupRepo.SaveCaste(c);
-        Assert.Equal(10, c.ID);
+        Assert.Equal(1, c.ID);
         c.castCatShort = "OT";
         LookupRepo.SaveCaste(c);
-        Assert.Equal(("इतर", "OT", "Other"), LookupRepo.CasteRows().Where(x => x.ID == 10).Select(x => (x.castCatWord, x.castCatShort, x.castCat)).Single());
-        Assert.Equal("OT", LookupRepo.Castes().Single(x => x.ID == 10).Short);
+        Assert.Equal(("इतर", "OT", "Other"), LookupRepo.CasteRows().Where(x => x.ID == 1).Select(x => (x.castCatWord, x.castCatShort, x.castCat)).Single());
+        Assert.Equal("OT", LookupRepo.Castes().Single(x => x.ID == 1).Short);
 
         StudentRepo.Insert(new Student { YearID = Year, Std = 1, Div = 1, RegNo = "1", StudentName = "S", CastCat = 9 });
         StudentRepo.Insert(new Student { YearID = Year, Std = 2, Div = 1, RegNo = "2", StudentName = "T", CastCat = 9 });
-        Assert.Equal((2, 0), (LookupRepo.CasteUseCount(9), LookupRepo.CasteUseCount(10)));
-        LookupRepo.DeleteCaste(10);
-        Assert.DoesNotContain(LookupRepo.CasteRows(), x => x.ID == 10);
+        Assert.Equal((2, 0), (LookupRepo.CasteUseCount(9), LookupRepo.CasteUseCount(1)));
+        LookupRepo.DeleteCaste(1);
+        Assert.DoesNotContain(LookupRepo.CasteRows(), x => x.ID == 1);
     }
 
     [Fact]

@@ -38,7 +38,7 @@ public class Presenty
         ["Jun_", "Jul_", "Aug_", "Sep_", "Oct_", "Nov_", "Dec_", "Jan_", "Feb_", "Mar_", "Apr_", "May_"];
 
     public static readonly string[] MonthNames =
-        ["जून", "जुलै", "ऑगस्ट", "सप्टेंबर", "ऑक्टोबर", "नोव्हेंबर", "डिसेंबर", "जानेवारी", "फेब्रुवारी", "मार्च", "एप्रिल", "मे"];
+        ["June", "July", "August", "September", "October", "November", "December", "January", "February", "March", "April", "May"];
 
     /// <summary>
     /// Index 0 is June and index 11 is May. The getter builds a new array on every call, so writing

@@ -40,9 +40,9 @@ public static class Updater
             if (!um.IsInstalled) return "Not installed through the updater: this copy is not updated.";
             pending = await um.CheckForUpdatesAsync();
             Changed?.Invoke();
-            return pending is null ? "Up to date." : "Update ready: " + PendingVersion;
+            return pending is null ? "Up to date." : UpdateService.Channel.UpdatePrefix() + PendingVersion;
         }
-        catch (Exception ex) { return "Update check failed: " + ex.Message; }
+        catch (Exception ex) { return UpdateService.Channel.UpdateFailed() + ex.Message; }
     }
 
     /// <summary>Downloads the pending update, reporting percent, then installs it and restarts.</summary>

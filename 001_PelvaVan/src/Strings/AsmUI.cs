@@ -4,11 +4,11 @@ namespace PelvaVan.AsmUI;
 
 public static class U
 {
-    public static string P147 => Placeholder.Name();
-    public static string P15 => Placeholder.Name();
-    public static string P150 => Placeholder.Name();
-    public static string P151 => Placeholder.Name();
-    public static string P152 => Placeholder.Name();
+    public static string P147 => "M";   // GraceView binding path: GraceRow.M0..M7
+    public static string P15 => "";   // the empty value
+    public static string P150 => "Name";   // GraceView binding path: GraceRow.Name
+    public static string P151 => "Roll";   // GraceView binding path: GraceRow.Roll
+    public static string P152 => "G";   // GraceView binding path: GraceRow.G0..G7
     public static string P18 => Placeholder.Name();
     public static string P25 => Placeholder.Name();
     public static string P26 => Placeholder.Name();
@@ -21,8 +21,8 @@ public static class U
     public static string P33 => Placeholder.Name();
     public static string P34 => Placeholder.Name();
     public static string P35 => Placeholder.Name();
-    public static string P36 => Placeholder.Name();
-    public static string P37 => Placeholder.Name();
+    public static string P36 => "StatusBrush";   // GraceView binding path: GraceRow.StatusBrush
+    public static string P37 => "Status";   // GraceView binding path: GraceRow.Status
     public static string P38 => Placeholder.Name();
     public static string P39 => Placeholder.Name();
     public static string P40 => Placeholder.Name();

@@ -11,7 +11,7 @@ public static class S
     public static string AttTotal => Placeholder.Name();
     public static string AttWasted => Placeholder.Name();
     public static string CloseParen => Placeholder.Name();
-    public static string Delim => Placeholder.Name();
+    public static string Delim => ",";   // Excel's list separator, which the import splits on
     public static string ErrBhavRange => Placeholder.Name();
     public static string ErrDecimalSuffix => Placeholder.Name();
     public static string ErrInvalid => Placeholder.Name();
@@ -44,7 +44,7 @@ public static class S
     public static string No => ExcelExportService.NO;
     public static string NotesMark => Placeholder.Name();
     public static string PartSep => Placeholder.Name();
-    public static string RatingList => Placeholder.Name();
+    public static string RatingList => "\"1,2,3\"";   // the inline list of the ratings SanchikaItems accepts
     public static string RegAttendance => Placeholder.Name();
     public static string RegLoadRow => Placeholder.Name();
     public static string RegMarks => Placeholder.Name();

@@ -10,7 +10,7 @@ public static class LNQ_35
     public static string Acr => Placeholder.Name();
     public static string Acs => Placeholder.Name();
     public static string Agm => Placeholder.Name();
-    public static string Agn => Placeholder.Name();
+    public static string Agn => "";   // what ImageDataUri returns for missing art
     public static string ah => Placeholder.Name();
     public static string gd => Placeholder.Name();
     public static string iu => Placeholder.Name();
@@ -31,7 +31,7 @@ public static class LNQ_35
     public static string mf => Placeholder.Name();
     public static string mg => Placeholder.Name();
     public static string mi => Placeholder.Name();
-    public static string mk => Placeholder.Name();
+    public static string mk => "dd-MM-yyyy";   // the code's birth-date format
     public static string mp => Placeholder.Name();
     public static string mq => Placeholder.Name();
     public static string mt => Placeholder.Name();
@@ -65,10 +65,10 @@ public static class LNQ_35
     public static string SR => Placeholder.Name();
     public static string Sr => Placeholder.Name();
     public static string SS => Placeholder.Name();
-    public static string Ss => Placeholder.Name();
+    public static string Ss => "";   // the empty value
     public static string ST => Placeholder.Name();
     public static string SU => Placeholder.Name();
-    public static string Su => Placeholder.Name();
+    public static string Su => "0.#";   // a number as Report.N prints it
     public static string SV => Placeholder.Name();
     public static string Sv => Placeholder.Name();
     public static string SW => Placeholder.Name();

@@ -7,7 +7,7 @@ namespace PelvaVan.Services.Laser;
 
 public static class T
 {
-    public static string Aa => Placeholder.Name();
+    public static string Aa => "";   // the value of a blank cell
     public static string Addrs => S.StudAddress;
     public static string AlsoOrOtherName => Placeholder.Name();
     public static string AlsoRowTail => Placeholder.Name();
@@ -45,7 +45,7 @@ public static class T
     public static string f_gj => Placeholder.Name();
     public static string Female_r => Placeholder.Name();
     public static string fmnb => Placeholder.Name();
-    public static string FmtDMY => Placeholder.Name();
+    public static string FmtDMY => "dd/MM/yyyy";   // a day-first date, as the reader takes it
     public static string FthNm => S.StudFather;
     public static string FthWk => S.StudFatherWork;
     public static string Gender => S.StudGender;
@@ -129,13 +129,13 @@ public static class T
     public static string StdGetMoreLimit_ => Placeholder.Name();
     public static string StdUniqueNumber => S.StudPen;
     public static string STUD => ExcelExportService.StudentSheet;
-    public static string StudentIdProp => Placeholder.Name();
+    public static string StudentIdProp => "StudentID";   // Student.StudentID
     public static string StudentName => S.StudName;
     public static string StudentSaralKey => S.StudSaral;
     public static string T_Total => S.AttExpectedId;
     public static string Temp1 => Placeholder.Name();
     public static string Total2 => S.AttExpectedLabel;
-    public static string TotalPrefix => Placeholder.Name();
+    public static string TotalPrefix => S.MarksTotal.Split('(')[0].Trim();   // the export's total header, before its "("
     public static string UnrecCaste => Placeholder.Name();
     public static string UnrecDate => Placeholder.Name();
     public static string UnrecGender => Placeholder.Name();

@@ -32,7 +32,7 @@ public static class Msg
     public static string LIB_34 => Placeholder.Name();
     // a file-dialog filter: the plainest working value (the dialog refuses a bare name)
     public static string LIB_35 => Placeholder.Name() + "|*.*";
-    public static string LIB_36 => Placeholder.Name();
+    public static string LIB_36 => "SC-";   // the start of a signed code (SignedCode.Format)
     public static string LIB_37 => Placeholder.Name();
     public static string LIB_38 => Placeholder.Name();
     public static string LIB_39 => Placeholder.Name();

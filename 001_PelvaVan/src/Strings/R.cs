@@ -19,7 +19,7 @@ public static class R
     public static string examGradesDivBeginTotal => Placeholder.Name();
     public static string footClassTeacher => Placeholder.Name();
     public static string footClose => Placeholder.Name();
-    public static string footDateFmt => Placeholder.Name();
+    public static string footDateFmt => "dd/MM/yyyy";   // today's date as BonafideReport prints it
     public static string footSigns => Placeholder.Name();
     public static string gaTrClose => Placeholder.Name();
     public static string gaTrOpen => Placeholder.Name();

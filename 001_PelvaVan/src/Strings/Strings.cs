@@ -23,7 +23,7 @@ public static class Strings
     public static string MonthlyRegisterReportCssOpen => Placeholder.Name();
     public static string MonthlyRegisterReportCssPClose => Placeholder.Name();
     public static string MonthlyRegisterReportCssRowOpen => Placeholder.Name();
-    public static string MonthlyRegisterReportDdMmYyyy => Placeholder.Name();
+    public static string MonthlyRegisterReportDdMmYyyy => "dd-MM-yyyy";   // the code's birth-date format
     public static string MonthlyRegisterReportDescription => Placeholder.Name();
     public static string MonthlyRegisterReportDivClassRowColNext => Placeholder.Name();
     public static string MonthlyRegisterReportDivPagebreakafter => Placeholder.Name();

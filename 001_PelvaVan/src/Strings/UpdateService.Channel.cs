@@ -14,7 +14,7 @@ public static partial class UpdateService
         public static string Attendance() => Placeholder.Name();
         public static string BackupFailed() => Placeholder.Name();
         public static string BackupSaved() => Placeholder.Name();
-        public static string BackupTimeFormat() => Placeholder.Name();
+        public static string BackupTimeFormat() => "dd-MM-yyyy HH:mm";   // a saved time as CarryActions writes it
         public static string BackupTip() => Placeholder.Name();
         public static string BrowseIcon() => Placeholder.Name();
         public static string CarryBringFrom() => Placeholder.Name();

@@ -22,7 +22,7 @@ public static class X
     public static string Div2 => Placeholder.Name();
     public static string DivOpen => Placeholder.Name();
     public static string Em => Placeholder.Name();
-    public static string Empty => Placeholder.Name();
+    public static string Empty => "";   // the empty value
     public static string F => Placeholder.Name();
     public static string F2 => Placeholder.Name();
     public static string Footer => Placeholder.Name();

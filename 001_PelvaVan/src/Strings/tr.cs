@@ -8,7 +8,7 @@ public static class tr
     public static string BoyShort => Placeholder.Name();
     public static string Comma => Placeholder.Name();
     public static string Dash => Placeholder.Name();
-    public static string DateShort => Placeholder.Name();
+    public static string DateShort => "dd-MM-yyyy";   // the code's birth-date format
     public static string EditClassNames1 => Placeholder.Name();
     public static string EditClassNames2 => Placeholder.Name();
     public static string EditClassNames3 => Placeholder.Name();
@@ -16,7 +16,7 @@ public static class tr
     public static string ExitDiscard => Placeholder.Name();
     public static string Girls => Placeholder.Name();
     public static string GirlShort => Placeholder.Name();
-    public static string LocCulture => Placeholder.Name();
+    public static string LocCulture => "mr-IN";   // the culture Promotion sorts names with
     public static string PlusInactive => Placeholder.Name();
     public static string ResetClassNames2 => Placeholder.Name();
     public static string RightPanel1 => Placeholder.Name();
