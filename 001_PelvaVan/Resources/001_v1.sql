@@ -121,7 +121,6 @@ CREATE TABLE IF NOT EXISTS notes (id INTEGER PRIMARY KEY, std INTEGER, col INTEG
 CREATE UNIQUE INDEX IF NOT EXISTS notes_once ON notes (std, col, lang, text) WHERE hidden = 0;
 CREATE TABLE IF NOT EXISTS usage (note_id INTEGER);
 CREATE TABLE IF NOT EXISTS columns (id INTEGER PRIMARY KEY, name_en TEXT, name_mr TEXT);
-CREATE TABLE IF NOT EXISTS classes (year INTEGER, std INTEGER, div INTEGER, std_div TEXT UNIQUE, medium TEXT);
 CREATE TABLE IF NOT EXISTS roster_facts (teacher_id TEXT, key TEXT, source TEXT, value TEXT, updated_at TEXT,
     enrollment_id TEXT, year_tag INTEGER, class_tag INTEGER, div_tag INTEGER, UNIQUE (teacher_id, key, source));
 

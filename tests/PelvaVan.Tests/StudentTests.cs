@@ -77,7 +77,9 @@ public class StudentTests
         CultureInfo.CurrentCulture = new CultureInfo("en-US");     // a PC that reads dates month first
         Fresh();
         var s = Add("Asha Patil");
-        s.FatherName = "Ramesh"; s.CastCat = 7; s.Gender = 2; s.Dob = new DateTime(2015, 6, 5); s.Pen = "P1";
+        var obc = new Caste { castCatShort = "OBC" };
+        LookupRepo.SaveCaste(obc);
+        s.FatherName = "Ramesh"; s.CastCat = obc.ID; s.Gender = 2; s.Dob = new DateTime(2015, 6, 5); s.Pen = "P1";
         StudentRepo.Update(s);
         SanchikaRepo.SaveExtra(new StudentExtra { id = s.StudentID, student_id = s.StudentID, year_id = s.YearID, std = s.Std, div = s.Div,
                                                   birth_place = "पुणे", adhaar = "123456789012" });

@@ -315,14 +315,6 @@ public static class StudentRepo
             new { yearId, std, div, stdDiv = Ids.StdDiv(yearId, std, div) });
     }
 
-    /// <summary>Adds the class's row to <c>classes</c> unless it is there.</summary>
-    public static void EnsureClass(int yearId, int std, int div)
-    {
-        using var c = Db.Connect();
-        c.Execute("INSERT OR IGNORE INTO classes (year, std, div, std_div) VALUES (@yearId, @std, @div, @sd)",
-            new { yearId, std, div, sd = Ids.StdDiv(yearId, std, div) });
-    }
-
     /// <summary>Counts the active students per standard in a school year for one semester.</summary>
     public static Dictionary<int, int> CountByClass(int yearId, int sem)
     {
