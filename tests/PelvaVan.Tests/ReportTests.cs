@@ -18,15 +18,15 @@ public class ReportTests
     static int Part(int i, int sem) => Fe[i] + sem - 1;
     static int Tet(int i, int sem) => 3 * Part(i, sem) + 2;
 
-    /// <summary>Three students with marks in every subject of both terms, notes and attendance.</summary>
+    /// <summary>Three students (term-2 rolls 11-13) with marks in every subject of both terms, notes, attendance, heights and weights.</summary>
     static ReportData Seed(int std)
     {
         var t = new Teacher { TeacherName = "Class Teacher", YearID = Year, Gender = 2 };
         LookupRepo.SaveTeacher(t);
         LookupRepo.SaveStdDiv(new StdDiv { YearID = Year, Std = std, Div = 1, DivLabel = "A", TeacherID_1 = t.TeacherID, TeacherID_2 = t.TeacherID });
         for (int i = 0; i < Names.Length; i++)
-            StudentRepo.Insert(new Student { YearID = Year, Std = std, Div = 1, RegNo = $"{std}0{i + 1}", StudentName = Names[i], RollNo1 = i + 1, RollNo2 = i + 1,
-                                             Gender = i % 2 + 1, CastCat = 9, BirthDate = $"2012-06-1{i}" });
+            StudentRepo.Insert(new Student { YearID = Year, Std = std, Div = 1, RegNo = $"{std}0{i + 1}", StudentName = Names[i], RollNo1 = i + 1, RollNo2 = i + 11,
+                                             Gender = i % 2 + 1, CastCat = 9, BirthDate = $"2012-06-1{i}", Height = 130 - 5 * i, Weight = 28 - 2 * i, Height2 = 133 - 5 * i, Weight2 = 30 - 2 * i });
         for (int sem = 1; sem <= 2; sem++)
         {
             foreach (var sub in LookupRepo.SubjectsFor(std))
@@ -49,7 +49,7 @@ public class ReportTests
         }
         foreach (var (st, p) in AttendanceRepo.LoadClass(Year, std, 1, 1))
         {
-            p.Months = [20, 22, 24, 20, 18, 21, 22, 20, 23, 22, 20, st.RollNo1 * 3];
+            p.Months = [20 - st.RollNo1, 22, 24, 20, 18, 21, 22, 20, 23, 22, 20, st.RollNo1 * 3];
             AttendanceRepo.Upsert(p);
         }
         return ReportDataLoader.Load(Year, std, 1, 2);
@@ -81,7 +81,7 @@ public class ReportTests
         Assert.Equal((Tet(0, 2) * marked, 600 * marked, 88.33), d.Overall(2, asha.StudentID));
         Assert.Equal((Tet(2, 1) * marked, 600 * marked, 55.33), d.Overall(1, d.Students[2].StudentID));
         Assert.Equal((Tet(0, 1) + Tet(0, 2)) * marked, AnnualCombined.OverallResult(d, asha).Obtained);
-        Assert.Equal((104.0, 232.0 + 3), (d.Attendance[asha.StudentID].sem1, d.Attendance[asha.StudentID].total));
+        Assert.Equal((103.0, 231.0 + 3), (d.Attendance[asha.StudentID].sem1, d.Attendance[asha.StudentID].total));
         Assert.Equal(242, d.WorkingDays.Months.Sum());
         // Months under 75 % of the working days are marked: May, 3 and 6 of 10 but not 9; the sheet takes the colour.
         var att = new AttendanceReport().BuildHtml(d, new() { Accent = "#123456" });
@@ -99,6 +99,7 @@ public class ReportTests
         Type[] unmarked = [typeof(AgeListReport), typeof(AttendanceReport), typeof(BlankListReport), typeof(BonafideReport), typeof(HeightWeightReport),
                            typeof(IdCardModernReport), typeof(IdCardReport), typeof(MonthlyRegisterReport), typeof(SanchikaCoverReport), typeof(StudentListReport),
                            typeof(SubjectNotesRegisterReport), typeof(HpcReport)];
+        var built = new Dictionary<Type, string>();
         foreach (var r in ReportCatalog.All)
         {
             var data = r is HpcReport ? young : d;
@@ -108,6 +109,7 @@ public class ReportTests
             {
                 o.StudentId = s?.StudentID;
                 var html = r.BuildHtml(data, o);
+                built[r.GetType()] = built.GetValueOrDefault(r.GetType()) + html;
                 if (counts.Contains(r.GetType())) continue;
                 for (int i = 0; i < Names.Length; i++)
                 {
@@ -117,5 +119,23 @@ public class ReportTests
                 }
             }
         }
+
+        // Asha's and Ravi's figures under their heads: months from June over her 19 and his 18 days in June; serial, roll and
+        // marks, his remark cell last; term-1 cells (term 1), then her term-1 and term-2 cells (term 2); heights and weights
+        // of both terms; each term's own rolls in "both terms".
+        Assert.Matches(Seq(["Month", .. "Jun Jul Aug Sep Oct Nov Dec Jan Feb Mar Apr".Split(' '), "Working days", 20, 22]) + "[\\s\\S]*"
+                       + Seq("Days present", 19) + "[\\s\\S]*" + Seq("Days present", 18), built[typeof(HpcReport)]);
+        Assert.Matches(Seq(1, 1, "Asha Patil", 349, 178, 527) + "[\\s\\S]*" + Seq(2, 12, "Ravi More", 321, 164, 485) + ".*" + Seq("80.83", "ब-1") + "/td><td></td></tr>",
+                       built[typeof(ResultSheetModernReport)]);
+        Assert.Matches(Seq("विषय", KsvmText.S1, "मराठी", 319, " / 400", 163, " / 200", 482, " / 600"),
+                       new ProgressCardReport().BuildHtml(ReportDataLoader.Load(Year, d.Std, 1, 1), new() { Detailed = true }));
+        Assert.Matches(Seq("विषय", "प्रथम सत्र", KsvmText.S2, "मराठी", 527, " / 600", "अ-2", 351, " / 400", 179, " / 200", 530), built[typeof(ProgressCardReport)]);
+        Assert.Matches(Seq("Height (cm)", "Weight (kg)", "BEGINNING", 130, 28, "MID", 133, 30) + "[\\s\\S]*" + Seq("BEGINNING", 125, 26, "MID", 128, 28),
+                       built[typeof(ProgressBookletReport)]);
+        foreach (var t in new[] { typeof(FormativeRegisterReport), typeof(TestMarksReport), typeof(SubjectNotesRegisterReport) })
+            Assert.Matches(Seq(1, "Asha Patil") + "[\\s\\S]*" + Seq(12, "Ravi More"), built[t]);
     }
+
+    /// <summary>A pattern for these cell texts side by side, only tags between them.</summary>
+    static string Seq(params object[] cells) => ">" + string.Join("(<[^>]*>)+", cells.Select(c => Regex.Escape($"{c}"))) + "<";
 }

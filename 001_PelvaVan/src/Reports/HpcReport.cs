@@ -127,7 +127,7 @@ public class HpcReport : Report
           <p>Rural / urban: {H(c.Rec.Area)}</p>
         </div>
         <div class=""attendance""><div class=""row""><div class=""label"">Month</div>");
-        var monthNames = new[] { "Apr", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec", "Jan", "Feb", "Mar" };
+        var monthNames = new[] { "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec", "Jan", "Feb", "Mar", "Apr" };
         foreach (var month in monthNames) h.Append($"<div class=\"cell\">{month}</div>");
         h.Append("</div>");
 

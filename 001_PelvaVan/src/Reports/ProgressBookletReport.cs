@@ -85,18 +85,17 @@ public class ProgressBookletReport : Report
         if (!string.IsNullOrWhiteSpace(d.Year.proCardMsg))
             sb.Append($"<div style=\"text-align: left; padding: 3px 5px;\"><b>{Report.H(d.Year.proCardMsg)}</b></div>");
         sb.Append("<h4>Health</h4>");
-        sb.Append($"<table class=\"attendance\" align=\"center\"><tr><th>{L.Pick("Date", "ദിവസം")}</th><th>{L.Pick("Height (cm)", "ഉയരം (cms)")}</th></tr>");
-        HealthRow(sb, "BEGINNING", 140.4, s.Weight, s.Weight2);
-        HealthRow(sb, "MID", 148.6, s.Height, s.Height2);
+        sb.Append($"<table class=\"attendance\" align=\"center\"><tr><th>{L.Pick("Date", "ദിവസം")}</th><th>{L.Pick("Height (cm)", "ഉയരം (cms)")}</th><th>{L.Pick("Weight (kg)", "ഭാരം (kg)")}</th></tr>");
+        HealthRow(sb, "BEGINNING", s.Height, s.Weight);
+        HealthRow(sb, "MID", s.Height2, s.Weight2);
         sb.Append("</table>");
     }
 
-    private static void HealthRow(StringBuilder sb, string label, double height, int? weight, int? weight2)
+    private static void HealthRow(StringBuilder sb, string label, int? height, int? weight)
     {
-        sb.Append($"<tr><th>{Ps(height)}<br><span style=\"font-size:90%\">{Report.H(label)}</span></th>");
-        sb.Append($"<th style=\"font-weight: normal;\">{Ps(height)}</th>");
-        sb.Append($"<th style=\"font-weight: normal;\">{Ps(height + 0.4)}<br />{Report.N(weight)}</th>");
-        sb.Append($"<th style=\"font-weight: normal;\">{Ps(height + 0.4)}<br />{Report.N(weight2)}</th></tr>");
+        sb.Append($"<tr><th><span style=\"font-size:90%\">{Report.H(label)}</span></th>");
+        sb.Append($"<th style=\"font-weight: normal;\">{Report.N(height)}</th>");
+        sb.Append($"<th style=\"font-weight: normal;\">{Report.N(weight)}</th></tr>");
     }
 
     private static void BackBlock(StringBuilder sb, ReportData d, Student s)

@@ -62,9 +62,9 @@ namespace PelvaVan.Reports
             bool both = d.Sem == 2;
             sb.Append("<h3>संकलित प्रगती</h3>");
             if (both) sb.Append("<div class=\"bar good\">प्रथम सत्राची प्रगती दुसऱ्या सत्रातील अंतिम प्राप्त गुणांसोबत</div>");
-            sb.Append($"<table class=\"grid\"><thead><tr><th>विषय</th><th colspan=\"{(o.Detailed ? 4 : 2)}\">{H(d.SemText(d.Sem))}</th>");
+            sb.Append("<table class=\"grid\"><thead><tr><th>विषय</th>");
             if (both) sb.Append("<th colspan=\"2\">प्रथम सत्र</th>");
-            if (o.Detailed) sb.Append("<th colspan=\"2\">दोन्ही सत्रांची सरासरी</th>");
+            sb.Append($"<th colspan=\"{(o.Detailed ? 4 : 2)}\">{H(d.SemText(d.Sem))}</th>");
             sb.Append("</tr></thead><tbody>");
 
             foreach (var sub in d.Subjects)

@@ -70,7 +70,7 @@ public class ResultSheetModernReport : Report
 
         foreach (var stu in list)
         {
-            sb.Append($"<tr><td>{stu.RollNo(sem)}</td><td class=\"l\">{H(stu.StudentName)}</td>");
+            sb.Append($"<tr><td>{list.IndexOf(stu) + 1}</td><td>{stu.RollNo(sem)}</td><td class=\"l\">{H(stu.StudentName)}</td>");
             foreach (var s in d.Subjects)
             {
                 Evaluation e = d.Mark(sem, stu.StudentID, s.SubjectID);
@@ -84,7 +84,7 @@ public class ResultSheetModernReport : Report
             if (o.ShowPercent) sb.Append($"<td>{(pct == null ? "—" : pct.Value.ToString("0.00"))}</td>");
             // The overall grade comes from the overall percent, not from the subject grades. No
             // percent means "—".
-            sb.Append($"<td class=\"grade\">{(pct == null ? "—" : H(d.GradeText(d.GradeFor(pct.Value))))}</td></tr>");
+            sb.Append($"<td class=\"grade\">{(pct == null ? "—" : H(d.GradeText(d.GradeFor(pct.Value))))}</td><td></td></tr>");
         }
         sb.Append("</tbody></table>");
         Distribution(sb, d, sem, list);

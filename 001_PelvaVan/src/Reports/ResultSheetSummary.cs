@@ -1,11 +1,10 @@
-using System.Net;
 using System.Text;
 using PelvaVan.Models;
 
 namespace PelvaVan.Reports;
 
 /// <summary>The student-number column and the grade counts under the result sheet.</summary>
-internal static class ResultSheetSummary
+internal abstract class ResultSheetSummary : Report
 {
     // The general-register number, when it is a number.
     public static int? StudentNumber(ReportData d, Student s, int sem) => int.TryParse(s.RegNo, out var n) ? n : null;
@@ -15,7 +14,7 @@ internal static class ResultSheetSummary
     {
         var grades = d.Grades.OrderByDescending(g => g.marks).ToList();
         sb.Append("<table class=\"summary\"><tr><th></th>");
-        foreach (var g in grades) sb.Append($"<th>{WebUtility.HtmlEncode(g.gradeText)}</th>");
+        foreach (var g in grades) sb.Append($"<th>{Report.H(g.gradeText)}</th>");
         sb.Append("<th>एकूण</th></tr>");
         foreach (var s in subjects.Where(s => d.Teaches(s.SubjectID)))
             Row(sb, s.Name, grades, students.Select(st => d.Mark(sem, st.StudentID, s.SubjectID)?.Grd).ToList());
@@ -25,7 +24,7 @@ internal static class ResultSheetSummary
 
     static void Row(StringBuilder sb, string name, List<Grade> grades, List<int?> got)
     {
-        sb.Append($"<tr><td>{WebUtility.HtmlEncode(name)}</td>");
+        sb.Append($"<tr><td>{Report.H(name)}</td>");
         foreach (var g in grades) sb.Append($"<td class=\"c\">{got.Count(x => x == g.ID)}</td>");
         sb.Append($"<td class=\"c\">{got.Count(x => x != null)}</td></tr>");
     }

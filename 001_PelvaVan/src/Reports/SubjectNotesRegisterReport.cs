@@ -44,7 +44,7 @@ public class SubjectNotesRegisterReport : TeacherRegister
         {
             // Notes are trimmed before printing, and a whitespace-only note shows a dash.
             var text = d.Note(sem, st.StudentID)?.Get(head.SubjectID);
-            h.Append($"<div class='row'><span class='no'>{st.RollNo(d.Sem)}</span>" +
+            h.Append($"<div class='row'><span class='no'>{st.RollNo(sem)}</span>" +
                      $"<span class='nm'>{H(st.StudentName)}</span>" +
                      $"<span class='g'>{H(Gender(d, st))}</span>" +
                      $"<span class='note'>{(string.IsNullOrWhiteSpace(text) ? "—" : H(text.Trim()))}</span></div>");

@@ -134,7 +134,7 @@ public abstract class PartRegisterReport : TeacherRegister
         foreach (var st in students)
         {
             var mk = d.Mark(sem, st.StudentID, sub.SubjectID);
-            h.Append($"<tr><td class='s-no'>{st.RollNo(d.Sem)}</td>" +
+            h.Append($"<tr><td class='s-no'>{st.RollNo(sem)}</td>" +
                      $"<td class='s-name'>{H(st.StudentName)}</td>" +
                      $"<td class='s-gen'>{H(Gender(d, st))}</td>" +
                      $"<td class='s-gen'>{H(d.CasteShort(st.CastCat))}</td>");

@@ -73,7 +73,7 @@ public class TestMarksReport : TeacherRegister
 
         foreach (var st in d.StudentsFor(sem))
         {
-            h.Append($"<tr><td class='s-no'>{st.RollNo(d.Sem)}</td>" +
+            h.Append($"<tr><td class='s-no'>{st.RollNo(sem)}</td>" +
                      $"<td class='s-name'>{H(st.StudentName)}</td>" +
                      $"<td class='s-gen'>{H(Gender(d, st))}</td>");
             var rowTotal = 0;
