@@ -26,7 +26,7 @@ public class ReportTests
         LookupRepo.SaveStdDiv(new StdDiv { YearID = Year, Std = std, Div = 1, DivLabel = "A", TeacherID_1 = t.TeacherID, TeacherID_2 = t.TeacherID });
         for (int i = 0; i < Names.Length; i++)
             StudentRepo.Insert(new Student { YearID = Year, Std = std, Div = 1, RegNo = $"{std}0{i + 1}", StudentName = Names[i], RollNo1 = i + 1, RollNo2 = i + 11,
-                                             Gender = i % 2 + 1, CastCat = 9, BirthDate = $"2012-06-1{i}", Height = 130 - 5 * i, Weight = 28 - 2 * i, Height2 = 133 - 5 * i, Weight2 = 30 - 2 * i });
+                                             Gender = i % 2 + 1, CastCat = 9, BirthDate = $"1{i}/6/2012", Height = 130 - 5 * i, Weight = 28 - 2 * i, Height2 = 133 - 5 * i, Weight2 = 30 - 2 * i });
         for (int sem = 1; sem <= 2; sem++)
         {
             foreach (var sub in LookupRepo.SubjectsFor(std))

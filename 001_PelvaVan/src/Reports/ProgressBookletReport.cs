@@ -85,7 +85,7 @@ public class ProgressBookletReport : Report
         if (!string.IsNullOrWhiteSpace(d.Year.proCardMsg))
             sb.Append($"<div style=\"text-align: left; padding: 3px 5px;\"><b>{Report.H(d.Year.proCardMsg)}</b></div>");
         sb.Append("<h4>Health</h4>");
-        sb.Append($"<table class=\"attendance\" align=\"center\"><tr><th>{L.Pick("Date", "ദിവസം")}</th><th>{L.Pick("Height (cm)", "ഉയരം (cms)")}</th><th>{L.Pick("Weight (kg)", "ഭാരം (kg)")}</th></tr>");
+        sb.Append($"<table class=\"attendance\" align=\"center\"><tr><th>{L.Pick("Date", "ദിവസം")}</th><th>{L.Pick("Height (cm)", "ഉയരം (cms)")}</th><th>Weight (kg)</th></tr>");
         HealthRow(sb, "BEGINNING", s.Height, s.Weight);
         HealthRow(sb, "MID", s.Height2, s.Weight2);
         sb.Append("</table>");
