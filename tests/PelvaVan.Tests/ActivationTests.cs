@@ -51,7 +51,7 @@ public sealed class ActivationTests : IDisposable
     [InlineData("AAAAA-AAAAA-AAAAA-AAAAA", true, "या प्रतीची activation codes आधी")]            // legacy after the cut-off
     [InlineData("SC-AAAAAA-AAAAAA-AAAAAA-AAAAAA-AAAAAA-AAAAAA-AAAAAA-AAAAAA-AAAAAA-AAAAAA-AAAAAA-AAAAAA-AAAAAA", false,
         "या प्रतमध्ये सार्वजनिक पडताळणी की नाही")]                                                     // signed, no key
-    public void A_wrong_code_is_refused_and_the_year_stays_demo(string code, bool afterCutoff, string message)
+    public void AWrongCode_IsRefused_AndTheYearStaysDemo(string code, bool afterCutoff, string message)
     {
         if (afterCutoff) Activation.TodayOverride = Activation.LegacyCutoff;
         var r = Activation.Enter(code, Year);
@@ -64,7 +64,7 @@ public sealed class ActivationTests : IDisposable
     }
 
     [Fact]
-    public void Details_and_store_link_carry_the_school_year_and_pc()
+    public void DetailsAndStoreLink_CarryTheSchoolYearAndPc()
     {
         Assert.Equal($"{Trust.ActivationPage}?udise={Udise}&year=2026&pc={Pc}", Activation.StoreLink(Year));
         var details = Activation.DetailsText(Year);
@@ -74,7 +74,7 @@ public sealed class ActivationTests : IDisposable
     }
 
     [Fact]
-    public async Task A_notice_shows_without_a_stray_link_and_stays_dismissed()
+    public async Task ANotice_ShowsWithoutAStrayLink_AndStaysDismissed()
     {
         using var publisher = new PublisherStandIn();
         Environment.SetEnvironmentVariable(Setting.Name, publisher.Url);
@@ -90,7 +90,7 @@ public sealed class ActivationTests : IDisposable
     }
 
     [Fact]
-    public async Task Online_request_and_claim_are_refused_and_activate_nothing()
+    public async Task OnlineRequestAndClaim_AreRefused_AndActivateNothing()
     {
         Environment.SetEnvironmentVariable(Setting.Name, "SIGN_ON_ID");
         Assert.Equal("activation server configure केलेला नाही.", (await Activation.RequestOnlineAsync(Year, WhatsApp)).Message);
@@ -109,7 +109,7 @@ public sealed class ActivationTests : IDisposable
     }
 
     [Fact]
-    public async Task Update_check_reports_a_copy_not_installed_by_velopack()
+    public async Task UpdateCheck_ReportsACopyNotInstalledByVelopack()
     {
         Velopack.VelopackApp.Build().Run(); // as Program.Main does
         Assert.StartsWith("Not installed", await Updater.CheckAsync());

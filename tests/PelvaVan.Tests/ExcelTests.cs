@@ -54,7 +54,7 @@ public class ExcelTests
     }
 
     [Fact]
-    public void Export_edit_import_applies_exactly_the_changes()
+    public void ExportEditImport_AppliesExactlyTheChanges()
     {
         var (file, a, b) = SeededWorkbook();
         // each value written under a dropdown is an item of its list, and the untouched book changes nothing
@@ -97,7 +97,7 @@ public class ExcelTests
     [Theory]
     [InlineData("abc")]
     [InlineData(999)]
-    public void Invalid_mark_is_refused_with_its_row(object value)
+    public void InvalidMark_IsRefusedWithItsRow(object value)
     {
         var (file, _, b) = SeededWorkbook();
         string sheet = ""; int row = 0;
@@ -116,7 +116,7 @@ public class ExcelTests
     }
 
     [Fact]
-    public void Workbook_of_another_class_or_year_is_detected()
+    public void WorkbookOfAnotherClassOrYear_IsDetected()
     {
         var (file, _, _) = SeededWorkbook();
 

@@ -46,7 +46,7 @@ public class LegacyTests
         ds.Tables["__drarinix_log"]!.Select().Single(r => (string)r["table"] == table);
 
     [Fact]
-    public void Reader_writes_every_tbl_table_with_typed_values_and_skips_the_others()
+    public void Reader_WritesEveryTblTableWithTypedValues_AndSkipsTheOthers()
     {
         var (code, ds) = Read(Sample());
 
@@ -62,7 +62,7 @@ public class LegacyTests
     }
 
     [Fact]
-    public void Damaged_page_is_salvaged_from_both_ends_and_logged()
+    public void DamagedPage_IsSalvagedFromBothEnds_AndLogged()
     {
         var (code, ds) = Read(Damaged());
 
@@ -76,7 +76,7 @@ public class LegacyTests
     }
 
     [Fact]
-    public void Missing_or_non_access_file_exits_with_code_3()
+    public void MissingOrNonAccessFile_ExitsWithCode3()
     {
         var junk = Path.Combine(TestDb.Folder(), "junk.accdb");
         File.WriteAllText(junk, "not an Access file");
@@ -86,7 +86,7 @@ public class LegacyTests
     }
 
     [Fact]
-    public void Import_copies_shared_columns_into_the_table_without_tbl_and_reports_each_table()
+    public void Import_CopiesSharedColumnsIntoTheTableWithoutTbl_AndReportsEachTable()
     {
         TestDb.Fresh();
         using (var c = Db.Connect())
@@ -106,14 +106,14 @@ public class LegacyTests
     }
 
     [Fact]
-    public void Import_of_an_unreadable_file_throws_the_readers_message()
+    public void ImportOfAnUnreadableFile_ThrowsTheReadersMessage()
     {
         TestDb.Fresh();
         Assert.Throws<InvalidOperationException>(() => AccessImporter.Import(Path.Combine(TestDb.Folder(), "missing.accdb")));
     }
 
     [Fact]
-    public void Finder_ranks_existing_files_first_newest_first_and_flags_a_logged_one_best()
+    public void Finder_RanksExistingFilesFirst_NewestFirst_AndFlagsALoggedOneBest()
     {
         // The old file's name is DRARINIX_be.accdb; any folder is searched.
         var dir = TestDb.Folder();

@@ -68,9 +68,12 @@ public class MarksTests
         rows[0].Rejected += m => refused = m;
         rows[0].C0 = 18; rows[0].C1 = 15; rows[0].C8 = 50;
         rows[1].C0 = 5; rows[1].C8 = 20;                  // FE2 left blank: its maximum does not count
+        string? raised = null;
+        rows[0].PropertyChanged += (_, e) => raised = e.PropertyName;
         rows[0].C8 = 61;
 
         Assert.NotNull(refused);
+        Assert.Equal((50, nameof(MarkRow.C8)), (rows[0].C8, raised));   // the grid cell is put back
         var back = EvaluationRepo.ClassSemester(Year, 5, 1, 1);
         var ea = back[a.StudentID][3];
         var eb = back.Single(x => x.Key != a.StudentID).Value[3];

@@ -13,7 +13,7 @@ public sealed class SettingsLockTests : IDisposable
     public void Dispose() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _old);
 
     [Fact]
-    public void SettingsAreSavedAndReadBack()
+    public void Settings_AreSavedAndReadBack()
     {
         var mine = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         AppSettings.Current.Language = "en";
@@ -30,7 +30,7 @@ public sealed class SettingsLockTests : IDisposable
     }
 
     [Fact]
-    public void PasswordIsSetVerifiedChangedAndRemoved()
+    public void Password_IsSetVerifiedChangedAndRemoved()
     {
         Assert.False(AppLock.IsSet);
         AppLock.Set("geheim", "colour");
@@ -49,7 +49,7 @@ public sealed class SettingsLockTests : IDisposable
     }
 
     [Fact]
-    public void RecoveryCodeIsRefusedWithoutThePublishersKey()
+    public void RecoveryCode_IsRefusedWithoutThePublishersKey()
     {
         AppLock.Set("geheim", null);
         var request = AppLock.NewRequestCode();

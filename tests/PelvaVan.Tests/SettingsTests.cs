@@ -30,7 +30,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void YearSettingsAreSaved_AndTheNextYearCarriesTeachersDivisionsAndMaxima()
+    public void YearSettings_AreSaved_AndTheNextYearCarriesTeachersDivisionsAndMaxima()
     {
         TestDb.Fresh();
         var y = LookupRepo.Year(Year);
