@@ -50,12 +50,13 @@ SELECT n.* FROM desnotes n WHERE n.YearID=@yearId AND n.Std=@std AND n.Div=@div 
       .GroupBy(c => c.StudentID).Select(c => c.First()).ToDictionary(c => c.StudentID);
   }
 
-  /// <summary>Writes the row with all note columns (a missing row is made), then each listed column.</summary>
+  /// <summary>Makes the row when it is missing, writes all note columns, then each listed column.</summary>
   public static void SaveCells(DesNote n, IEnumerable<int> columns) {
     using (var cn = Db.Connect()) {
       cn.Execute("""
-INSERT OR REPLACE INTO desnotes (NoteID,YearID,Std,Div,Semister,StudentID,s1,s2,s3,s4,s5,s6,s7,s8,s9,s10,s11,s12,s13)
-VALUES (@NoteID,@YearID,@Std,@Div,@Semister,@StudentID,@s1,@s2,@s3,@s4,@s5,@s6,@s7,@s8,@s9,@s10,@s11,@s12,@s13)
+INSERT OR IGNORE INTO desnotes (NoteID,YearID,Std,Div,Semister,StudentID) VALUES (@NoteID,@YearID,@Std,@Div,@Semister,@StudentID);
+UPDATE desnotes SET s1=@s1,s2=@s2,s3=@s3,s4=@s4,s5=@s5,s6=@s6,s7=@s7,s8=@s8,s9=@s9,s10=@s10,s11=@s11,s12=@s12,s13=@s13
+WHERE NoteID=@NoteID
 """, n);
     }
     // SaveCell skips column numbers outside 1 to 13.
