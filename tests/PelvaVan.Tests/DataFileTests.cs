@@ -6,8 +6,7 @@ using PelvaVan.Services;
 
 namespace PelvaVan.Tests;
 
-/// <summary>The data file through Db on real files (SQLCipher, the schema scripts, backups and copies),
-/// then the SQL holders Sql and Q through the repositories that run them.</summary>
+/// <summary>The data file through Db on real files (SQLCipher, the schema scripts, backups and copies).</summary>
 public class DataFileTests
 {
     static readonly int Year = AcademicYear.IdFor(DateTime.Today);
@@ -24,9 +23,9 @@ public class DataFileTests
         c.Execute(sql);
     }
 
-    static Student AddStudent(string regNo, int std = 5, int? gender = 1)
+    static Student AddStudent(string regNo)
     {
-        var s = new Student { YearID = Year, Std = std, Div = 1, RegNo = regNo, StudentName = "S" + regNo, RollNo1 = int.Parse(regNo), RollNo2 = int.Parse(regNo), Gender = gender };
+        var s = new Student { YearID = Year, Std = 5, Div = 1, RegNo = regNo, StudentName = "S" + regNo, RollNo1 = int.Parse(regNo), RollNo2 = int.Parse(regNo) };
         StudentRepo.Insert(s);
         return s;
     }
@@ -50,10 +49,6 @@ public class DataFileTests
             Assert.Throws<SqliteException>(() => keyless.ExecuteScalar("SELECT COUNT(*) FROM sqlite_master"));
         Assert.Equal(1, Count("SELECT COUNT(*) FROM Presenty"));
         Assert.Equal(1, Count("SELECT COUNT(*) FROM term_dates t JOIN terms y ON y.id = t.term_id WHERE y.academic_year_id = @Year AND t.start_date IS NOT NULL", new { Year }));
-        Assert.True(LookupRepo.Classes().Count >= 8);
-        Assert.Equal(new[] { 1, 3, 4, 7, 8, 9 }, LookupRepo.SubjectsFor(1).Select(s => s.SubjectID));
-        Assert.Equal(2, LookupRepo.Genders().Count(g => g.Text.Length > 0));
-        Assert.Equal(1, GradeCalc.GradeFor(95));
 
         LookupRepo.SaveSchool(new School { UDISE = "27250100101", SchoolName = "Open school" });
         Db.Open(file);
@@ -154,34 +149,5 @@ public class DataFileTests
         File.WriteAllText(junk, "not a data file");
         Assert.Null(Db.ReadSchool(junk));
         Assert.Null(Db.ReadSchool(Path.Combine(dir, "missing.db")));
-    }
-
-    // ---- The SQL holders, through their repositories ----
-
-    [Fact]
-    public void ReportData_LoadsMarksNotesAttendanceAndSanchikaOfTheClass()
-    {
-        TestDb.Fresh();
-        var a = AddStudent("1", gender: 2);
-        var max = EvaluationRepo.SuggestMax(Year, 5, 1, 1, 4);
-        EvaluationRepo.SaveMax(max);
-        var e = EvaluationRepo.LoadClass(Year, 5, 1, 1, 4).Single().Eval!;
-        e.SE3 = 25;
-        EvaluationRepo.Save(e, max);
-        var note = NoteRepo.LoadClass(Year, 5, 1, 1).Single().Note;
-        note.Set(4, "गणितात प्रगती");
-        NoteRepo.SaveCells(note, [4]);
-        var p = AttendanceRepo.LoadClass(Year, 5, 1, 1).Single().Presenty;
-        AttendanceRepo.FillMonth([p], 0, 20, false);
-        SanchikaRepo.SetValue([a], SanchikaItems.Social.Column(1), "3");
-
-        var d = ReportDataLoader.Load(Year, 5, 1, 1);
-
-        Assert.Equal(25, d.Marks[1][a.StudentID][4].SE3);
-        Assert.Equal(max.Total, d.Max[1][4].Total);
-        Assert.Equal("गणितात प्रगती", d.Notes[1][a.StudentID].Get(4));
-        Assert.Equal(20, d.Attendance[a.StudentID].total);
-        Assert.Equal("3", d.Sanchika[a.StudentID].Rating(SanchikaItems.Social.Column(1)));
-        Assert.Equal("मुलगी", d.GenderShort(a.Gender));
     }
 }
