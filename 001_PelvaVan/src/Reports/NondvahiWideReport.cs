@@ -56,7 +56,7 @@ public class NondvahiWideReport : Report
         NondvahiReport.Worksheet(b, d, sem, s, o);
         NondvahiReport.Totals(b, d, sem, s, o);
         // The notes follow the totals inside the student's block. Their table has no heading row.
-        b.Append("</div><div class=\"nondvahi-wide-notes\">");
+        b.Append("<div class=\"nondvahi-wide-notes\">");
 
         var note = d.Note(sem, s.StudentID);
         b.Append("<table class=\"nondvahi-note\"><tbody>");
