@@ -76,10 +76,9 @@ public class ProgressBookletReport : Report
         {
             // A month with missing or zero working days shows "NA" for both working days and
             // attendance, even if attendance was entered.
-            sb.Append($"<th>{Report.H(Presenty.MonthNames[i])}<br /><span style=\"font-style: normal;\">{(wd[i].HasValue && wd[i] > 0 ? Report.N(wd[i]) : "NA")}</span><br /> <span style=\"font-style: normal;\">{(wd[i].HasValue && wd[i] > 0 ? Report.N(att[i]) : "NA")}</span></th>");
             if (i % 3 == 0) sb.Append("<tr>");
-            if (i % 6 == 0) sb.Append("</th>");
-            sb.Append("</tr>");
+            sb.Append($"<th>{Report.H(Presenty.MonthNames[i])}<br /><span style=\"font-style: normal;\">{(wd[i].HasValue && wd[i] > 0 ? Report.N(wd[i]) : "NA")}</span><br /> <span style=\"font-style: normal;\">{(wd[i].HasValue && wd[i] > 0 ? Report.N(att[i]) : "NA")}</span></th>");
+            if (i % 3 == 2) sb.Append("</tr>");
         }
         sb.Append("</table>");
         if (!string.IsNullOrWhiteSpace(d.Year.proCardMsg))
@@ -124,7 +123,7 @@ public class ProgressBookletReport : Report
     /// When full is set, the value cell spans three columns.
     /// </summary>
     private static void Row2(StringBuilder sb, string k, string value, bool full = false, string fallback = "")
-        => sb.Append($"<tr><th>{fallback}</th><th><strong>{Report.H(k)}</strong></th><th{(full ? " colspan=\"3\"" : "")}>{Report.H(value?.Trim())}</th></tr>");
+        => sb.Append($"<tr><th><strong>{Report.H(k)}</strong></th><th{(full ? " colspan=\"3\"" : "")}>{Report.H(string.IsNullOrWhiteSpace(value) ? fallback : value.Trim())}</th></tr>");
 
     private static void Row(StringBuilder sb, string k1, string v1, string k2, string v2, bool full = false)
         => sb.Append($"<tr><th><strong>{Report.H(k1)}</strong></th><th{(full ? " colspan=\"3\"" : "")}>{Report.H(v1)}</th><th><strong>{Report.H(k2)}</strong></th><th{(full ? " colspan=\"3\"" : "")}>{Report.H(v2)}</th></tr>");
