@@ -108,9 +108,9 @@ public class AgeListReport : ClassListReport
         // class-wise age–sex distribution
         if (byClass.Count > 0)
         {
-            h.Append("<div class=\"meta\">Class-wise age–sex distribution:</div><table class=\"list\"><thead><tr>");
+            h.Append("<div class=\"meta\">Class-wise age–sex distribution:</div><table class=\"list\"><thead><tr><th></th>");
             foreach (var y in byClass.Keys) h.Append($"<th style=\"width:64px\">{y}</th>");
-            h.Append("</tr></thead><tbody>");
+            h.Append("<th style=\"width:64px\">Total</th></tr></thead><tbody>");
             void row(string label, Func<(int Boys, int Girls), int> f)
             {
                 h.Append($"<tr><th style=\"text-align:left\">{label}</th>");
