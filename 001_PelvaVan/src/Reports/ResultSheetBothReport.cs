@@ -103,7 +103,8 @@ public class ResultSheetBothReport : Report
                 }
                 // Outside this class, rank and percentage are 0, and the grade comes from
                 // GradeFor(0).
-                var (rnk, _, share) = inClass ? d.Overall(cls, student.StudentID) : (0, 0, null);
+                var (tot, _, share) = inClass ? d.Overall(cls, student.StudentID) : (0, 0, null);
+                var rnk = inClass ? 1 + d.StudentsFor(cls).Count(s => d.Overall(cls, s.StudentID).Item1 > tot) : 0;
                 var pct = share ?? 0;
                 sb.Append($"<td colspan=\"2\">{rnk} ({pct:0.##}%)<br>{H(d.GradeText(d.GradeFor(pct)))}</td>");
             }
