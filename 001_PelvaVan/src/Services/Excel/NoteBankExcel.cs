@@ -190,7 +190,7 @@ public static class NoteBankExcel
             {
                 // same wording — the only thing this can add is a girls' version
                 var girl = NoteBank.Clean(entry.TextGirl);
-                if (girl.Length > 0 && girl != NoteBank.Clean(ex.TextGirl))
+                if (!ex.Hidden && girl.Length > 0 && girl != NoteBank.Clean(ex.TextGirl))
                 {
                     // This edits the bank entry object itself, which Apply then passes to
                     // NoteBank.Update.
