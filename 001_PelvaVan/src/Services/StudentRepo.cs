@@ -114,6 +114,7 @@ public static class StudentRepo
     /// </summary>
     public static void Delete(string studentId)
     {
+        var s = Get(studentId);
         Db.InTransaction((c, t) =>
         {
             var p = new { studentId };
@@ -129,6 +130,7 @@ public static class StudentRepo
                 c.Execute($"DELETE FROM {table} WHERE {col} = @studentId", p, t);
             c.Execute("DELETE FROM drarinix_students WHERE StudentID = @studentId", p, t);
         });
+        if (s != null) SyncClass(s.YearID, s.Std, s.Div);
     }
 
     /// <summary>Tables outside drarinix_* that hold rows of one student: the column naming the student, and what else
@@ -250,8 +252,9 @@ public static class StudentRepo
                 c.Execute($"UPDATE {table} SET {col} = @newId{set} WHERE {col} = @oldId", p, t);
         });
 
-        // Runs after the transaction on its own connection, and only for the class the student
-        // moved into.
+        // Runs after the transaction on its own connection, for both the class the student left
+        // and the class it moved into.
+        if (classChanged) SyncClass(s.YearID, s.Std, s.Div);
         if (classChanged) SyncClass(s.YearID, newStd, newDiv);
 
         if (photoPath != null)
