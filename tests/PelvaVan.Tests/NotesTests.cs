@@ -146,5 +146,13 @@ public class NotesTests
         File.WriteAllText(grid, "grid,std,#2\n,5,हिंदी वाचन सुंदर है।\n");
         Assert.Equal(1, NoteBankExcel.Apply(NoteBankExcel.Read(grid)));
         Assert.Contains("हिंदी वाचन सुंदर है।", NoteBank.For(5, 2, "semi").Select(n => n.Text));
+
+        // A deleted note that comes back in a file with a girls' version is brought back with it.
+        var back = NoteBank.For(5, 2, "semi").First(n => n.BuiltIn && n.Text != girl.Text);
+        NoteBank.Remove([back.ID]);
+        back.TextGirl = "तिचे हिंदी वाचन छान आहे.";
+        NoteBankExcel.Write(file, [back]);
+        Assert.Equal(1, NoteBankExcel.Apply(NoteBankExcel.Read(file)));
+        Assert.Equal(back.TextGirl, NoteBank.For(5, 2, "semi").Single(n => n.Text == back.Text).TextGirl);
     }
 }

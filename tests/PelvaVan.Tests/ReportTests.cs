@@ -132,6 +132,12 @@ public class ReportTests
         Assert.Matches(Seq("विषय", "प्रथम सत्र", KsvmText.S2, "मराठी", 527, " / 600", "अ-2", 351, " / 400", 179, " / 200", 530), built[typeof(ProgressCardReport)]);
         Assert.Matches(Seq("Height (cm)", "Weight (kg)", "BEGINNING", 130, 28, "MID", 133, 30) + "[\\s\\S]*" + Seq("BEGINNING", 125, 26, "MID", 128, 28),
                        built[typeof(ProgressBookletReport)]);
+        // The booklet's months run three to a row, and a missing parent's name shows its fallback.
+        Assert.Contains("</th></tr><tr><th>September", built[typeof(ProgressBookletReport)]);
+        Assert.Matches(Seq("Mother:", "NA", "Father:", "NA"), built[typeof(ProgressBookletReport)]);
+        // Both terms' sheet ranks by total: Ravi is second in term 2 and Neha third in term 1.
+        Assert.Contains("2 (80.83%)", built[typeof(ResultSheetBothReport)]);
+        Assert.Contains("3 (55.33%)", built[typeof(ResultSheetBothReport)]);
         foreach (var t in new[] { typeof(FormativeRegisterReport), typeof(TestMarksReport), typeof(SubjectNotesRegisterReport) })
             Assert.Matches(Seq(1, "Asha Patil") + "[\\s\\S]*" + Seq(12, "Ravi More"), built[t]);
     }
