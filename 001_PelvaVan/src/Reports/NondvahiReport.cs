@@ -37,8 +37,8 @@ public class NondvahiReport : Report
             {
                 // The notes page comes before the worksheet page for each student. The two
                 // overloads differ only by the options argument.
-                Teip(h, d, sem, s);
-                Teip(h, d, sem, s, o);
+                StudentPage(h, d, sem, s);
+                StudentPage(h, d, sem, s, o);
             }
             Register(h, d, sem, students);
         }
@@ -138,7 +138,7 @@ public class NondvahiReport : Report
             (s ?? LNQ_35.Ss).Replace(LNQ_35.SF, LNQ_35.Ss).Split('\n').Select(p => H(p.Trim())));
 
     /// <summary>Notes page: student header and each subject's descriptive note.</summary>
-    private static void Teip(StringBuilder b, ReportData d, int sem, Student s)
+    private static void StudentPage(StringBuilder b, ReportData d, int sem, Student s)
     {
         var note = d.Note(sem, s.StudentID);
         b.Append($"<div class=\"nondvahi-page\">");
@@ -154,7 +154,7 @@ public class NondvahiReport : Report
         b.Append(LNQ_35.mq);
     }
 
-    private static void Teip(StringBuilder b, ReportData d, int sem, Student s, ReportOptions o)
+    private static void StudentPage(StringBuilder b, ReportData d, int sem, Student s, ReportOptions o)
     {
         b.Append($"<div class=\"nondvahi-page\">");
         Cover2(b, d, sem, s, sanstha: true);

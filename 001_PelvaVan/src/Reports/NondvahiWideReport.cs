@@ -39,13 +39,13 @@ public class NondvahiWideReport : Report
             NondvahiReport.RollDeclaration(h, d, sem, students);
             // Each student gets a single combined page instead of the portrait report's separate
             // notes and worksheet pages.
-            foreach (var s in students) Teip(h, d, sem, s, o);
+            foreach (var s in students) StudentPage(h, d, sem, s, o);
             NondvahiReport.Register(h, d, sem, students);
         }
     }
 
     /// <summary>Student page: header, worksheet, totals and the subject notes.</summary>
-    private static void Teip(StringBuilder b, ReportData d, int sem, Student s, ReportOptions o)
+    private static void StudentPage(StringBuilder b, ReportData d, int sem, Student s, ReportOptions o)
     {
         b.Append($"<div class=\"nondvahi nondvahi-wide\">");
         b.Append($"<div class=\"nondvahi-name\">{H(d.ClassName)} {LNQ_35.ah} {H(d.DivText)}" +
