@@ -23,7 +23,7 @@ namespace PelvaVan.Services
         public const string SEX_M = "मुलगा", SEX_F = "मुलगी", YES = "होय", NO = "नाही";
 
         // workbook + sheet naming
-        internal static string ShNm(XLWorkbook wb, string c)
+        internal static string SafeSheetName(XLWorkbook wb, string c)
         {
             var n = c;
             // Drops the characters Excel forbids in sheet names, then control and format

@@ -116,7 +116,7 @@ public static class ExcelExport
     {
         name = L.T(name); title = L.T(title); sub = L.T(sub);
         headers = headers.Select(L.T).ToList();
-        var ws = wb.AddWorksheet(ExcelExportService.ShNm(wb, name));
+        var ws = wb.AddWorksheet(ExcelExportService.SafeSheetName(wb, name));
         int last = headers.Count;
         var t = ws.Range(1, 1, 1, last).Merge(); t.Value = title;
         t.Style.Font.SetBold().Font.SetFontSize(14).Font.SetFontColor(Green);
