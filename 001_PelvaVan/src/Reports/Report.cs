@@ -73,7 +73,7 @@ public abstract class Report
         <style>{css}</style></head>
         <body class="{bodyClass}">
         <footer class="pf" style="height:6.3mm;margin-bottom:{BottomMarginMm.ToString(CultureInfo.InvariantCulture)}mm">{ReportFooter(d)}</footer>
-        {FJoin()}<style>{extra}</style><div class="pan">{html}</div>
+        {CoverPageFooter()}<style>{extra}</style><div class="pan">{html}</div>
         </body></html>
         """;
     }
@@ -104,7 +104,7 @@ public abstract class Report
 
     protected virtual bool FirstPageIsCover => Category == LNQ_36.nam;
 
-    string FJoin()
+    string CoverPageFooter()
     {
         if (!PageFooter || !FirstPageIsCover) return "";
         // Height and negative top margin are both 6.3mm, so this block takes no net space; keep
