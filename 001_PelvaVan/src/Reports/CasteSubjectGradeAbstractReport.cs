@@ -86,10 +86,10 @@ public class CasteSubjectGradeAbstractReport : GradeAbstractReport
         }
     }
 
-    private static void TotalRow(StringBuilder sb, string label, List<Subject> subs, StdGroup group, int[,] t, string cls, int rowspan = 1)
+    private static void TotalRow(StringBuilder sb, string label, List<Subject> subs, StdGroup group, int[,] t, string cls, int colspan = 1)
     {
         // A colspan attribute is written only when more than one column is spanned.
-        sb.Append($"<tr class='{cls}{ajf.atd.ain()}{(rowspan > 1 ? $" colspan='{rowspan}'" : a(4))}>{Report.H(label)}</td>");
+        sb.Append($"<tr class='{cls}{ajf.atd.ain()}{(colspan > 1 ? $" colspan='{colspan}'" : a(4))}>{Report.H(label)}</td>");
         for (int i = 0; i < subs.Count; i++)
             sb.Append(!group.Students.Any(x => x.d.Teaches(subs[i].SubjectID)) ? a(1829) : $"{ajf.atd.nF()}{t[i, 0]}{ajf.atd.nE()}{t[i, 1]}</td>");
         sb.Append(a(602));
