@@ -70,6 +70,8 @@ public class ResultSheetBothReport : Report
         }
         sb.Append("<th colspan=\"2\"></th></tr></thead><tbody>");
 
+        // Each term's class totals, read once: a pupil's rank is one more than the totals above theirs.
+        var classTotals = new[] { 1, 2 }.ToDictionary(cls => cls, cls => d.StudentsFor(cls).Select(s => d.Overall(cls, s.StudentID).Total).ToList());
         // A running row counter in sorted order, printed as the serial number, not the computed
         // class rank.
         var rank = 0;
@@ -104,7 +106,7 @@ public class ResultSheetBothReport : Report
                 // Outside this class, rank and percentage are 0, and the grade comes from
                 // GradeFor(0).
                 var (tot, _, share) = inClass ? d.Overall(cls, student.StudentID) : (0, 0, null);
-                var rnk = inClass ? 1 + d.StudentsFor(cls).Count(s => d.Overall(cls, s.StudentID).Item1 > tot) : 0;
+                var rnk = inClass ? 1 + classTotals[cls].Count(x => x > tot) : 0;
                 var pct = share ?? 0;
                 sb.Append($"<td colspan=\"2\">{rnk} ({pct:0.##}%)<br>{H(d.GradeText(d.GradeFor(pct)))}</td>");
             }
