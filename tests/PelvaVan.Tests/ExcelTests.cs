@@ -62,6 +62,11 @@ public class ExcelTests
             foreach (var dv in book.Worksheets.SelectMany(w => w.DataValidations).Where(v => v.AllowedValues == XLAllowedValues.List))
                 Assert.All(dv.Ranges.SelectMany(r => r.CellsUsed()), c => Assert.Contains(c.GetString(), dv.Value.Trim('"').Split(',')));
         Assert.Equal(0, ExcelImport.Read(file, Key).TotalChanges);
+        using (var book = new XLWorkbook(file))
+        {
+            var (att, ar) = Find(book, S.SheetAttendance, a);   // 18 + 24 of 20 + 25 working days
+            Assert.Equal([42, 3, 93.33], Enumerable.Range(16, 3).Select(c => att.Cell(ar, c).Value.GetNumber()));
+        }
         Edit(file, wb =>
         {
             var (st, r) = Find(wb, S.SheetStudents, b);

@@ -79,6 +79,8 @@ public class NotesTests
         Assert.True(NoteBank.Add(5, 11, "mr", 0, "खूप छान प्रगती केली आहे.", "तिने खूप छान प्रगती केली आहे."));
         var e = NoteBank.For(5, 11, "mr").Single(n => n.Text.StartsWith("खूप"));
         Assert.Equal("तिने खूप छान प्रगती केली आहे.", e.For(true));
+        Assert.True(NoteBank.Add(5, 11, "mr", 0, "तो शाळेत आनंदी वाटतो.", null));
+        Assert.Equal("ती शाळेत आनंदी वाटते.", NoteBank.For(5, 11, "mr").Single(n => n.Text.StartsWith("तो")).For(true));
     }
 
     [Fact]

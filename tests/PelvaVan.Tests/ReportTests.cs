@@ -18,7 +18,7 @@ public class ReportTests
     static int Part(int i, int sem) => Fe[i] + sem - 1;
     static int Tet(int i, int sem) => 3 * Part(i, sem) + 2;
 
-    /// <summary>Three students (term-2 rolls 11-13) with marks in every subject of both terms, notes, attendance, heights and weights.</summary>
+    /// <summary>Three students (term-2 rolls 11-13, the third with no caste) with marks in every subject of both terms, notes, attendance, heights and weights.</summary>
     static ReportData Seed(int std)
     {
         var t = new Teacher { TeacherName = "Class Teacher", YearID = Year, Gender = 2 };
@@ -26,7 +26,7 @@ public class ReportTests
         LookupRepo.SaveStdDiv(new StdDiv { YearID = Year, Std = std, Div = 1, DivLabel = "A", TeacherID_1 = t.TeacherID, TeacherID_2 = t.TeacherID });
         for (int i = 0; i < Names.Length; i++)
             StudentRepo.Insert(new Student { YearID = Year, Std = std, Div = 1, RegNo = $"{std}0{i + 1}", StudentName = Names[i], RollNo1 = i + 1, RollNo2 = i + 11,
-                                             Gender = i % 2 + 1, CastCat = 9, BirthDate = $"1{i}/6/2012", Height = 130 - 5 * i, Weight = 28 - 2 * i, Height2 = 133 - 5 * i, Weight2 = 30 - 2 * i });
+                                             Gender = i % 2 + 1, CastCat = i < 2 ? 9 : null, BirthDate = $"1{i}/6/2012", Height = 130 - 5 * i, Weight = 28 - 2 * i, Height2 = 133 - 5 * i, Weight2 = 30 - 2 * i });
         for (int sem = 1; sem <= 2; sem++)
         {
             foreach (var sub in LookupRepo.SubjectsFor(std))
@@ -138,6 +138,9 @@ public class ReportTests
         // Both terms' sheet ranks by total: Ravi is second in term 2 and Neha third in term 1.
         Assert.Contains("2 (80.83%)", built[typeof(ResultSheetBothReport)]);
         Assert.Contains("3 (55.33%)", built[typeof(ResultSheetBothReport)]);
+        // Neha has no caste: no caste block shows her, the group totals still count her.
+        Assert.Contains($"{ajf.atd.nF()}2{ajf.atd.nE()}1</td>", built[typeof(CasteSubjectGradeAbstractReport)]);
+        Assert.Contains($"{BEMN.aji}</td><td class=\"num\">2</td><td class=\"num\">1</td><td class=\"num\">3</td>", built[typeof(OverallGradeAbstractReport)]);
         foreach (var t in new[] { typeof(FormativeRegisterReport), typeof(TestMarksReport), typeof(SubjectNotesRegisterReport) })
             Assert.Matches(Seq(1, "Asha Patil") + "[\\s\\S]*" + Seq(12, "Ravi More"), built[t]);
     }

@@ -31,7 +31,7 @@ public static class Marathi
     private static readonly (Regex Re, string To)[] BoyWords =
     {
         (new Regex("मुलाला", RegexOptions.Compiled), "मुलीला"),
-        (new Regex("तो", RegexOptions.Compiled), "ती"), (new Regex("वाटतो", RegexOptions.Compiled), "वाटते"),
+        (new Regex("वाटतो", RegexOptions.Compiled), "वाटते"), (new Regex("तो", RegexOptions.Compiled), "ती"),
         (new Regex("त्याच्या", RegexOptions.Compiled), "तिच्या"),
         (new Regex("त्यात", RegexOptions.Compiled), "तिच्यात"), (new Regex("त्यांचे", RegexOptions.Compiled), "तिचे"),
         (new Regex("त्याची", RegexOptions.Compiled), "तिची"), (new Regex("त्यांची", RegexOptions.Compiled), "तिची"),

@@ -70,6 +70,12 @@ public class CasteSubjectGradeAbstractReport : GradeAbstractReport
                     TotalRow(sb, a(1473), subs, group, stot, ajf.atd.aiL());
                     sb.Append(ajf.atd.xM());
                 }
+                // A student with no caste, or one missing from the list, has no block but still
+                // counts in the group total.
+                foreach (var x in group.Students.Where(x => !castes.Any(f => f.ID == x.s.CastCat)))
+                    for (int i = 0; i < subs.Count; i++)
+                        if (grades.Any(f => SubjectGrade(x.d, sem, x.s, subs[i].SubjectID) == f.ID))
+                            totals[i, x.s.IsGirl ? 1 : 0]++;
                 sb.Append(a(1205));
                 TotalRow(sb, a(812) + group.Name + ajf.atd.ail(), subs, group, totals, a(5), 2);
                 sb.Append(a(2603));

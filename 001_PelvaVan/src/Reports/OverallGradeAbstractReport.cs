@@ -64,6 +64,14 @@ public class OverallGradeAbstractReport : GradeAbstractReport
                     }
                     h.Append(BEMN.XVW);
                 }
+                // A student with no caste, or one missing from the list, has no row but still
+                // counts in the group's and the grand totals.
+                foreach (var x in grp.Students.Where(x => !cats.Any(k => k.ID == x.Item2.CastCat)))
+                {
+                    int s = x.Item2.IsGirl ? 1 : 0, gi0 = OverallGrade(x.Item1, sem, x.Item2) is { } og ? gradesAsc.FindIndex(g => g.ID == og) : gradesAsc.Count;
+                    if (s == 0) Bs++; else Gs++;
+                    if (gi0 >= 0) { sub[gi0, s]++; span[gi0, s]++; }
+                }
                 ts += Bs; tg += Gs;
                 h.Append($"<td class=\"cat\">{BEMN.aji}</td><td class=\"num\">{Bs}</td><td class=\"num\">{Gs}</td><td class=\"num\">{Bs + Gs}</td>");
                 for (int gi0 = 0; gi0 < cols; gi0++) h.Append($"<td class=\"num\">{sub[gi0, 0]}</td><td class=\"num\">{sub[gi0, 1]}</td>");

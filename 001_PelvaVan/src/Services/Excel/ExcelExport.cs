@@ -394,12 +394,13 @@ public static class ExcelExport
         }
         int last = r - 1;
         // The loop starts at row 4, so the expected-days row gets the same three formula columns
-        // as the student rows.
+        // as the student rows: the row's total, the working days it falls short of the expected
+        // total, and that total as a percentage of the expected one (blank with no working days).
         for (int row = 4; row <= last; row++)        // totals recomputed from the month columns
         {
             ws.Cell(row, 16).FormulaA1 = $"SUM(D{row}:O{row})";
-            ws.Cell(row, 17).FormulaA1 = $"SUM(D{row},O{row})";
-            ws.Cell(row, 18).FormulaA1 = $"SUM(D{row},O{row})";
+            ws.Cell(row, 17).FormulaA1 = $"$P$4-P{row}";
+            ws.Cell(row, 18).FormulaA1 = $"IF($P$4>0,ROUND(P{row}*100/$P$4,2),\"\")";
         }
         // Shading starts at row 5 and needs at least one student row, because row 4 is the
         // expected-days row and is styled separately.
