@@ -57,16 +57,16 @@ public class ExcelTests
     public void ExportEditImport_AppliesExactlyTheChanges()
     {
         var (file, a, b) = SeededWorkbook();
-        // each value written under a dropdown is an item of its list, and the untouched book changes nothing
-        using (var book = new XLWorkbook(file))
-            foreach (var dv in book.Worksheets.SelectMany(w => w.DataValidations).Where(v => v.AllowedValues == XLAllowedValues.List))
-                Assert.All(dv.Ranges.SelectMany(r => r.CellsUsed()), c => Assert.Contains(c.GetString(), dv.Value.Trim('"').Split(',')));
-        Assert.Equal(0, ExcelImport.Read(file, Key).TotalChanges);
+        // each value written under a dropdown is an item of its list, the attendance totals are worked out,
+        // and the untouched book changes nothing
         using (var book = new XLWorkbook(file))
         {
+            foreach (var dv in book.Worksheets.SelectMany(w => w.DataValidations).Where(v => v.AllowedValues == XLAllowedValues.List))
+                Assert.All(dv.Ranges.SelectMany(r => r.CellsUsed()), c => Assert.Contains(c.GetString(), dv.Value.Trim('"').Split(',')));
             var (att, ar) = Find(book, S.SheetAttendance, a);   // 18 + 24 of 20 + 25 working days
             Assert.Equal([42, 3, 93.33], Enumerable.Range(16, 3).Select(c => att.Cell(ar, c).Value.GetNumber()));
         }
+        Assert.Equal(0, ExcelImport.Read(file, Key).TotalChanges);
         Edit(file, wb =>
         {
             var (st, r) = Find(wb, S.SheetStudents, b);

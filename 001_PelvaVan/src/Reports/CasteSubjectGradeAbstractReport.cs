@@ -74,7 +74,7 @@ public class CasteSubjectGradeAbstractReport : GradeAbstractReport
                 // counts in the group total.
                 foreach (var x in group.Students.Where(x => !castes.Any(f => f.ID == x.s.CastCat)))
                     for (int i = 0; i < subs.Count; i++)
-                        if (grades.Any(f => SubjectGrade(x.d, sem, x.s, subs[i].SubjectID) == f.ID))
+                        if (SubjectGrade(x.d, sem, x.s, subs[i].SubjectID) is { } gid && grades.Any(f => f.ID == gid))
                             totals[i, x.s.IsGirl ? 1 : 0]++;
                 sb.Append(a(1205));
                 TotalRow(sb, a(812) + group.Name + ajf.atd.ail(), subs, group, totals, a(5), 2);
